@@ -1,0 +1,82 @@
+using System;
+using System.Linq;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace VallaNo.Builtins
+{
+    /// <summary>
+    /// Saves and restores its own Gradient field and ignores the context component.
+    /// </summary>
+    public class GradientHook : MonoBehaviour, Runtime.IAutoSaveHook
+    {
+        [SerializeField] private Gradient target;
+
+        public string OnSave(Component ctx)
+        {
+            var s = new VallaNo.Runtime.SerializableGradient(target);
+            return JsonUtility.ToJson(s);
+        }
+
+        public void OnLoad(Component ctx, string json)
+        {
+            var s = JsonUtility.FromJson<VallaNo.Runtime.SerializableGradient>(json);
+            // If parsing yields no object or no gradient, the current gradient is kept.
+            var g = s?.ToGradient();
+            if (g != null) target = g;
+        }
+    }
+
+    public sealed class TypeHook_Color : Runtime.IAutoSaveTypeHook
+    {
+        public bool CanHandle(Type tt) => tt == typeof(UnityEngine.Color);
+
+        public string Serialize(object value)
+        {
+            // A null value serialises as an empty JSON object.
+            return value == null ? "{}" : UnityEngine.JsonUtility.ToJson(value);
+        }
+
+        public object Deserialize(string json, Type tt)
+        {
+            return string.IsNullOrEmpty(json) ? null : UnityEngine.JsonUtility.FromJson(json, tt);
+        }
+
+        public IEnumerable<string> ExtraUsings => Array.Empty<string>();
+
+        [UnityEngine.RuntimeInitializeOnLoadMethod(UnityEngine.RuntimeInitializeLoadType.SubsystemRegistration)]
+        private static void Reg()
+        {
+            // The type check prevents a second registration when this runs again or the hook is
+            // already registered.
+            if (!VallaNo.Runtime.AutoSaveHookRegistry.TypeHooks.Any(h => h.GetType() == typeof(TypeHook_Color)))
+                VallaNo.Runtime.AutoSaveHookRegistry.RegisterTypeHook(new TypeHook_Color());
+        }
+    }
+
+    public sealed class TypeHook_Int32 : Runtime.IAutoSaveTypeHook
+    {
+        public bool CanHandle(Type tt) => tt == typeof(System.Int32);
+
+        public string Serialize(object value)
+        {
+            return value == null ? "{}" : UnityEngine.JsonUtility.ToJson(value);
+        }
+
+        public object Deserialize(string json, Type tt)
+        {
+            // Empty or null JSON gives null rather than a default value.
+            return string.IsNullOrEmpty(json) ? null : UnityEngine.JsonUtility.FromJson(json, tt);
+        }
+
+        public IEnumerable<string> ExtraUsings => Array.Empty<string>();
+
+        [UnityEngine.RuntimeInitializeOnLoadMethod(UnityEngine.RuntimeInitializeLoadType.SubsystemRegistration)]
+        private static void Reg()
+        {
+            // The type check prevents a second registration of this hook.
+            if (!VallaNo.Runtime.AutoSaveHookRegistry.TypeHooks.Any(h => h.GetType() == typeof(TypeHook_Int32)))
+                VallaNo.Runtime.AutoSaveHookRegistry.RegisterTypeHook(new TypeHook_Int32());
+        }
+    }
+}
