@@ -8,7 +8,6 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
-using VallaNo.Hooks;
 
 namespace VallaNo.Runtime
 {
@@ -774,9 +773,8 @@ namespace VallaNo.Runtime
                 return "materials" + path.Substring("sharedMaterial".Length);
             }
 
-            // This also matches "materials…" and turns it into "materialss…". The check runs only
-            // for Renderers.
-            return path.StartsWith("material", sc) ? "materials" + path.Substring("material".Length) : path;
+            // "materials…" is already the normal form. The check runs only for Renderers.
+            return path.StartsWith("material", sc) && !path.StartsWith("materials", sc) ? "materials" + path.Substring("material".Length) : path;
         }
 
         private static IEnumerable<(string Owner, List<JsonMemberEntry> Entries)> GroupEntriesByRoot(

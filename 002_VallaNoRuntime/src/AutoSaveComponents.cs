@@ -7,7 +7,6 @@ using System.Reflection;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Jobs;
-using VallaNo.Hooks;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Debug = UnityEngine.Debug;
@@ -287,13 +286,13 @@ namespace VallaNo.Runtime
 				case AutoSaveConfig.RuntimeSaveLoadMode.RamOnly:
 					// Hook data is applied from the completion callback, so hook loads run after
 					// field loading has finished.
-					CoreSaveSystem.LoadManagerByFields_FromRam(profile, this, isAutoLoading: false,
-						onComplete: m => ApplyLoadedHookData());
+					CoreSaveSystem.LoadManagerByFields_FromRam(profile, this,
+						onCompleted: m => ApplyLoadedHookData());
 					break;
 
 				case AutoSaveConfig.RuntimeSaveLoadMode.DiskOnly:
-					CoreSaveSystem.LoadManagerByFields(profile, this, isAutoLoading: false,
-						onComplete: m => ApplyLoadedHookData());
+					CoreSaveSystem.LoadManagerByFields(profile, this,
+						onCompleted: m => ApplyLoadedHookData());
 					break;
 			}
 		}
@@ -463,7 +462,7 @@ namespace VallaNo.Runtime
 
         public void DeleteAllProfilesManaged()
         {
-            ProfilePipeline.ResetAllProfilesToDefault(isAutoDisk: true, deleteAssetFiles: false, alsoCreateEmptyDefault: true);
+            ProfilePipeline.ResetAllProfilesToDefault();
             // The reset creates an empty default profile, so it is selected and loaded explicitly.
             ProfileStorage.SetSelected("Default");
             Load();

@@ -234,7 +234,7 @@ namespace VallaNo.Runtime
                 var t = inst.transform;
                 // The Transform is registered before its members are flagged, so the Set*Saved
                 // calls have an entry to act on.
-                autosave.RegisterComponent(t, null, isLive: true);
+                autosave.RegisterComponent(t, null);
 
                 autosave.SetPropertySaved(t, "parent", true);
                 autosave.SetPropertySaved(t, "name", true);

@@ -68,7 +68,7 @@ namespace VallaNo.Runtime
                 if (c == null) continue;
 
                 // Always add + destroy flag
-                mgr.RegisterComponent(c, saveProp: null, mergeProfile: true);
+                mgr.RegisterComponent(c);
                 mgr.SetPropertySaved(c, "__isDestroyed", true);
 
                 // Each component matches at most one case; a component that is none of these types

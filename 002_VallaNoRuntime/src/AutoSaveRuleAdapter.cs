@@ -20,7 +20,7 @@ namespace VallaNo.Runtime
                 return;
             }
 
-            _manager.RegisterComponent(component, null, suppressRuleResolve: true);
+            _manager.RegisterComponent(component, null);
         }
 
         public void SetFieldSaved(Component component, string fieldPath, bool saved)

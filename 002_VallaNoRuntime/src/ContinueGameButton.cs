@@ -166,7 +166,7 @@ namespace VallaNo.Runtime
             // wins.
             string sceneA = CoreSaveSystem.TryGetLastSceneName(key, out var name) ? name : null;
             string sceneB = ProfileStorage.GetEntry(key)?.lastSceneName;
-            string sceneC = SceneUtilityEx.PeekLastScene(key, persistEvenIfCached: false);
+            string sceneC = SceneUtilityEx.PeekLastScene(key, fallbackToActiveScene: false);
 
             foreach (var sceneRaw in new[] { sceneA, sceneB, sceneC })
             {

@@ -1,4 +1,3 @@
-using VallaNo.Hooks;
 using VallaNo.Runtime;
 using System;
 using System.Buffers;
@@ -77,7 +76,7 @@ namespace VallaNo.Runtime
             {
                 if (obj == null) return;
 
-                var key = TransformTombstoneKey(obj);
+                var key = FindTransformComponentKey(obj);
                 // When no key is known, the Transform GUID is derived from the object GUID, so
                 // repeated tombstoning of the same object always hits the same entry.
                 var tfGuid = key?.Item1
@@ -448,7 +447,7 @@ namespace VallaNo.Runtime
                             // A Transform profile whose component is gone means its GameObject was
                             // destroyed, so the owner object is marked destroyed even though it
                             // was not missing from this pass.
-                            if (!TypeIsTransform(p.typeAqn)) continue;        // only fake tombstones for dead Transform profiles
+                            if (!IsTransformTypeName(p.typeAqn)) continue;        // only fake tombstones for dead Transform profiles
                             // find the saved owner and upsert
                             var owner = objects.FirstOrDefault(o => o.objectGuid == p.ownerGuid);
                             if (owner != null) UpsertTransformTombstone(owner);
@@ -674,7 +673,7 @@ namespace VallaNo.Runtime
                 // groups.
                 if (e.path.StartsWith("__")) continue; // meta entries not applied here
 
-                var root = RootOf(e.path);
+                var root = FirstPathSegment(e.path);
                 if (!dict.TryGetValue(root, out var list)) dict[root] = list = new List<JsonMemberEntry>();
                 list.Add(e);
             }

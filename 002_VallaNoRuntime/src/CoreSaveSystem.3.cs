@@ -133,7 +133,7 @@ namespace VallaNo.Runtime
                     return "materials" + path.Substring("sharedMaterials".Length);
                 if (path.StartsWith("sharedMaterial", System.StringComparison.Ordinal))
                     return "materials" + path.Substring("sharedMaterial".Length);
-                if (path.StartsWith("material", System.StringComparison.Ordinal))
+                if (path.StartsWith("material", System.StringComparison.Ordinal) && !path.StartsWith("materials", System.StringComparison.Ordinal))
                     return "materials" + path.Substring("material".Length);
             }
             return path;
@@ -177,37 +177,6 @@ namespace VallaNo.Runtime
             float? msPerFrameOverride = null,
             int? fixedBatchOverride = null)
         {
-            void MigrateLegacyManagers(ProfileSave container, string activeSceneNameFallback)
-            {
-                if (container == null) return;
-                // Only a save with no scene blocks is migrated. If scenes exist, any legacy
-                // managers list is left as it is.
-                if (container.scenes != null && container.scenes.Count > 0) return;
-
-                if (container.managers != null && container.managers.Count > 0)
-                {
-                    // Legacy managers are filed under the saved last scene, or under the active
-                    // scene when no last scene was recorded.
-                    var sceneKey = !string.IsNullOrEmpty(container.lastSceneName)
-                        ? container.lastSceneName
-                        : activeSceneNameFallback;
-
-                    container.scenes = new System.Collections.Generic.List<SceneSave>
-                    {
-                        new SceneSave
-                        {
-                            sceneName = sceneKey,
-                            managers  = new System.Collections.Generic.List<ManagerSave>(container.managers)
-                        }
-                    };
-                    container.managers = null;
-                }
-                else
-                {
-                    container.scenes ??= new System.Collections.Generic.List<SceneSave>();
-                }
-            }
-
             SceneSave FindSceneForLoad(ProfileSave container, string activeSceneName, bool strictToActive)
             {
                 if (container?.scenes == null || container.scenes.Count == 0) return null;

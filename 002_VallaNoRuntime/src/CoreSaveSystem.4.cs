@@ -15,34 +15,34 @@ namespace VallaNo.Runtime
 {
     public static partial class CoreSaveSystem
     {
+        private static void MigrateLegacyManagers(ProfileSave c, string activeSceneNameFallback)
+        {
+            if (c == null) return;
+            // Profiles that already have scenes are left untouched, so migration runs at most
+            // once per container.
+            if (c.scenes != null && c.scenes.Count > 0) return;
+
+            var legacy = c.managers;
+            if (legacy != null && legacy.Count > 0)
+            {
+                // Legacy top-level managers go into a single scene named after lastSceneName,
+                // or after the active scene when that is empty. The top-level list is then
+                // cleared so it is never read twice.
+                var targetScene = !string.IsNullOrEmpty(c.lastSceneName) ? c.lastSceneName : activeSceneNameFallback;
+                c.scenes = new List<SceneSave> { new SceneSave { sceneName = targetScene, managers = new List<ManagerSave>(legacy) } };
+                c.managers = null;
+            }
+            else
+            {
+                c.scenes ??= new List<SceneSave>();
+            }
+        }
+
         public static ManagerSave PrepareRunnerBlobFor(string profileName, AutoSaveComponents mgr, bool skipIfSceneMismatch = true)
         {
             if (!mgr) return null;
 
             // Local helpers
-            void MigrateLegacyManagers(ProfileSave c, string activeSceneNameFallback)
-            {
-                if (c == null) return;
-                // Profiles that already have scenes are left untouched, so migration runs at most
-                // once per container.
-                if (c.scenes != null && c.scenes.Count > 0) return;
-
-                var legacy = c.managers;
-                if (legacy != null && legacy.Count > 0)
-                {
-                    // Legacy top-level managers go into a single scene named after lastSceneName,
-                    // or after the active scene when that is empty. The top-level list is then
-                    // cleared so it is never read twice.
-                    var targetScene = !string.IsNullOrEmpty(c.lastSceneName) ? c.lastSceneName : activeSceneNameFallback;
-                    c.scenes = new List<SceneSave> { new SceneSave { sceneName = targetScene, managers = new List<ManagerSave>(legacy) } };
-                    c.managers = null;
-                }
-                else
-                {
-                    c.scenes ??= new List<SceneSave>();
-                }
-            }
-
             SceneSave FindSceneForLoad(ProfileSave c, string active, bool strict)
             {
                 if (c?.scenes == null || c.scenes.Count == 0) return null;
@@ -213,7 +213,7 @@ namespace VallaNo.Runtime
                 }
 
                 DeduplicateObjectsByGuid(src);
-                AutoSaveRehydrateUtility.RehydrateManagerObjects(src, mgr.componentList, mgr.componentProfiles, removeMissing: true);
+                AutoSaveRehydrateUtility.RehydrateManagerObjects(src, mgr.componentList, mgr.componentProfiles, destructiveOps: true);
                 AutoSaveRehydrateUtility.PruneEmptyArtifacts(mgr.componentProfiles, mgr.componentList);
                 // The hook registry is cleared through reflection so it works whether ClearData is
                 // public or not. A missing method or a throwing call is ignored.

@@ -36,20 +36,20 @@ public static partial class CoreSaveSystem
         string encPlain;
         // The encrypted slot is checked before the raw slot. When both hold data the raw slot is
         // never read, even if the KeyM check fails.
-        if (RamVault.Json.TryGetJson(EncKey(c.profileName), out encPlain) && !string.IsNullOrEmpty(encPlain))
+        if (RamVault.Json.TryGetJson(RamPayloadKey(c.profileName), out encPlain) && !string.IsNullOrEmpty(encPlain))
         {
             // usedEnc reflects the config's encryption requirement, not whether the stored text
             // was actually ciphertext.
-            usedEnc = RequiresEncryption(c.cfg);
-            outPlainJson = DecryptProfileToPlain(encPlain, c.cfg);
+            usedEnc = IsEncryptionEnabled(c.cfg);
+            outPlainJson = DecryptPayloadIfEnabled(encPlain, c.cfg);
 
             // KeyM presence/validity check.
             string keymRaw;
             // The return value is ignored on purpose. A missing KeyM entry leaves keymRaw null,
-            // and VerifyKeyM decides what null means.
-            RamVault.Json.TryGetJson(KeyMKey(c.profileName), out keymRaw);
+            // and VerifyKeyMForRamLoad decides what null means.
+            RamVault.Json.TryGetJson(RamKeyMKey(c.profileName), out keymRaw);
 
-            keymOk = VerifyKeyM(outPlainJson, c.cfg, keymRaw, out keymVerified);
+            keymOk = VerifyKeyMForRamLoad(outPlainJson, c.cfg, keymRaw, out keymVerified);
 
             // Deletion happens only on a failed check and only when a config exists and opts in.
             // outPlainJson still holds the decrypted text, and the method returns false.
@@ -62,7 +62,7 @@ public static partial class CoreSaveSystem
 
         string rawPlain;
         // An empty raw string counts as absent, the same as a missing key.
-        if (RamVault.Json.TryGetJson(RawKey(c.profileName), out rawPlain) && !string.IsNullOrEmpty(rawPlain))
+        if (RamVault.Json.TryGetJson(RamJsonKey(c.profileName), out rawPlain) && !string.IsNullOrEmpty(rawPlain))
         {
             outPlainJson = rawPlain;
             return true;

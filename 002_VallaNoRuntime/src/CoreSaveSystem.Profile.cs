@@ -49,8 +49,8 @@ namespace VallaNo.Runtime
             foreach (var prof in activeRoots)
             {
                 var roots = new HashSet<string>(
-                    prof.fields.Where(f => f.isSaved).Select(f => Sanitize(f.fieldName))
-                    .Concat(prof.properties.Where(t => t.isSaved).Select(t => Sanitize(t.propertyName)))
+                    prof.fields.Where(f => f.isSaved).Select(f => ToPropertyName(f.fieldName))
+                    .Concat(prof.properties.Where(t => t.isSaved).Select(t => ToPropertyName(t.propertyName)))
                 );
 
                 // compKey is "guid|AssemblyQualifiedName", so a component whose type moved to

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System;
 using System.Linq;
-using VallaNo.Hooks;
 using Debug = UnityEngine.Debug;
 
 namespace VallaNo.Runtime
@@ -66,7 +65,7 @@ namespace VallaNo.Runtime
                     ASLog.Warn($"[RAM Load] RamVault.Json was disposed while reading profile '{profileName}'. Recreating and retrying once.");                    
                     try
                     {
-                        RamVault.RecreateJson(logError: false);
+                        RamVault.RecreateJson();
 
                         if (!TryLoadProfileFromRamInline(profileName, out payloadB64, out payloadIsEncrypted, out keyMPassed, out keyMVerified, cfg)) 
                         {
@@ -204,7 +203,7 @@ namespace VallaNo.Runtime
                     }
 
                     DeduplicateObjectsByGuid(ms);
-                    AutoSaveRehydrateUtility.RehydrateManagerObjects(ms, mgr.componentList, mgr.componentProfiles, resetValues: true);
+                    AutoSaveRehydrateUtility.RehydrateManagerObjects(ms, mgr.componentList, mgr.componentProfiles, destructiveOps: true);
                     AutoSaveRehydrateUtility.PruneEmptyArtifacts(mgr.componentProfiles, mgr.componentList);
                     // Hook data is cleared through reflection so that a missing or renamed
                     // ClearData does nothing. Any exception from the call is swallowed.
@@ -287,25 +286,6 @@ namespace VallaNo.Runtime
             }
 
             // --- Local helpers ---
-            void MigrateLegacyManagers(ProfileSave profile, string activeSceneNameFallback)
-            {
-                if (profile == null) return;
-                if (profile.scenes != null && profile.scenes.Count > 0) return;
-
-                if (profile.managers != null && profile.managers.Count > 0)
-                {
-                    var sceneName = !string.IsNullOrEmpty(profile.lastSceneName) ? profile.lastSceneName : activeSceneNameFallback;
-                    profile.scenes = new List<SceneSave>
-                    {
-                        new SceneSave { sceneName = sceneName, managers = new List<ManagerSave>(profile.managers) }
-                    };
-                    profile.managers = null;
-                    return;
-                }
-
-                if (profile.scenes == null) profile.scenes = new List<SceneSave>();
-            }
-
             // In non-strict mode the fallback order is: the active scene, then lastSceneName, then
             // the only block, then the first non-null block.
             SceneSave FindSceneForLoad(ProfileSave profile, string activeSceneName, bool strictToActive)

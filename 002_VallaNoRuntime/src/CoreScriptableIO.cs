@@ -16,7 +16,7 @@ namespace VallaNo.Runtime
         // -------- Public API: overloads to avoid casting/ambiguity --------
 
         // Without explicit profile
-        public static void Save(ScriptableObject item) => Save(item, null);
+        public static void Save(ScriptableObject item) => Save(item, (string)null);
         /// <summary>
         /// Casting the array to IEnumerable means the call goes to the sequence overload instead of
         /// calling this method again.
@@ -26,7 +26,7 @@ namespace VallaNo.Runtime
         public static void Save<T>(IEnumerable<T> items) where T : ScriptableObject
             => Save(items?.Cast<ScriptableObject>(), null);
 
-        public static void Load(ScriptableObject item) => Load(item, null);
+        public static void Load(ScriptableObject item) => Load(item, (string)null);
         public static void Load(params ScriptableObject[] items) => Load((IEnumerable<ScriptableObject>)items, null);
         public static void Load(IEnumerable<ScriptableObject> items) => Load(items, null);
         public static void Load<T>(IEnumerable<T> items) where T : ScriptableObject

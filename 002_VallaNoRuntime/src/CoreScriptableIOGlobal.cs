@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CoreSaveSystem;
+using static VallaNo.Runtime.CoreSaveSystem;
 using UnityEngine;
 
 namespace VallaNo.Runtime
@@ -12,7 +12,7 @@ namespace VallaNo.Runtime
     /// </summary>
     public static class CoreScriptableIOGlobal
     {
-        public static void Save(ScriptableObject item) => Save(item, null);
+        public static void Save(ScriptableObject item) => Save(item, (string)null);
         /// <summary>
         /// The cast sends params arrays to the IEnumerable overload instead of recursing into this
         /// one.
@@ -20,7 +20,7 @@ namespace VallaNo.Runtime
         public static void Save(params ScriptableObject[] items) => Save((IEnumerable<ScriptableObject>)items, null);
         public static void Save(IEnumerable<ScriptableObject> items) => Save(items, null);
         public static void Save<T>(IEnumerable<T> items) where T : ScriptableObject => Save(items?.Cast<ScriptableObject>(), null);
-        public static void Load(ScriptableObject item) => Load(item, null);
+        public static void Load(ScriptableObject item) => Load(item, (string)null);
         public static void Load(params ScriptableObject[] items) => Load((IEnumerable<ScriptableObject>)items, null);
         public static void Load(IEnumerable<ScriptableObject> items) => Load(items, null);
         public static void Load<T>(IEnumerable<T> items) where T : ScriptableObject => Load(items?.Cast<ScriptableObject>(), null);

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using UnityEngine;
@@ -25,7 +26,10 @@ namespace VallaNo.Runtime
 
             try
             {
-                EncryptedSave.ConfigureProtector(new WindowsDpapiProtector());
+                // Windows' data protection API exists only on Windows; elsewhere the data key is
+                // wrapped with the project-derived dev key.
+                EncryptedSave.ConfigureProtector(RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
+                    ? new WindowsDpapiProtector() : (IKeyProtector)new DevAesProtector(DeriveDevKey()));
                 ConsoleBridge.Push("EncryptedSave protector configured.", LogType.Log);
             }
             catch (Exception proErr)

@@ -260,7 +260,7 @@ namespace VallaNo.Runtime
                 string dir;
                 try
                 {
-                    dir = ProfilePaths.ShotsDir(useSubDateFolders: true);
+                    dir = ProfilePaths.ShotsDir(ensureDir: true);
                 }
                 catch
                 {

@@ -1,6 +1,6 @@
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using RamVault;
+using static RamVault;
 
 namespace VallaNo.Runtime
 {

@@ -25,7 +25,7 @@ namespace VallaNo.Runtime
         /// For example, key "My:Save" with ext ".json" gives "AutoSave/My_Save/My_Save.json",
         /// assuming ':' is invalid on that platform.
         /// </summary>
-        public static string File(string key, string ext, bool ensureDir)
+        public static string File(string key, string ext, bool ensureDir = false)
         {
             key = SanitizeKey(key);
             string dir = Dir(key);

@@ -10,7 +10,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 
-using VallaNo.Hooks;
 
 #pragma warning disable CS0618
 #pragma warning disable CS0067
@@ -160,7 +159,7 @@ namespace VallaNo.Runtime
                 _pendingDelete.Add(key);
                 // Each key is marked with persist false, and the single Save that follows writes
                 // the store once instead of once per key.
-                ProfileTombstoneStore.MarkDead(key, persist: false);
+                ProfileTombstoneStore.MarkDead(key, writeThrough: false);
             }
 
             ProfileTombstoneStore.Save();
@@ -686,7 +685,7 @@ namespace VallaNo.Runtime
             desiredName = ProfilePaths.SanitizeKey(desiredName);
             string key = GenerateUniqueKey(desiredName);
 
-            ProfileTombstoneStore.UnmarkDead(key, persist: true);
+            ProfileTombstoneStore.UnmarkDead(key, writeThrough: true);
             var entry = Asset.GetOrCreate(key);
             entry.key = key;
             entry.displayName = string.IsNullOrEmpty(entry.displayName) ? key : entry.displayName;
@@ -768,7 +767,7 @@ namespace VallaNo.Runtime
 
             // The tombstone is persisted before anything is deleted. A crash partway through then
             // still keeps the profile out of the index on the next run.
-            ProfileTombstoneStore.MarkDead(targetKey, persist: true);
+            ProfileTombstoneStore.MarkDead(targetKey, writeThrough: true);
 
             _pendingDelete.Add(targetKey);
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using RamVault;
+using static RamVault;
 using UnityEngine;
 
 namespace VallaNo.Runtime
@@ -163,7 +163,7 @@ namespace VallaNo.Runtime
 
             // Create may alter the name to make it unique; the returned key, not baseName, is what
             // gets switched to and returned.
-            var unique = ProfilePipeline.Create(baseName, updateSelected: true, writeIndex: true);
+            var unique = ProfilePipeline.Create(baseName, select: true);
             // A failed runtime switch is only logged; the new profile stays selected in the index.
             try { CoreSaveSystem.ChangeProfile(unique); }
             catch (Exception e) { ASLog.Warn($"CreateNewProfile: ChangeProfile('{unique}') failed: {e.Message}"); }
@@ -174,8 +174,7 @@ namespace VallaNo.Runtime
         public static string CreateNewProfileWithName(string desiredName)
         {
             var unique = ProfilePipeline.Create(string.IsNullOrWhiteSpace(desiredName) ? "Profile" : desiredName.Trim(),
-                updateSelected: true,
-                writeIndex: true);
+                select: true);
 
             try { CoreSaveSystem.ChangeProfile(unique); }
             catch (Exception e) { ASLog.Warn($"CreateNewProfileWithName: ChangeProfile('{unique}') failed: {e.Message}"); }
@@ -235,7 +234,7 @@ namespace VallaNo.Runtime
 
         public static void ReconcileIndexWithStorage()
         {
-            ProfilePipeline.ReconcileIndexWithStorage(writeIndex: true);
+            ProfilePipeline.ReconcileIndexWithStorage();
         }
 
 
@@ -409,7 +408,7 @@ namespace VallaNo.Runtime
             else if (!TryPickBestRamSourceProfile(out src))
             {
                 // si no hay nada en RAM, aun asi crea un perfil para no quedarse atrapado en Default
-                var fallback = ProfilePipeline.Create(baseName, updateSelected: false, writeIndex: true);
+                var fallback = ProfilePipeline.Create(baseName, select: false);
                 // Even with no RAM data a real profile is created and selected, so the user is not
                 // left on Default; the method still reports true.
                 SetSelected(fallback);
@@ -418,7 +417,7 @@ namespace VallaNo.Runtime
             }
 
             // 2) crear dest y copiar RAM secret backup
-            var dest = ProfilePipeline.Create(baseName, updateSelected: false, writeIndex: true);
+            var dest = ProfilePipeline.Create(baseName, select: false);
 
             CopyRamSecretBackup(src, dest);
 
@@ -427,9 +426,9 @@ namespace VallaNo.Runtime
             {
                 try
                 {
-                    // removeRamAfter drops the RAM copy once written; a failure is only logged and
-                    // promotion still proceeds.
-                    if (!CoreSaveSystem.FlushRamSecretToDisk(dest, removeRamAfter: true))
+                    // The RAM copy stays after the write; a failure is only logged and promotion
+                    // still proceeds.
+                    if (!CoreSaveSystem.FlushRamSecretToDisk(dest))
                         ASLog.Warn($"[ProfileStorage] PromoteDefaultSaveSlotFromRam: FlushRamSecretToDisk failed for '{dest}'.");
                 }
                 catch (Exception e)
@@ -465,7 +464,7 @@ namespace VallaNo.Runtime
 
             try
             {
-                var dest = ProfilePipeline.Create(baseName, updateSelected: false, writeIndex: true);
+                var dest = ProfilePipeline.Create(baseName, select: false);
                 SetSelected(dest);
 
                 if (string.Equals(Selected, dest, StringComparison.OrdinalIgnoreCase))

@@ -632,9 +632,8 @@ namespace VallaNo.Runtime
                 ASLog.Warn("Cannot parse Decimal from '" + json + "', defaulting to 0.", null);
                 return 0m;
             }
-            // Escapes added by ValueToJson are not reversed. A stored \" comes back as a backslash
-            // followed by a quote.
-            if (type == typeof(string)) return str;
+            // The escapes that ValueToJson adds are reversed, quotes before backslashes.
+            if (type == typeof(string)) return str.Replace("\\\"", "\"").Replace("\\\\", "\\");
             try { return JsonUtility.FromJson(json, type); }
             catch (Exception ex) { ASLog.Warn("JsonToValue fallback failed for " + type.Name + ": " + ex.Message, null); }
             // This is the last resort when JsonUtility throws. If the conversion fails, it gives

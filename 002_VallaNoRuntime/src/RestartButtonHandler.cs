@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using RamVault;
+using static RamVault;
 
 namespace VallaNo.Runtime
 {

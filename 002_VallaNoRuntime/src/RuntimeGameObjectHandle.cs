@@ -195,7 +195,7 @@ namespace VallaNo.Runtime
                     if (IsIgnoredType(c.GetType())) continue;
 
                     // Ensure registered
-                    autoSave.RegisterComponent(c, saveProp: null, mergeProfile: true);
+                    autoSave.RegisterComponent(c);
 
                     // Fields
                     if (rule.fields != null)

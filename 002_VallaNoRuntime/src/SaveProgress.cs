@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using VallaNo.Hooks;
 using UnityEngine;
 using VallaNo.Runtime;
 

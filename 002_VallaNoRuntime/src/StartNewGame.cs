@@ -4,7 +4,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using RamVault;
+using static RamVault;
 
 namespace VallaNo.Runtime
 {

@@ -130,7 +130,7 @@ namespace UnityEngine
             if (place)
             {
                 clone.transform.position = position;
-                clone.transform.localRotation = rotation;
+                clone.transform.rotation = rotation;
             }
             Engine.ActivateNew(clone);
             return map[original];
@@ -458,6 +458,17 @@ namespace UnityEngine
             }
         }
 
+        public Quaternion rotation
+        {
+            get
+            {
+                var q = m_LocalRotation;
+                for (var t = m_Parent; t != null; t = t.m_Parent) q = Mul(t.m_LocalRotation, q);
+                return q;
+            }
+            set => m_LocalRotation = m_Parent == null ? value : Mul(Inverse(m_Parent.rotation), value);
+        }
+
         public IEnumerator GetEnumerator() => m_Children.ToList().GetEnumerator();
 
         internal IEnumerable<Transform> SelfAndDescendants()
@@ -478,6 +489,11 @@ namespace UnityEngine
         static Vector3 Add(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         static Vector3 Sub(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         static Vector3 Mul(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
+        static Quaternion Mul(Quaternion a, Quaternion b) => new Quaternion(
+            a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
+            a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,
+            a.w * b.z + a.z * b.w + a.x * b.y - a.y * b.x,
+            a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
         static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
 
         static Vector3 Rotate(Quaternion q, Vector3 v)

@@ -1,0 +1,12 @@
+using System;
+
+namespace VallaNo.Runtime
+{
+    // Serializes values of the types it handles in place of the reflection serializer.
+    public interface IAutoSaveTypeHook
+    {
+        bool CanHandle(Type type);
+        string Serialize(object value);
+        object Deserialize(string json, Type type);
+    }
+}
