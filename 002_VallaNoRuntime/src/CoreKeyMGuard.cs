@@ -56,7 +56,7 @@ namespace VallaNo.Runtime
                 return string.Empty;
             }
 
-            if (false && cfg.keyMFailBlocksLoad)
+            if (cfg.keyMFailBlocksLoad)
             {
                 ASLog.Warn($"[{caller}] Load blocked for profile '{profile}' due to KeyM failure.");
                 return string.Empty;
