@@ -73,8 +73,9 @@ namespace VallaNo.Runtime
             if (string.IsNullOrWhiteSpace(profileKey)) return;
             Initialize();
             string key = ProfilePaths.SanitizeKey(profileKey);
-            // A repeat of an operation already waiting is not queued twice.
-            if (s_Ops.Exists(o => o.delete == delete && string.Equals(o.key, key, StringComparison.OrdinalIgnoreCase))) return;
+            // A repeat of the profile's last waiting operation is not queued twice.
+            var last = s_Ops.FindLast(o => string.Equals(o.key, key, StringComparison.OrdinalIgnoreCase));
+            if (last != null && last.delete == delete) return;
             s_Ops.Add(new Op { key = key, delete = delete });
         }
 

@@ -1,0 +1,190 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Steamworks;
+using UnityEngine;
+using VallaNo.Runtime;
+using Xunit;
+
+namespace VallaNo.Tests
+{
+    public class SteamCloudTests : IDisposable
+    {
+        private readonly string _cloud = Path.Combine(Path.GetTempPath(), "vallano-cloud", Guid.NewGuid().ToString("N"));
+
+        public SteamCloudTests()
+        {
+            SteamRemoteStorage.Folder = _cloud;
+            SteamRemoteStorage.CloudEnabled = true;
+        }
+
+        public void Dispose()
+        {
+            SteamRemoteStorage.CloudEnabled = true;
+        }
+
+        private static AutoSaveConfig Config(SaveStorageTarget target = SaveStorageTarget.SteamCloud, bool both = false, bool fallback = false)
+        {
+            var cfg = AutoSaveConfig.Instance;
+            cfg.saveTarget = target;
+            cfg.alwaysWriteBoth = both;
+            cfg.enableCloudWithLocalFallback = fallback;
+            return cfg;
+        }
+
+        private static void WriteLocal(string key, string text)
+        {
+            File.WriteAllText(ProfilePaths.File(key, ".json", true), text);
+        }
+
+        private bool InCloud(string name) => File.Exists(Path.Combine(_cloud, name));
+
+        [Fact]
+        public void FileOperations_GoThroughTheRemoteStorage()
+        {
+            var data = Encoding.UTF8.GetBytes("hello cloud");
+
+            Assert.True(SteamCloudUtility.IsEnabled());
+            Assert.True(SteamCloudUtility.WriteFile("Slot/Slot.json", data));
+            Assert.True(SteamCloudUtility.FileExists("Slot/Slot.json"));
+            Assert.Equal(data, SteamCloudUtility.ReadFile("Slot/Slot.json"));
+            Assert.True(SteamCloudUtility.TryListRemoteFiles(out var names));
+            Assert.Contains("Slot/Slot.json", names);
+            Assert.True(SteamCloudUtility.TestRoundtripWrite());
+
+            Assert.True(SteamCloudUtility.DeleteFile("Slot/Slot.json"));
+            Assert.False(SteamCloudUtility.FileExists("Slot/Slot.json"));
+            Assert.Null(SteamCloudUtility.ReadFile("Slot/Slot.json"));
+            // Deleting a file that is not there counts as done.
+            Assert.True(SteamCloudUtility.DeleteFile("Slot/Slot.json"));
+        }
+
+        [Theory]
+        [InlineData(SaveStorageTarget.SteamCloud, false, false, true)]
+        [InlineData(SaveStorageTarget.LocalDisk, true, false, true)]
+        [InlineData(SaveStorageTarget.LocalDisk, false, true, true)]
+        [InlineData(SaveStorageTarget.LocalDisk, false, false, false)]
+        public void SavingAProfile_ThenPumping_MirrorsItToTheCloudWhenTheSettingsNameIt(SaveStorageTarget target, bool both, bool fallback, bool mirrored)
+        {
+            TestHost.Start();
+            var cfg = Config(target, both, fallback);
+            string key = "Sync" + Guid.NewGuid().ToString("N").Substring(0, 6);
+
+            CoreSaveSystem.SetManagerFlag(key, "manager-1", "opened", true);
+            CloudSyncQueue.Pump(cfg, 10, 10000);
+
+            var local = Directory.GetFiles(ProfilePaths.Dir(key)).Where(f => Path.GetFileNameWithoutExtension(f) == key).ToList();
+            Assert.NotEmpty(local);
+            foreach (var f in local)
+            {
+                string cloudName = key + "/" + Path.GetFileName(f);
+                Assert.Equal(mirrored, InCloud(cloudName));
+                if (mirrored) Assert.Equal(File.ReadAllBytes(f), SteamCloudUtility.ReadFile(cloudName));
+            }
+            Assert.Equal(mirrored, CloudProfileIndex.GetLocalProfiles().Contains(key));
+        }
+
+        [Fact]
+        public void DeletingAProfile_RemovesItFromTheCloud()
+        {
+            TestHost.Start();
+            var cfg = Config();
+            string key = ProfilePipeline.Create("Gone" + Guid.NewGuid().ToString("N").Substring(0, 6), select: false);
+            CloudSyncQueue.EnqueueUploadProfile(key, cfg);
+            CloudSyncQueue.Pump(cfg, 10, 10000);
+            Assert.True(InCloud(key + "/" + key + ".json"));
+
+            Assert.True(ProfilePipeline.Delete(key));
+            CloudSyncQueue.Pump(cfg, 10, 10000);
+
+            Assert.False(InCloud(key + "/" + key + ".json"));
+            Assert.DoesNotContain(key, CloudProfileIndex.GetLocalProfiles());
+            Assert.True(CloudProfileIndex.TryPullFromCloudAndMerge(cfg));
+            Assert.DoesNotContain(key, CloudProfileIndex.GetLocalProfiles());
+        }
+
+        [Fact]
+        public void PersistedQueue_SurvivesARestart()
+        {
+            string dir = TestHost.Start();
+            var cfg = Config();
+            WriteLocal("Kept", "{\"kept\":1}");
+            CloudSyncQueue.Initialize();
+            CloudSyncQueue.EnqueueUploadProfile("Kept", cfg);
+            CloudSyncQueue.PersistNow();
+
+            // Another run in another folder, then a run back in the first one.
+            TestHost.Start();
+            CloudSyncQueue.Initialize();
+            Engine.Reset(dir);
+            Engine.Boot(null, TestHost.Assemblies);
+            cfg = Config();
+            CloudSyncQueue.Initialize();
+            CloudSyncQueue.Pump(cfg, 10, 10000);
+
+            Assert.Equal("{\"kept\":1}", Encoding.UTF8.GetString(SteamCloudUtility.ReadFile("Kept/Kept.json")));
+        }
+
+        [Theory]
+        [InlineData(1, 10000, 1)]
+        [InlineData(5, 10000, 3)]
+        [InlineData(5, 0, 0)]
+        public void Pump_RunsAtMostMaxOpsWithinTheBudget(int maxOps, int budgetMs, int expected)
+        {
+            TestHost.Start();
+            var cfg = Config();
+            foreach (var key in new[] { "P1", "P2", "P3" })
+            {
+                WriteLocal(key, "{}");
+                CloudSyncQueue.EnqueueUploadProfile(key, cfg);
+            }
+
+            CloudSyncQueue.Pump(cfg, maxOps, budgetMs);
+
+            Assert.Equal(expected, new[] { "P1", "P2", "P3" }.Count(k => InCloud(k + "/" + k + ".json")));
+            // The queue keeps its order: the first ones queued went first.
+            Assert.Equal(expected > 0, InCloud("P1/P1.json"));
+        }
+
+        [Fact]
+        public void CloudDisabled_NothingIsSyncedOrDownloadedUntilEnabled()
+        {
+            TestHost.Start();
+            var cfg = Config();
+            WriteLocal("Off", "{}");
+            CloudSyncQueue.EnqueueUploadProfile("Off", cfg);
+            SteamRemoteStorage.CloudEnabled = false;
+
+            Assert.False(SteamCloudUtility.IsEnabled());
+            CloudSyncQueue.Pump(cfg, 10, 10000);
+            Assert.False(InCloud("Off/Off.json"));
+            Assert.False(CloudProfileIndex.TryPullFromCloudAndMerge(cfg));
+            Assert.Equal(0, SteamCloudProfileDownloader.DownloadAllProfilesToLocal(cfg));
+
+            SteamRemoteStorage.CloudEnabled = true;
+            CloudSyncQueue.Pump(cfg, 10, 10000);
+            Assert.True(InCloud("Off/Off.json"));
+        }
+
+        [Theory]
+        [InlineData(false, 1, "local")]
+        [InlineData(true, 2, "cloud")]
+        public void DownloadAll_WritesCloudOnlyProfiles_AndKeepsLocalFilesUnlessOverwrite(bool overwrite, int written, string localAfter)
+        {
+            TestHost.Start();
+            var cfg = Config();
+            SteamCloudUtility.WriteFile("Remote/Remote.json", Encoding.UTF8.GetBytes("remote"));
+            SteamCloudUtility.WriteFile("Mine/Mine.json", Encoding.UTF8.GetBytes("cloud"));
+            SteamCloudUtility.WriteFile("CloudProfiles.json", Encoding.UTF8.GetBytes("{\"profiles\":[\"Remote\",\"Mine\"]}"));
+            WriteLocal("Mine", "local");
+
+            Assert.Equal(written, SteamCloudProfileDownloader.DownloadAllProfilesToLocal(cfg, overwrite));
+
+            string root = Path.Combine(Application.persistentDataPath, "AutoSave");
+            Assert.Equal("remote", File.ReadAllText(Path.Combine(root, "Remote", "Remote.json")));
+            Assert.Equal(localAfter, File.ReadAllText(Path.Combine(root, "Mine", "Mine.json")));
+            Assert.Contains("Remote", ProfilePipeline.ListProfiles());
+        }
+    }
+}
