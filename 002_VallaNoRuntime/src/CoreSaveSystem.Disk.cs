@@ -26,6 +26,7 @@ namespace VallaNo.Runtime
         internal static ProfileSave LoadContainer(string profileName, AutoSaveConfig cfg)
         {
             profileName = ProfilePaths.SanitizeKey(profileName);
+            if (s_SavingToRam) return LoadRamContainer(profileName);
             var cached = ProfileCache.Get(profileName, cfg, ReadSaveFile);
             return JsonUtility.FromJson<ProfileSave>(JsonUtility.ToJson(cached)) ?? new ProfileSave();
         }
@@ -38,6 +39,7 @@ namespace VallaNo.Runtime
             container.scenes ??= new List<SceneSave>();
 
             string json = JsonUtility.ToJson(container, true);
+            if (s_SavingToRam) { WriteRamContainer(profileName, json, cfg); return; }
             string path = SavePath(profileName, ".json");
             File.WriteAllText(path, json);
             ProfileCache.Put(profileName, JsonUtility.FromJson<ProfileSave>(json));

@@ -30,6 +30,14 @@ namespace VallaNo.Runtime
             if (string.IsNullOrWhiteSpace(profileName))
                 profileName = DefaultProfileKey;
 
+            // A skipped load is logged and still completes, so a caller waiting on onCompleted is
+            // never left hanging.
+            void Abort(string reason)
+            {
+                var c = new SaveContext { profileName = profileName, cfg = cfg, onCompleted = onCompleted, mgr = mgr };
+                LogSkip(reason, ref c);
+            }
+
             try
             {
                 // Any apply still running for this manager is cancelled first. Otherwise two
@@ -83,8 +91,7 @@ namespace VallaNo.Runtime
                     {
                         ASLog.Error($"[RAM Load] Retry after RamVault recreate failed for profile '{profileName}': {ex2}");
                         // Every early return after a failed read or parse still calls onCompleted,
-                        // so callers waiting on it are not left hanging. The Abort paths are the
-                        // exception and depend on Abort.
+                        // so callers waiting on it are not left hanging; Abort does the same.
                         onCompleted?.Invoke(mgr);
                         return;
                     }

@@ -287,9 +287,11 @@ namespace VallaNo.Runtime
 
         // ========= RAM SECRET BACKUP HELPERS (DEFAULT -> real profile) =========
 
-        private static string RamKey_FinalCurrent(string profile) => $"{RamPrefix}/{profile}/FinalCurrent";
-        private static string RamKey_FinalPrev(string profile)    => $"{RamPrefix}/{profile}/FinalPrev";
-        private static string RamKey_KeyMCurrent(string profile)  => $"{RamPrefix}/{profile}/KeyMCurrent";
+        // The slots CoreSaveSystem's RAM session writes and reads: the payload, the legacy plain JSON
+        // and the KeyM blob.
+        private static string RamKey_FinalCurrent(string profile) => $"{RamPrefix}/{profile}/ProfilePayload";
+        private static string RamKey_FinalPrev(string profile)    => $"{RamPrefix}/{profile}/ProfileJson";
+        private static string RamKey_KeyMCurrent(string profile)  => $"{RamPrefix}/{profile}/ProfileKeyM";
         private static string RamKey_KeyMPrev(string profile)     => $"{RamPrefix}/{profile}/KeyMPrev";
         private static string RamKey_ProfileStamp(string profile) => RamKey_ProfileStampPrefix + profile;
 

@@ -38,6 +38,7 @@ namespace UnityEngine
         /// <summary>Clears every object, scene, resource, key and clock, as a fresh start of the player.</summary>
         public static void Reset(string persistentDataPath = null)
         {
+            if (Application.isPlaying) Quit();
             foreach (var o in Object.s_Live.Values.ToList()) o.m_Destroyed = true;
             Object.s_Live.Clear();
             s_State.Clear(); s_PendingStart.Clear(); s_DestroyQueue.Clear(); s_Coroutines.Clear(); s_Resources.Clear();

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using UnityEngine;
+using VallaNo.Runtime;
 
 // The engine's static state is shared, so the tests run one at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -20,11 +21,30 @@ namespace VallaNo.Tests
         /// <summary>Resets the engine, registers the scenes (name, builder) in build order and boots into the first.</summary>
         public static string Start(params (string name, Action build)[] scenes)
         {
+            var dir = Reset();
+            Boot(scenes);
+            return dir;
+        }
+
+        /// <summary>A fresh engine with a temporary persistentDataPath; assets made now are there before play starts.</summary>
+        public static string Reset()
+        {
             var dir = Path.Combine(Path.GetTempPath(), "vallano-tests", Guid.NewGuid().ToString("N"));
             Engine.Reset(dir);
+            // Each test runs as a fresh start of the player: the profile index and its tombstones
+            // are read again from the new folder, as in a new process.
+            const BindingFlags bf = BindingFlags.NonPublic | BindingFlags.Static;
+            typeof(ProfilePipeline).GetField("_bootstrapped", bf).SetValue(null, false);
+            ((System.Collections.Generic.HashSet<string>)typeof(ProfilePipeline).GetField("_pendingDelete", bf).GetValue(null)).Clear();
+            typeof(ProfileTombstoneStore).GetField("s_Loaded", bf).SetValue(null, false);
+            return dir;
+        }
+
+        /// <summary>Registers the scenes in build order and starts play in the first.</summary>
+        public static void Boot(params (string name, Action build)[] scenes)
+        {
             foreach (var (name, build) in scenes) Engine.RegisterScene(name, build);
             Engine.Boot(scenes.Length > 0 ? scenes[0].name : null, Assemblies);
-            return dir;
         }
     }
 }

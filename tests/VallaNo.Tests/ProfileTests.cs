@@ -1,0 +1,130 @@
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using VallaNo.Runtime;
+using Xunit;
+using static VallaNo.Tests.SaveLoadTests;
+
+namespace VallaNo.Tests
+{
+    public class ProfileTests
+    {
+        static string IndexText => File.ReadAllText(Path.Combine(ProfilePaths.Root, "GlobalProfile.runtime.json"));
+
+        [Fact]
+        public void CreateSelectRenameAndDeleteShowInTheIndexOnDisk()
+        {
+            TestHost.Start();
+            int changes = 0;
+            ProfileStorage.ProfilesChanged += () => changes++;
+            var a = ProfilePipeline.Create("Hero");
+            var b = ProfilePipeline.Create("Hero");
+            Assert.Equal(new[] { "Hero", "Hero 1" }, new[] { a, b });
+            ProfileStorage.SetSelected(a);
+            Assert.Equal("Hero", ProfileStorage.Selected);
+
+            Assert.True(ProfilePipeline.Rename(b, "Mage"));
+            Assert.Contains("\"Mage\"", IndexText);
+            Assert.True(Directory.Exists(ProfilePaths.Dir("Mage")));
+
+            Assert.True(ProfilePipeline.Delete("Mage"));
+            Assert.DoesNotContain("\"Mage\"", IndexText);
+            Assert.False(Directory.Exists(ProfilePaths.Dir("Mage")));
+            Assert.Contains("Mage", File.ReadAllText(Path.Combine(ProfilePaths.Root, "ProfileTombstones.json")));
+            Assert.True(changes > 0);
+        }
+
+        [Fact]
+        public void TombstonedKeyDoesNotComeBackOnReconcile()
+        {
+            TestHost.Start();
+            var key = ProfilePipeline.Create("Ghost");
+            ProfilePipeline.Delete(key);
+            Directory.CreateDirectory(ProfilePaths.Dir(key));
+            File.WriteAllText(ProfilePaths.File(key, ".json"), "{\"lastSceneName\":\"\",\"scenes\":[],\"managers\":[]}");
+            ProfileStorage.ReconcileIndexWithStorage();
+            Assert.DoesNotContain(key, ProfileStorage.All);
+
+            var orphan = "Orphan";
+            Directory.CreateDirectory(ProfilePaths.Dir(orphan));
+            File.WriteAllText(ProfilePaths.File(orphan, ".json"), "{}");
+            ProfileStorage.ReconcileIndexWithStorage();
+            Assert.Contains(orphan, ProfileStorage.All);
+        }
+
+        [Fact]
+        public void ManagerProfileOperationsSwitchAndLoadEachProfilesValues()
+        {
+            StartLevel();
+            var first = ProfileStorage.Selected;
+            StatsOfA.hp = 1;
+            Manager.Save();
+            Manager.CreateProfileWithName("Second");
+            Assert.Equal("Second", ProfileStorage.Selected);
+            StatsOfA.hp = 2;
+            Manager.Save();
+
+            Manager.SelectProfileManaged(first);
+            Engine.Step(30);
+            Assert.Equal(1, StatsOfA.hp);
+            Manager.PrevProfile();
+            Engine.Step(30);
+            Assert.Equal(2, StatsOfA.hp);
+            Assert.Contains("Second", Manager.ListProfilesManaged());
+
+            Manager.DeleteCurrentProfile();
+            Assert.DoesNotContain("Second", ProfileStorage.All);
+            Assert.NotEqual("Second", ProfileStorage.Selected);
+        }
+
+        [Fact]
+        public void BestProfileForContinueSkipsProfilesWithoutScene()
+        {
+            TestHost.Start();
+            var a = ProfilePipeline.Create("A");
+            var b = ProfilePipeline.Create("B");
+            ProfileStorage.SetSelected(a);
+            Assert.Equal(b, ProfileStorage.GetBestProfileForContinue(k => k == b));
+            Assert.Equal(a, ProfileStorage.GetBestProfileForContinue(k => true));
+        }
+
+        [Fact]
+        public void RamSessionSavesInRamAndReachesDiskOnProfileChange()
+        {
+            var key = StartLevel();
+            AutoSaveConfig.Instance.runtimeMode = AutoSaveConfig.RuntimeSaveLoadMode.RamOnly;
+            var file = ProfilePaths.File(key, ".json");
+            var stub = File.ReadAllText(file);
+            StatsOfA.hp = 55;
+            Manager.Save();
+            Assert.Equal(stub, File.ReadAllText(file));
+
+            StatsOfA.hp = 3;
+            Manager.Load();
+            Engine.Step(30);
+            Assert.Equal(55, StatsOfA.hp);
+
+            var other = ProfilePipeline.Create("Other", select: false);
+            ProfileStorage.SetSelected(other);
+            Assert.Contains("\"hp\"", File.ReadAllText(file));
+        }
+
+        [Fact]
+        public void SavingOnDefaultPromotesItAndNeverWritesDefault()
+        {
+            TestHost.Reset();
+            var prefab = typeof(SaveLoadTests).GetMethod("LevelPrefab", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
+            TestHost.Boot(("Level", () => Object.Instantiate((GameObject)prefab)));
+            AutoSaveConfig.Instance.runtimeMode = AutoSaveConfig.RuntimeSaveLoadMode.RamOnly;
+            Assert.Equal("Default", ProfileStorage.Selected);
+            StatsOfA.hp = 9;
+            Manager.Save();
+
+            var promoted = ProfileStorage.Selected;
+            Assert.NotEqual("Default", promoted);
+            Assert.False(File.Exists(ProfilePaths.File("Default", ".json")) && File.ReadAllText(ProfilePaths.File("Default", ".json")).Contains("\"hp\""));
+            ProfileStorage.SetSelected(ProfilePipeline.Create("Next", select: false));
+            Assert.Contains("\"hp\"", File.ReadAllText(ProfilePaths.File(promoted, ".json")));
+        }
+    }
+}

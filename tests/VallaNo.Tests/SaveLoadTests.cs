@@ -1,0 +1,186 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using VallaNo.Runtime;
+using Xunit;
+
+namespace VallaNo.Tests
+{
+    public class Stats : MonoBehaviour
+    {
+        public int hp = 10;
+        public string title = "plain";
+        public Vector3 spot;
+        public List<int> items = new List<int>();
+        public GameObject target;
+    }
+
+    public class SaveLoadTests
+    {
+        internal static AutoSaveComponents Manager => Object.FindFirstObjectByType<AutoSaveComponents>();
+        internal static Stats StatsOfA => GameObject.Find("A").GetComponent<Stats>();
+
+        /// <summary>A level held as a prefab, as a scene file holds its objects: a manager with A (Stats) and B registered.</summary>
+        static GameObject LevelPrefab() => Engine.CreatePrefab("World", root =>
+        {
+            var mgr = new GameObject("Manager").AddComponent<AutoSaveComponents>();
+            mgr.transform.SetParent(root.transform, false);
+            var a = new GameObject("A");
+            a.transform.SetParent(root.transform, false);
+            var stats = a.AddComponent<Stats>();
+            var b = new GameObject("B");
+            b.transform.SetParent(root.transform, false);
+            mgr.RegisterAllComponentsOn(root);
+            mgr.RegisterAllComponentsOn(a);
+            mgr.RegisterAllComponentsOn(b);
+            foreach (var f in new[] { "hp", "title", "spot", "items", "target" }) mgr.SetFieldSaved(stats, f);
+        });
+
+        internal static string StartLevel()
+        {
+            TestHost.Reset();
+            var prefab = LevelPrefab();
+            TestHost.Boot(("Level", () => Object.Instantiate(prefab)), ("Other", () => Object.Instantiate(prefab)));
+            var key = ProfilePipeline.Create("Slot");
+            ProfileStorage.SetSelected(key);
+            return key;
+        }
+
+        [Fact]
+        public void SaveThenLoadRestoresValuesAndObjects()
+        {
+            var key = StartLevel();
+            var stats = StatsOfA;
+            stats.hp = 42; stats.title = "say \"hi\" \\ bye"; stats.spot = new Vector3(1, 2, 3);
+            stats.items = new List<int> { 4, 5 }; stats.target = GameObject.Find("B");
+            GameObject.Find("B").transform.position = new Vector3(7, 8, 9);
+            Manager.Save();
+
+            var file = ProfilePaths.File(key, ".json");
+            Assert.Contains(Manager.ManagerGuid, File.ReadAllText(file));
+
+            stats.hp = 1; stats.title = "x"; stats.spot = Vector3.zero; stats.items = new List<int>(); stats.target = null;
+            Object.Destroy(GameObject.Find("B"));
+            var extra = new GameObject("Extra");
+            Manager.RegisterAllComponentsOn(extra);
+            Engine.Step();
+
+            Manager.Load();
+            Engine.Step(30);
+
+            stats = StatsOfA;
+            Assert.Equal(42, stats.hp);
+            Assert.Equal("say \"hi\" \\ bye", stats.title);
+            Assert.Equal(new Vector3(1, 2, 3), stats.spot);
+            Assert.Equal(new[] { 4, 5 }, stats.items);
+            var b = GameObject.Find("B");
+            Assert.NotNull(b);
+            Assert.Equal(new Vector3(7, 8, 9), b.transform.position);
+            Assert.Equal(b, stats.target);
+            Assert.Null(GameObject.Find("Extra"));
+        }
+
+        [Fact]
+        public void LoadOfAProfileWithoutFileLeavesTheSceneAndCompletes()
+        {
+            var key = StartLevel();
+            StatsOfA.hp = 77;
+            bool done = false;
+            CoreSaveSystem.LoadManagerByFields(key, Manager, onCompleted: _ => done = true);
+            Engine.Step(10);
+            Assert.True(done);
+            Assert.Equal(77, StatsOfA.hp);
+            Assert.False(CoreSaveSystem.HasManagerData(key, Manager.ManagerGuid));
+        }
+
+        [Fact]
+        public void ObjectSavedAsDestroyedIsDestroyedAgainAfterTheSceneReloads()
+        {
+            StartLevel();
+            Manager.Save();
+            Object.Destroy(GameObject.Find("B"));
+            Engine.Step();
+            Manager.Save();
+
+            SceneManager.LoadScene("Level");
+            Engine.Step();
+            Assert.NotNull(GameObject.Find("B"));
+            Manager.Load();
+            Engine.Step(30);
+            Assert.Null(GameObject.Find("B"));
+        }
+
+        [Fact]
+        public void SceneBlockOfAnotherSceneIsSkippedUnlessMismatchIsAllowed()
+        {
+            var key = StartLevel();
+            StatsOfA.hp = 5;
+            Manager.Save();
+            SceneManager.LoadScene("Other");
+            Engine.Step();
+
+            CoreSaveSystem.LoadManagerByFields(key, Manager);
+            Engine.Step(30);
+            Assert.Equal(10, StatsOfA.hp);
+
+            CoreSaveSystem.LoadManagerByFields(key, Manager, skipIfSceneMismatch: false);
+            Engine.Step(30);
+            Assert.Equal(5, StatsOfA.hp);
+        }
+
+        [Fact]
+        public void LegacyFlatManagersAreMigratedOnLoad()
+        {
+            var key = StartLevel();
+            StatsOfA.hp = 33;
+            Manager.Save();
+            var file = ProfilePaths.File(key, ".json");
+            var c = JsonUtility.FromJson<ProfileSave>(File.ReadAllText(file));
+            c.managers = c.scenes[0].managers;
+            c.scenes = new List<SceneSave>();
+            File.WriteAllText(file, JsonUtility.ToJson(c));
+            StatsOfA.hp = 1;
+
+            Manager.Load();
+            Engine.Step(30);
+            Assert.Equal(33, StatsOfA.hp);
+            Assert.True(CoreSaveSystem.TryLoadManagerBlob(key, Manager.ManagerGuid, out var blob));
+            Assert.NotEmpty(blob.objects);
+        }
+
+        [Fact]
+        public void FlagsAndQueriesReadTheSavedProfile()
+        {
+            var key = StartLevel();
+            var guid = Manager.ManagerGuid;
+            Assert.False(CoreSaveSystem.TryReadManagerFlag(key, guid, "baseline", out _));
+            Manager.Save();
+
+            Assert.True(CoreSaveSystem.TryReadManagerFlag(key, guid, "baseline", out var baseline) && baseline);
+            CoreSaveSystem.SetManagerFlag(key, guid, "seen", false);
+            Assert.True(CoreSaveSystem.TryReadManagerFlag(key, guid, "seen", out var seen));
+            Assert.False(seen);
+            Assert.True(CoreSaveSystem.HasManagerDataExact(key, guid));
+            var statsProfile = Manager.componentProfiles.Find(p => p.component is Stats);
+            Assert.True(CoreSaveSystem.HasComponentData(key, guid, statsProfile.guid));
+            Assert.True(CoreSaveSystem.TryGetLastSceneName(key, out var last));
+            Assert.Equal("Level", last);
+        }
+
+        [Fact]
+        public void PruneDropsEntriesWhoseToggleWasTurnedOff()
+        {
+            var key = StartLevel();
+            Manager.Save();
+            var stats = StatsOfA;
+            Manager.SetFieldSaved(stats, "hp", false);
+            CoreSaveSystem.PruneObsoleteEntries(key, Manager.ManagerGuid, Manager.componentProfiles);
+            Assert.True(CoreSaveSystem.TryLoadManagerBlob(key, Manager.ManagerGuid, out var blob));
+            var paths = blob.objects.SelectMany(o => o.components).SelectMany(cs => cs.reflectionData.entries).Select(e => e.path).ToList();
+            Assert.DoesNotContain("hp", paths);
+            Assert.Contains("title", paths);
+        }
+    }
+}
