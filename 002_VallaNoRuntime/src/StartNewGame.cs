@@ -172,6 +172,7 @@ namespace VallaNo.Runtime
 
                         entry.lastSceneName = chosenScene;
                         entry.lastSaveUtc = DateTime.UtcNow;
+                        entry.SyncToTicks();
 
                         ProfilePipeline.NotifyIndexChanged();
                     }
