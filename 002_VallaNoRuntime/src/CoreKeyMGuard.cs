@@ -24,11 +24,7 @@ namespace VallaNo.Runtime
             int line = -1, index = -1;
             try
             {
-                if (!KeyM.IsConfigured)
-                {
-                    CoreSaveSystem.DeriveKeyMKeyAndSalt(cfg, out var key, out var salt);
-                    KeyM.ConfigureProtector(key, salt);
-                }
+                CoreSaveSystem.ConfigureKeyMIfNeeded(cfg);
                 ok = KeyM.VerifyText(json, File.ReadAllText(keymPath), CoreSaveSystem.ResolveKeyMAad(cfg), out line, out index);
             }
             catch (Exception ex)

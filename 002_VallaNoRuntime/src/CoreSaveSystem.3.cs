@@ -269,6 +269,7 @@ namespace VallaNo.Runtime
                                 _ => null
                             };
 
+                            ConfigureKeyMIfNeeded(cfg);
                             if (!KeyM.VerifyText(raw, kmText, aad, out int badLine, out int badIndex))
                             {
                                 ASLog.Warn($"KeyM verification FAILED (line {badLine}, index {badIndex}).");

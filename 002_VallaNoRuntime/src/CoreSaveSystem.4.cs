@@ -110,6 +110,7 @@ namespace VallaNo.Runtime
                             };
                             // The verification text is checked against the raw JSON before any
                             // parsing, so a tampered file is rejected before JsonUtility sees it.
+                            ConfigureKeyMIfNeeded(csCfg);
                             keyMFailed = !KeyM.VerifyText(json, wire, aad, out _, out _);
                         }
                     }

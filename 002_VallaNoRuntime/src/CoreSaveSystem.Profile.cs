@@ -385,6 +385,15 @@ namespace VallaNo.Runtime
 			salt  = Sha256("AutoSave-KeyM|" + Application.buildGUID);
 		}
 		
+		// KeyM is configured from the settings the first time a sidecar is made or checked in a
+		// run, so a check before any save in a new session still has its key.
+		internal static void ConfigureKeyMIfNeeded(AutoSaveConfig c)
+		{
+			if (KeyM.IsConfigured) return;
+			DeriveKeySalt(c, out var key, out var salt);
+			KeyM.ConfigureProtector(key, salt);
+		}
+
 		public static void SaveScriptables(params ScriptableObject[] items)
 		{
 			CoreScriptableIO.Save(items);
@@ -416,11 +425,7 @@ namespace VallaNo.Runtime
 
 			try
 			{
-				if (!KeyM.IsConfigured)
-				{
-					DeriveKeySalt(cfg, out var key, out var salt);
-					KeyM.ConfigureProtector(key, salt);
-				}
+				ConfigureKeyMIfNeeded(cfg);
 			}
 			catch (Exception ex)
 			{
@@ -748,6 +753,7 @@ namespace VallaNo.Runtime
                 };
 
                 verified = true;
+                ConfigureKeyMIfNeeded(c);
                 if (!KeyM.VerifyText(plainJson, keymBlob, aad, out int badLine, out int badIdx))
                 {
                     ASLog.Warn($"[RAM Load] KeyM verification FAILED (line {badLine}, index {badIdx}).");

@@ -483,6 +483,7 @@ namespace VallaNo.Runtime
                     if (string.IsNullOrEmpty(keymBlob)) return true;
 
                     string aad = GetKeyMAad(c);
+                    ConfigureKeyMIfNeeded(c);
                     if (!KeyM.VerifyText(plainJson, keymBlob, aad, out int line, out int idx))
                     {
                         ASLog.Warn($"[RAM->Disk] KeyM verification FAILED (line {line}, index {idx}).");
