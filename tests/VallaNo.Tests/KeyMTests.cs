@@ -61,7 +61,7 @@ namespace VallaNo.Tests
             var (mgr, gauge, key) = SaveGauge();
             Assert.True(File.Exists(ProfilePaths.File(key, ".keym")));
 
-            var log = Log(() => { mgr.Load(); Engine.Step(30); });
+            var log = Log(() => { mgr.Load(); TestHost.Settle(); });
             Assert.Equal(7, gauge.level);
             Assert.DoesNotContain("KeyM verification FAILED", log);
             Assert.Equal(File.ReadAllText(ProfilePaths.File(key, ".json")), CoreSaveSystem.ReadSaveFile_Public(key, AutoSaveConfig.Instance));
@@ -78,7 +78,7 @@ namespace VallaNo.Tests
             AutoSaveConfig.Instance.keyMFailRemoveProfile = remove;
             var (line, index) = EditSavedLevel(key);
 
-            var log = Log(() => { mgr.Load(); Engine.Step(30); });
+            var log = Log(() => { mgr.Load(); TestHost.Settle(); });
             Assert.Contains($"KeyM verification FAILED (line {line}, index {index})", log);
             Assert.Equal(level, gauge.level);
             Assert.Equal(!remove, File.Exists(ProfilePaths.File(key, ".json")));

@@ -65,10 +65,10 @@ namespace VallaNo.Tests
             Manager.Save();
 
             Manager.SelectProfileManaged(first);
-            Engine.Step(30);
+            TestHost.Settle();
             Assert.Equal(1, StatsOfA.hp);
             Manager.PrevProfile();
-            Engine.Step(30);
+            TestHost.Settle();
             Assert.Equal(2, StatsOfA.hp);
             Assert.Contains("Second", Manager.ListProfilesManaged());
 
@@ -101,7 +101,7 @@ namespace VallaNo.Tests
 
             StatsOfA.hp = 3;
             Manager.Load();
-            Engine.Step(30);
+            TestHost.Settle();
             Assert.Equal(55, StatsOfA.hp);
 
             var other = ProfilePipeline.Create("Other", select: false);

@@ -68,7 +68,7 @@ namespace VallaNo.Tests
             Engine.Step();
 
             Manager.Load();
-            Engine.Step(30);
+            TestHost.Settle();
 
             stats = StatsOfA;
             Assert.Equal(42, stats.hp);
@@ -108,7 +108,7 @@ namespace VallaNo.Tests
             Engine.Step();
             Assert.NotNull(GameObject.Find("B"));
             Manager.Load();
-            Engine.Step(30);
+            TestHost.Settle();
             Assert.Null(GameObject.Find("B"));
         }
 
@@ -122,11 +122,11 @@ namespace VallaNo.Tests
             Engine.Step();
 
             CoreSaveSystem.LoadManagerByFields(key, Manager);
-            Engine.Step(30);
+            TestHost.Settle();
             Assert.Equal(10, StatsOfA.hp);
 
             CoreSaveSystem.LoadManagerByFields(key, Manager, skipIfSceneMismatch: false);
-            Engine.Step(30);
+            TestHost.Settle();
             Assert.Equal(5, StatsOfA.hp);
         }
 
@@ -144,7 +144,7 @@ namespace VallaNo.Tests
             StatsOfA.hp = 1;
 
             Manager.Load();
-            Engine.Step(30);
+            TestHost.Settle();
             Assert.Equal(33, StatsOfA.hp);
             Assert.True(CoreSaveSystem.TryLoadManagerBlob(key, Manager.ManagerGuid, out var blob));
             Assert.NotEmpty(blob.objects);

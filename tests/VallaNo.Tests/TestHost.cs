@@ -40,6 +40,22 @@ namespace VallaNo.Tests
             return dir;
         }
 
+        /// <summary>
+        /// Steps frames until every load's apply runner has finished. The runner plans on a pool
+        /// thread in real time while frames here take no time, so a fixed count of frames is not enough.
+        /// </summary>
+        public static void Settle(int minFrames = 5)
+        {
+            Engine.Step(minFrames);
+            var until = DateTime.UtcNow.AddSeconds(10);
+            while (UnityEngine.Object.FindObjectsByType<AsyncApplyRunner>(FindObjectsSortMode.None).Length > 0 && DateTime.UtcNow < until)
+            {
+                System.Threading.Thread.Sleep(1);
+                Engine.Step();
+            }
+            Engine.Step();
+        }
+
         /// <summary>Registers the scenes in build order and starts play in the first.</summary>
         public static void Boot(params (string name, Action build)[] scenes)
         {
