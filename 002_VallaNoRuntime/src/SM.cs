@@ -18,19 +18,19 @@ namespace VallaNo.Runtime
         public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single, bool showUi = false)
         {
             // Fire-and-forget: the returned task is discarded, so exceptions after the first await
-            // are not observed by the caller, and the mode argument is passed on while the showUi
-            // flag is not.
-            _ = LoadSceneAsync(sceneName, mode);
+            // are not observed by the caller.
+            _ = LoadSceneAsync(sceneName, mode, showUi);
         }
 
         /// <summary>
         /// Loads a scene while automatically saving the currently active scene (if an AutoSaveManager exists).
         /// Also updates progress on any ISMLoadingView (UI optional).
         /// </summary>
-        public static async Task LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
+        public static async Task LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single, bool showUi = true)
         {
             GameObject uiGO = null;
-            ISMLoadingView view = null;
+            ISMLoadingView view = showUi ? LoadingView : null;
+            view?.Show();
 
             // The pre-save runs before the load starts so the outgoing scene's state is written
             // while its objects still exist; a failure here only logs and the load continues.
