@@ -485,9 +485,13 @@ namespace VallaNo.Runtime
                 }
 
                 // On success, onCompleted is invoked by the runner when it finishes, not by this
-                // method.
+                // method, unless the runner already finished inside StartFor (its planner can end
+                // before the first drain) and raised Completed before anyone subscribed.
                 if (onCompleted != null)
-                    runner2.Completed += onCompleted;
+                {
+                    if (runner2.IsDone) onCompleted(mgr);
+                    else runner2.Completed += onCompleted;
+                }
                 return;
             } 
             catch (Exception ex)

@@ -260,9 +260,9 @@ namespace VallaNo.Runtime
                         if (msPerFrameOverride.HasValue) runner.msPerFrame = Mathf.Max(0.25f, msPerFrameOverride.Value);
                         if (fixedBatchOverride.HasValue) { runner.autoBatch = false; runner.fixedBatchSize = Mathf.Max(1, fixedBatchOverride.Value); }
                     }                    
-                    // The callback is attached after StartFor, so it relies on the runner not
-                    // completing synchronously inside StartFor.
-                    if (onCompleted != null) runner.Completed += onCompleted;
+                    // The callback is attached after StartFor; a runner that already finished
+                    // inside StartFor raised Completed before this, so it is called here instead.
+                    if (onCompleted != null) { if (runner.IsDone) onCompleted(mgr); else runner.Completed += onCompleted; }
                   
                     // "SKIPPED/ABSENT" means verification was enabled in config but did not
                     // verify, for example because no KeyM blob was stored.

@@ -75,10 +75,11 @@ namespace VallaNo.Runtime
             {
                 if (mono is not IAutoSaveHook hook) continue;
 
-                // The key must match the one the hook was saved under. It includes the instance
-                // id, which Unity does not guarantee to stay the same between sessions, so such a
-                // hook may not find its data again.
-                string key = CoreSaveSystem.FieldGuidUtility.StableGuidFromString($"{hook.GetType().FullName}:{mono.GetInstanceID()}");
+                // The key must match the one the hook was registered and saved under: its type
+                // and its object's UniqueId.
+                var uid = mono.GetComponent<UniqueId>();
+                if (!uid) continue;
+                string key = CoreSaveSystem.FieldGuidUtility.StableGuidFromString($"{hook.GetType().FullName}:{uid.Id}");
 
                 if (hookDataMap.TryGetValue(key, out var json))
                 {
