@@ -157,7 +157,7 @@ namespace VallaNo.Runtime
                 // This stops a reconcile run partway through, including one from a cloud pump,
                 // from putting a key back into the index while its files still exist.
                 _pendingDelete.Add(key);
-                // Each key is marked with persist false, and the single Save that follows writes
+                // Each key is marked with writeThrough false, and the single Save that follows writes
                 // the store once instead of once per key.
                 ProfileTombstoneStore.MarkDead(key, writeThrough: false);
             }

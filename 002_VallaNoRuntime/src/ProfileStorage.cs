@@ -485,13 +485,13 @@ namespace VallaNo.Runtime
         }
 
         /// <summary>
-        /// True if RAM has any "secret" payload for this profile (FinalCurrent/FinalPrev).
+        /// True if RAM has any "secret" payload for this profile (ProfilePayload/ProfileJson).
         /// </summary>
         private static bool HasRamSecretFor(string profile)
         {
             if (string.IsNullOrEmpty(profile)) return false;
 
-            // Only FinalCurrent and FinalPrev count; KeyM entries alone do not mark a profile as
+            // Only ProfilePayload and ProfileJson count; KeyM entries alone do not mark a profile as
             // having a backup.
             if (RamVault.Json.TryGetSizeBytes(RamKey_FinalCurrent(profile), out var a) && a > 0) return true;
             if (RamVault.Json.TryGetSizeBytes(RamKey_FinalPrev(profile), out var b) && b > 0) return true;
