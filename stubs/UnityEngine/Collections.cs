@@ -311,8 +311,6 @@ namespace Unity.Collections
 
         [UnscopedRef] internal readonly ReadOnlySpan<byte> Bytes => ((ReadOnlySpan<byte>)bytes).Slice(0, utf8LengthInBytes);
 
-        public int Length => utf8LengthInBytes;
-
         public bool Equals(FixedString64Bytes other) => Bytes.SequenceEqual(other.Bytes);
         public override bool Equals(object obj) => obj is FixedString64Bytes other && Equals(other);
         public override int GetHashCode() => FixedStringUtility.Hash(Bytes);

@@ -159,11 +159,9 @@ namespace UnityEngine
         public Component GetComponent(Type type) => m_GameObject?.GetComponent(type);
         public T GetComponent<T>() => m_GameObject != null ? m_GameObject.GetComponent<T>() : default;
         public T[] GetComponents<T>() => m_GameObject != null ? m_GameObject.GetComponents<T>() : new T[0];
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null && !(component is Object o && o == null); }
         public Component GetComponentInChildren(Type type) => m_GameObject?.GetComponentsInChildren(type, false).FirstOrDefault();
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject != null ? m_GameObject.GetComponentsInChildren<T>(includeInactive).FirstOrDefault() : default;
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_GameObject != null ? m_GameObject.GetComponentsInChildren<T>(includeInactive) : new T[0];
 
         public Component GetComponentInParent(Type type)
         {
@@ -231,7 +229,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_Transform;
-        public GameObject gameObject => this;
         public bool activeSelf => m_ActiveSelf;
 
         public bool activeInHierarchy

@@ -109,13 +109,6 @@ namespace UnityEngine
             m_Parameters.Add(new AnimatorControllerParameter { name = name, type = type });
         }
 
-        /// <summary>Stand-in host API: adds a layer after the base layer, with weight 0, and returns its index.</summary>
-        public int AddLayer()
-        {
-            m_LayerCount++;
-            return m_LayerCount - 1;
-        }
-
         // ---- parameters ----------------------------------------------------------------------
 
         AnimatorControllerParameter FindParameter(int hash)

@@ -9,7 +9,6 @@ namespace UnityEngine
     public static class Application
     {
         public static string persistentDataPath => Engine.PersistentDataPath;
-        public static string dataPath => System.IO.Path.Combine(AppContext.BaseDirectory, "Assets");
         public static string productName => "VallaNo";
         public static string companyName => "DefaultCompany";
         public static string cloudProjectId => "";

@@ -20,7 +20,6 @@ namespace UnityEngine.SceneManagement
 
         public string name => Data?.name;
         public string path => Data?.path;
-        public int buildIndex => Data?.buildIndex ?? -1;
         public bool isLoaded => Data != null && Data.loaded;
         public bool IsValid() => Data != null;
 
@@ -36,7 +35,6 @@ namespace UnityEngine.SceneManagement
         internal sealed class SceneData
         {
             public string name, path;
-            public int buildIndex;
             public bool loaded;
             public readonly List<GameObject> roots = new List<GameObject>();
         }
@@ -60,7 +58,7 @@ namespace UnityEngine.SceneManagement
         {
             s_Scenes.Clear(); s_Build.Clear(); s_Pending.Clear();
             sceneLoaded = null; sceneUnloaded = null; activeSceneChanged = null;
-            s_Scenes[DontDestroyScene] = new SceneData { name = "DontDestroyOnLoad", path = "", buildIndex = -1, loaded = true };
+            s_Scenes[DontDestroyScene] = new SceneData { name = "DontDestroyOnLoad", path = "", loaded = true };
             s_NextHandle = 2;
             s_Active = NewScene("Untitled", -1);
         }
@@ -68,7 +66,7 @@ namespace UnityEngine.SceneManagement
         static int NewScene(string name, int buildIndex)
         {
             int h = s_NextHandle++;
-            s_Scenes[h] = new SceneData { name = name, path = buildIndex >= 0 ? $"Assets/Scenes/{name}.unity" : "", buildIndex = buildIndex, loaded = true };
+            s_Scenes[h] = new SceneData { name = name, path = buildIndex >= 0 ? $"Assets/Scenes/{name}.unity" : "", loaded = true };
             return h;
         }
 

@@ -22,8 +22,6 @@ namespace UnityEngine.Events
 
         public void RemoveListener(UnityAction call) => Calls.RemoveAll(c => c == call);
 
-        public void RemoveAllListeners() => Calls.Clear();
-
         public void Invoke()
         {
             foreach (var call in Calls.ToArray()) call?.Invoke();
@@ -39,10 +37,6 @@ namespace UnityEngine.Events
         List<UnityAction<T0>> Calls => m_Calls ??= new List<UnityAction<T0>>();
 
         public void AddListener(UnityAction<T0> call) => Calls.Add(call);
-
-        public void RemoveListener(UnityAction<T0> call) => Calls.RemoveAll(c => c == call);
-
-        public void RemoveAllListeners() => Calls.Clear();
 
         public void Invoke(T0 arg0)
         {
