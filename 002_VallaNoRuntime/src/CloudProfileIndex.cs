@@ -22,15 +22,14 @@ namespace VallaNo.Runtime
         private const string FileName = "CloudProfiles.json";
 
         private static readonly List<string> s_Keys = new List<string>();
-        // The data folder whose local copy s_Keys was loaded from.
-        private static string s_LoadedFor;
+        private static bool s_Loaded;
 
         private static string LocalPath => Path.Combine(ProfilePaths.Root, FileName);
 
         private static void EnsureLoaded()
         {
-            if (s_LoadedFor == Application.persistentDataPath) return;
-            s_LoadedFor = Application.persistentDataPath;
+            if (s_Loaded) return;
+            s_Loaded = true;
             s_Keys.Clear();
 
             try

@@ -30,16 +30,15 @@ namespace VallaNo.Runtime
 
         private static readonly string[] s_Exts = { ".json", ".bin", ".key", ".iv" };
         private static readonly List<Op> s_Ops = new List<Op>();
-        // The data folder whose queue file s_Ops was loaded from; another folder means a new run.
-        private static string s_LoadedFor;
+        private static bool s_Loaded;
 
         private static string QueuePath => Path.Combine(ProfilePaths.Root, "CloudSyncQueue.json");
 
-        /// <summary>Brings back the queue kept on disk, once per data folder.</summary>
+        /// <summary>Brings back the queue kept on disk, once per run.</summary>
         public static void Initialize()
         {
-            if (s_LoadedFor == Application.persistentDataPath) return;
-            s_LoadedFor = Application.persistentDataPath;
+            if (s_Loaded) return;
+            s_Loaded = true;
             s_Ops.Clear();
 
             try
@@ -72,11 +71,7 @@ namespace VallaNo.Runtime
         {
             if (string.IsNullOrWhiteSpace(profileKey)) return;
             Initialize();
-            string key = ProfilePaths.SanitizeKey(profileKey);
-            // A repeat of the profile's last waiting operation is not queued twice.
-            var last = s_Ops.FindLast(o => string.Equals(o.key, key, StringComparison.OrdinalIgnoreCase));
-            if (last != null && last.delete == delete) return;
-            s_Ops.Add(new Op { key = key, delete = delete });
+            s_Ops.Add(new Op { key = ProfilePaths.SanitizeKey(profileKey), delete = delete });
         }
 
         /// <summary>

@@ -19,9 +19,6 @@ namespace VallaNo.Runtime
         {
             _key = key;
 
-            if (label == null) label = GetComponentInChildren<TMP_Text>(true);
-            if (button == null) button = GetComponentInChildren<Button>(true);
-
             // The index entry's display name, else the key itself.
             var entry = ProfileStorage.GetEntry(key);
             if (label != null)

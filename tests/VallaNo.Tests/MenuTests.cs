@@ -30,9 +30,9 @@ namespace VallaNo.Tests
             Engine.RegisterResource("GlobalProfile", ScriptableObject.CreateInstance<GlobalProfile>());
             var slot = Engine.CreatePrefab("Slot", go =>
             {
-                go.AddComponent<Button>();
-                Child<TMP_Text>(go, "Label");
-                go.AddComponent<ProfileButtonSlot>();
+                var s = go.AddComponent<ProfileButtonSlot>();
+                Set(s, "button", go.AddComponent<Button>());
+                Set(s, "label", Child<TMP_Text>(go, "Label"));
             });
             _prefab = Engine.CreatePrefab("Menu", root =>
             {

@@ -114,11 +114,9 @@ namespace VallaNo.Tests
             CloudSyncQueue.EnqueueUploadProfile("Kept", cfg);
             CloudSyncQueue.PersistNow();
 
-            // Another run in another folder, then a run back in the first one.
-            TestHost.Start();
-            CloudSyncQueue.Initialize();
-            Engine.Reset(dir);
-            Engine.Boot(null, TestHost.Assemblies);
+            // A new run in the same folder.
+            TestHost.Reset(dir);
+            TestHost.Boot();
             cfg = Config();
             CloudSyncQueue.Initialize();
             CloudSyncQueue.Pump(cfg, 10, 10000);

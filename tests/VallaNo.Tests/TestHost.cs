@@ -26,10 +26,10 @@ namespace VallaNo.Tests
             return dir;
         }
 
-        /// <summary>A fresh engine with a temporary persistentDataPath; assets made now are there before play starts.</summary>
-        public static string Reset()
+        /// <summary>A fresh engine with the given persistentDataPath, else a temporary one; assets made now are there before play starts.</summary>
+        public static string Reset(string dir = null)
         {
-            var dir = Path.Combine(Path.GetTempPath(), "vallano-tests", Guid.NewGuid().ToString("N"));
+            dir ??= Path.Combine(Path.GetTempPath(), "vallano-tests", Guid.NewGuid().ToString("N"));
             Engine.Reset(dir);
             // Each test runs as a fresh start of the player: the profile index and its tombstones
             // are read again from the new folder, as in a new process.
@@ -37,6 +37,8 @@ namespace VallaNo.Tests
             typeof(ProfilePipeline).GetField("_bootstrapped", bf).SetValue(null, false);
             ((System.Collections.Generic.HashSet<string>)typeof(ProfilePipeline).GetField("_pendingDelete", bf).GetValue(null)).Clear();
             typeof(ProfileTombstoneStore).GetField("s_Loaded", bf).SetValue(null, false);
+            typeof(CloudSyncQueue).GetField("s_Loaded", bf).SetValue(null, false);
+            typeof(CloudProfileIndex).GetField("s_Loaded", bf).SetValue(null, false);
             return dir;
         }
 
