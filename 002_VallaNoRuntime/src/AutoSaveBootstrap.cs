@@ -2,8 +2,10 @@ using UnityEngine;
 
 namespace VallaNo.Runtime
 {
-    // The package's start, run by the engine at load; AutoSaveComponents runs after it. It hands
-    // what ASLog and ConsoleBridge relay on to the engine's console.
+    /// <summary>
+    /// The package's start, run by the engine at load; AutoSaveComponents runs after it. It hands
+    /// what ASLog and ConsoleBridge relay on to the engine's console.
+    /// </summary>
     public static class AutoSaveBootstrap
     {
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]

@@ -3,7 +3,9 @@ using UnityEngine;
 
 namespace VallaNo.Runtime
 {
-    // Settings asset of the save system, kept in a Resources folder as AutoSave/AutoSaveConfig.
+    /// <summary>
+    /// Settings asset of the save system, kept in a Resources folder as AutoSave/AutoSaveConfig.
+    /// </summary>
     public class AutoSaveConfig : ScriptableObject
     {
         public enum RuntimeSaveLoadMode
@@ -16,8 +18,10 @@ namespace VallaNo.Runtime
 
         private const string ResourcePath = "AutoSave/AutoSaveConfig";
 
-        // Never null: without the asset, an instance with the default settings stands in for this
-        // session.
+        /// <summary>
+        /// Never null: without the asset, an instance with the default settings stands in for this
+        /// session.
+        /// </summary>
         public static AutoSaveConfig Instance
         {
             get

@@ -1,7 +1,9 @@
 namespace VallaNo.Runtime
 {
-    // Hands the scene to load across the loading scene: Set before the loading scene opens,
-    // Consume once it runs.
+    /// <summary>
+    /// Hands the scene to load across the loading scene: Set before the loading scene opens,
+    /// Consume once it runs.
+    /// </summary>
     public static class AutoSaveLoadBridge
     {
         private static string s_PendingScene;
@@ -11,7 +13,7 @@ namespace VallaNo.Runtime
             s_PendingScene = sceneName;
         }
 
-        // Returns the pending scene (null when none) and clears it.
+        /// <summary>Returns the pending scene (null when none) and clears it.</summary>
         public static string Consume()
         {
             var scene = s_PendingScene;

@@ -3,12 +3,16 @@ using System.IO;
 
 namespace VallaNo.Runtime
 {
-    // Checks a profile's JSON against its KeyM sidecar (<key>.keym beside the save) before it is
-    // handed out.
+    /// <summary>
+    /// Checks a profile's JSON against its KeyM sidecar (&lt;key&gt;.keym beside the save) before it is
+    /// handed out.
+    /// </summary>
     public static class CoreKeyMGuard
     {
-        // Returns the JSON, or empty when the settings block a failed check. With verification off,
-        // or with no JSON or no sidecar, the JSON is returned as it is.
+        /// <summary>
+        /// Returns the JSON, or empty when the settings block a failed check. With verification off,
+        /// or with no JSON or no sidecar, the JSON is returned as it is.
+        /// </summary>
         public static string VerifyAndMaybeBlock(string profile, string json, AutoSaveConfig cfg, string caller)
         {
             if (string.IsNullOrEmpty(json) || cfg == null || !cfg.keyMVerifyOnLoad) return json;

@@ -8,11 +8,15 @@ using UnityEngine;
 
 namespace VallaNo.Runtime
 {
-    // The container's disk I/O and the helpers SaveToFile builds on. A profile lives in
-    // persistentDataPath/AutoSave/<key>/<key>.json (ProfilePaths), with its sidecars beside it.
+    /// <summary>
+    /// The container's disk I/O and the helpers SaveToFile builds on. A profile lives in
+    /// persistentDataPath/AutoSave/&lt;key&gt;/&lt;key&gt;.json (ProfilePaths), with its sidecars beside it.
+    /// </summary>
     public static partial class CoreSaveSystem
     {
-        // Static state survives a play session without a domain reload; the cache starts empty.
+        /// <summary>
+        /// Static state survives a play session without a domain reload; the cache starts empty.
+        /// </summary>
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         private static void ResetProfileCache()
         {

@@ -5,18 +5,24 @@ using UnityEngine;
 
 namespace VallaNo.Runtime
 {
-    // The RAM session: saves kept in RamVault under "HSE/Profile/<key>/..." (RamPayloadKey,
-    // RamKeyMKey, RamJsonKey) and the switch between profiles.
+    /// <summary>
+    /// The RAM session: saves kept in RamVault under "HSE/Profile/&lt;key&gt;/..." (RamPayloadKey,
+    /// RamKeyMKey, RamJsonKey) and the switch between profiles.
+    /// </summary>
     public static partial class CoreSaveSystem
     {
-        // The scratch profile used when a name sanitizes to blank.
+        /// <summary>The scratch profile used when a name sanitizes to blank.</summary>
         internal const string DefaultProfileKey = "Default";
 
-        // Set on the first EnsureKeyMConfigured call, so configuration is tried once per run.
+        /// <summary>
+        /// Set on the first EnsureKeyMConfigured call, so configuration is tried once per run.
+        /// </summary>
         private static bool _keymConfiguredAttempted;
 
-        // While SaveToRam runs SaveToFile's pass, the container is read from and written to the
-        // vault instead of the profile's file.
+        /// <summary>
+        /// While SaveToRam runs SaveToFile's pass, the container is read from and written to the
+        /// vault instead of the profile's file.
+        /// </summary>
         [ThreadStatic] private static bool s_SavingToRam;
 
         /// <summary>SaveToFile's pass, with the container kept in RAM: no profile file is written.</summary>

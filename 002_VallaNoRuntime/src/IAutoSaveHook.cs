@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace VallaNo.Runtime
 {
-    // A component that saves and restores its own state as a JSON payload.
+    /// <summary>A component that saves and restores its own state as a JSON payload.</summary>
     public interface IAutoSaveHook
     {
         string OnSave(Component ctx);

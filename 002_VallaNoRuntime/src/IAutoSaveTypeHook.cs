@@ -2,7 +2,7 @@ using System;
 
 namespace VallaNo.Runtime
 {
-    // Serializes values of the types it handles in place of the reflection serializer.
+    /// <summary>Serializes values of the types it handles in place of the reflection serializer.</summary>
     public interface IAutoSaveTypeHook
     {
         bool CanHandle(Type type);

@@ -3,14 +3,16 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 
-// Integrity sidecar ("KeyM") for a profile's JSON text. Stands in the global namespace, where the
-// code looks it up by name.
-//
-// The sidecar records, for each line of the text (split on '\n'), its length and a random sample
-// of (index, char) pairs: max(minSamplesPerLine, ceil(length * sampleRatio)) of them, at most the
-// whole line. The record is sealed with AES-256-GCM under a key made from the configured key and
-// salt, with the AAD bound in, and written as "KM1:" + Base64(nonce | tag | cipher). Only the
-// sampled characters are checked, so a ratio of 1 checks every character.
+/// <summary>
+/// Integrity sidecar ("KeyM") for a profile's JSON text. Stands in the global namespace, where the
+/// code looks it up by name.
+///
+/// The sidecar records, for each line of the text (split on '\n'), its length and a random sample
+/// of (index, char) pairs: max(minSamplesPerLine, ceil(length * sampleRatio)) of them, at most the
+/// whole line. The record is sealed with AES-256-GCM under a key made from the configured key and
+/// salt, with the AAD bound in, and written as "KM1:" + Base64(nonce | tag | cipher). Only the
+/// sampled characters are checked, so a ratio of 1 checks every character.
+/// </summary>
 public static class KeyM
 {
     private const string Prefix = "KM1:";
@@ -94,7 +96,7 @@ public static class KeyM
         return true;
     }
 
-    // Picks count distinct indexes in [0, length) at random, in ascending order.
+    /// <summary>Picks count distinct indexes in [0, length) at random, in ascending order.</summary>
     private static int[] PickIndexes(int length, int count)
     {
         var all = new int[length];

@@ -2,8 +2,10 @@ using System.Security.Cryptography;
 
 namespace VallaNo.Runtime
 {
-    // Wraps the data key with Windows' data protection API for the current user. The API exists
-    // only on Windows; elsewhere Protect and Unprotect throw PlatformNotSupportedException.
+    /// <summary>
+    /// Wraps the data key with Windows' data protection API for the current user. The API exists
+    /// only on Windows; elsewhere Protect and Unprotect throw PlatformNotSupportedException.
+    /// </summary>
     public sealed class WindowsDpapiProtector : IKeyProtector
     {
         public byte[] Protect(byte[] plaintextKey)
