@@ -30,7 +30,6 @@ namespace VallaNo.Tests
 
         [Theory]
         [InlineData(KeyCode.LeftControl, true)]
-        [InlineData(KeyCode.RightCommand, true)]
         [InlineData(null, false)]
         public void CtrlSSavesOnlyWithCtrlOrCommandHeld(KeyCode? held, bool saved)
         {

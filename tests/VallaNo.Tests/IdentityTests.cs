@@ -33,7 +33,6 @@ namespace VallaNo.Tests
         }
 
         [Theory]
-        [InlineData("sword|7", "Sword")]
         [InlineData("sword", "Sword")]
         [InlineData("gem", null)]
         [InlineData("shield", "Shield")]

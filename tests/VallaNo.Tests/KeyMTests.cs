@@ -46,7 +46,7 @@ namespace VallaNo.Tests
             return (l + 1, i);
         }
 
-        static string Log(Action act)
+        internal static string Log(Action act)
         {
             var log = new StringBuilder();
             Action<string, string, LogType, UnityEngine.Object> h = (m, s, t, c) => log.AppendLine(m);

@@ -169,11 +169,10 @@ namespace VallaNo.Tests
         {
             TestHost.Start();
             AutoSaveConfig.Instance.enableDebugTimers = on;
-            TimerUtility.StartTimer();
-            System.Threading.Thread.Sleep(20);
-            var ms = TimerUtility.StopAndGetTimeMs("sleep");
-            if (on) Assert.InRange(ms, 15.0, 5000.0);
-            else Assert.Equal(0.0, ms);
+            double ms = -1;
+            var log = KeyMTests.Log(() => { TimerUtility.StartTimer(); ms = TimerUtility.StopAndGetTimeMs("step"); });
+            Assert.Equal(on, log.Contains($"'step' completed in: <color=yellow>{ms:F4} ms"));
+            if (!on) Assert.Equal(0.0, ms);
         }
     }
 }

@@ -143,17 +143,21 @@ namespace VallaNo.Tests
         }
 
         [Fact]
-        public void StopwatchCountsWallClockFromItsStartValue()
+        public void StopwatchCountsFromItsStartValueAndIgnoresSetValue()
         {
             var counter = Counter(CallControlledCounter.Mode.StopwatchWallClock, CallControlledCounter.LabelFormat.Custom, out var label);
             counter.SetStartValue(10f);
             counter.StartCounter();
-            System.Threading.Thread.Sleep(30);
             Engine.Step();
-            Assert.InRange(counter.Value, 10.02f, 12f);
-            Assert.StartsWith("10.", label.text);
+            counter.StopCounter();
+            var stopped = counter.Value;
+            Assert.True(stopped >= 10f);
+            Assert.Equal(stopped.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture), label.text);
             counter.SetValue(99f);
-            Assert.InRange(counter.Value, 10.02f, 12f);
+            Assert.Equal(stopped, counter.Value);
+            counter.ResetCounter();
+            Assert.Equal(10f, counter.Value);
+            Assert.Equal("10.00", label.text);
         }
     }
 }
