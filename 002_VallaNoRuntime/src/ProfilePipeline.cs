@@ -381,11 +381,11 @@ namespace VallaNo.Runtime
             }
             // Both names are sanitized before comparing. A rename that differs only in letter case
             // returns true and changes nothing.
-            newDesiredName = ProfilePaths.SanitizeKey(newDesiredName);
             if (string.IsNullOrWhiteSpace(newDesiredName)) return false;
+            newDesiredName = ProfilePaths.SanitizeKey(newDesiredName);
 
-            oldKey = ProfilePaths.SanitizeKey(oldKey);
             if (string.IsNullOrWhiteSpace(oldKey)) return false;
+            oldKey = ProfilePaths.SanitizeKey(oldKey);
 
             if (string.Equals(oldKey, newDesiredName, StringComparison.OrdinalIgnoreCase))
                 return true;

@@ -23,6 +23,8 @@ namespace VallaNo.Tests
             ProfileStorage.SetSelected(a);
             Assert.Equal("Hero", ProfileStorage.Selected);
 
+            Assert.False(ProfilePipeline.Rename(b, "   "));
+            Assert.False(ProfilePipeline.Rename("   ", "Mage"));
             Assert.True(ProfilePipeline.Rename(b, "Mage"));
             Assert.Contains("\"Mage\"", IndexText);
             Assert.True(Directory.Exists(ProfilePaths.Dir("Mage")));
