@@ -79,6 +79,17 @@ namespace VallaNo.Runtime
             return true;
         }
 
+        /// <summary>Moves a renamed profile's RAM slots to its new key (both sanitized), and the session with them when it was the active one.</summary>
+        internal static void RenameRamProfile(string oldKey, string newKey)
+        {
+            var from = "HSE/Profile/" + oldKey + "/";
+            foreach (var k in global::RamVault.Json.GetKeysSnapshot())
+                if (k != null && k.StartsWith(from, StringComparison.OrdinalIgnoreCase))
+                    global::RamVault.Json.TryMoveKey(k, "HSE/Profile/" + newKey + "/" + k.Substring(from.Length));
+            if (string.Equals(SanProfile(RamSession.ActiveProfileKey), oldKey, StringComparison.OrdinalIgnoreCase))
+                RamSession.ActiveProfileKey = newKey;
+        }
+
         private static bool HasRamProfile(string profileName)
         {
             return (global::RamVault.Json.TryGetSizeBytes(RamPayloadKey(profileName), out var a) && a > 0)

@@ -471,6 +471,7 @@ namespace VallaNo.Runtime
                     }
                 }
             }
+            CoreSaveSystem.RenameRamProfile(oldKey, finalKey);
             if (string.Equals(Asset.selectedProfile, oldKey, StringComparison.OrdinalIgnoreCase))
             {
                 Asset.selectedProfile = finalKey;

@@ -106,9 +106,12 @@ namespace VallaNo.Tests
             TestHost.Settle();
             Assert.Equal(55, StatsOfA.hp);
 
+            // Renamed mid-session, the selected profile's RAM save goes to the new name on the switch.
+            Assert.True(ProfilePipeline.Rename(key, "Renamed"));
             var other = ProfilePipeline.Create("Other", select: false);
             ProfileStorage.SetSelected(other);
-            Assert.Contains("\"hp\"", File.ReadAllText(file));
+            Assert.Contains("\"hp\"", File.ReadAllText(ProfilePaths.File("Renamed", ".json")));
+            Assert.False(File.Exists(file));
         }
 
         [Fact]
