@@ -43,11 +43,6 @@ namespace VallaNo.Runtime
                 globalProfile = Resources.Load<GlobalProfile>("GlobalProfile") ??
                                  Resources.Load<GlobalProfile>("AutoSave/GlobalProfile");
 
-            ResolveExcludeCatalog();
-
-            // Unsubscribed in OnDestroy only by the surviving instance.
-            SceneManager.activeSceneChanged += OnActiveSceneChanged;
-
             // Start at the currently selected key (no globals)
             BeginFor(ProfileStorage.Selected);
         }
@@ -56,7 +51,6 @@ namespace VallaNo.Runtime
         {
             if (Instance == this)
             {
-                SceneManager.activeSceneChanged -= OnActiveSceneChanged;
                 Instance = null;
             }
         }
@@ -148,20 +142,6 @@ namespace VallaNo.Runtime
             p.playSeconds = _baselineSeconds + _sessionSeconds;
         }
 
-        private void OnActiveSceneChanged(Scene prev, Scene next)
-        {
-            // Refresh exclusion catalog reference if scene changed
-            if (!excludeCatalog || (excludeCatalog && excludeCatalog.gameObject.scene != next))
-                ResolveExcludeCatalog();
-        }
-
-        private void ResolveExcludeCatalog()
-        {
-            // Only searches when there is no catalog, so one that still exists in another scene is
-            // kept.
-            if (!excludeCatalog)
-                excludeCatalog = FindFirstObjectByType<SceneProfileCatalog>(FindObjectsInactive.Include);
-        }
         private bool IsSceneExcluded(Scene s)
         {
             // 1) Name-based

@@ -157,25 +157,27 @@ namespace VallaNo.Tests
 
         // ---------------- playtime ----------------
 
-        /// <summary>A persistent tracker whose object also holds the catalog, which lists "Credits".</summary>
-        static void AddTracker()
+        /// <summary>A persistent tracker whose object also holds the catalog, which lists "Credits"; the catalog excludes only when assigned.</summary>
+        static void AddTracker(bool excludeCatalog = false)
         {
             var go = new GameObject("Tracker");
             var catalog = go.AddComponent<SceneProfileCatalog>();
             Set(catalog, "entries", new System.Collections.Generic.List<SceneProfileCatalog.Entry>
                 { new SceneProfileCatalog.Entry { scenePath = "Assets/Scenes/Credits.unity", displayName = "Credits" } });
-            go.AddComponent<ProfilePlaytimeTracker>();
+            var tracker = go.AddComponent<ProfilePlaytimeTracker>();
+            if (excludeCatalog) Set(tracker, "excludeCatalog", catalog);
         }
 
         [Theory]
-        [InlineData("StarterScene", "0:00:00:01")]
-        [InlineData("Menu", "0:00:00:00")]
-        [InlineData("Credits", "0:00:00:00")]
-        public void PlaytimeCountsUnscaledSecondsOnlyOutsideExcludedScenes(string scene, string formatted)
+        [InlineData("StarterScene", false, "0:00:00:01")]
+        [InlineData("Menu", false, "0:00:00:00")]
+        [InlineData("Credits", false, "0:00:00:01")]
+        [InlineData("Credits", true, "0:00:00:00")]
+        public void PlaytimeCountsUnscaledSecondsOnlyOutsideExcludedScenes(string scene, bool excludeCatalog, string formatted)
         {
             OpenMenu();
             ProfileStorage.SetSelected(ProfilePipeline.Create("Hero", select: false));
-            AddTracker();
+            AddTracker(excludeCatalog);
             Time.timeScale = 0f;
             SceneManager.LoadScene(scene);
             Engine.Step(90);
