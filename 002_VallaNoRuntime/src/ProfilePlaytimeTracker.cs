@@ -209,9 +209,8 @@ namespace VallaNo.Runtime
 
             if (!gp) return false;
 
-            // This also creates an entry for an unknown key, so it returns true with 0 rather than
-            // false for a missing profile.
-            var p = gp.GetOrCreate(profileKey);
+            var p = gp.Find(ProfilePaths.SanitizeKey(profileKey));
+            if (p == null) return false;
             seconds = p.playSeconds;
             return true;
         }

@@ -202,6 +202,8 @@ namespace VallaNo.Tests
             Assert.True(ProfilePlaytimeTracker.TryGetPlaySeconds(a, out var secondsA));
             Assert.Equal(1.0, secondsA, 2);
             Assert.Equal(0.5, ProfileStorage.GetEntry(b).playSeconds, 2);
+            Assert.False(ProfilePlaytimeTracker.TryGetPlaySeconds("Ghost", out _));
+            Assert.Null(ProfileStorage.GetEntry("Ghost"));
         }
 
         [Theory]
