@@ -1121,6 +1121,9 @@ namespace VallaNo.Runtime
             ProfileTombstoneStore.Load();
             Asset.Validate();
             TryLoadRuntimeIndexFromDisk();
+            // From here on, every change GlobalProfile makes to its list is written to the index file.
+            GlobalProfile.IndexDirty -= SaveIndex;
+            GlobalProfile.IndexDirty += SaveIndex;
             if (Asset.Find("Default") == null)
             {
                 if (Asset.profiles == null) Asset.profiles = new List<GlobalProfile.ProfileEntry>();

@@ -8,7 +8,7 @@ namespace VallaNo.Tests
 {
     public class ProfileUpdaterTests
     {
-        /// <summary>A save-all stamps the profile's index entry; only Screenshot mode writes its PNG.</summary>
+        /// <summary>A save-all stamps the profile's index entry, in the index file too; only Screenshot mode writes its PNG.</summary>
         [Theory]
         [InlineData(GlobalProfile.ImageMode.Screenshot, true)]
         [InlineData(GlobalProfile.ImageMode.StaticByScene, false)]
@@ -30,6 +30,7 @@ namespace VallaNo.Tests
             Engine.Step(2);
             Assert.True(entry.lastSaveUtc >= before);
             Assert.Equal("Level", entry.lastSceneName);
+            Assert.Contains("\"lastSceneName\": \"Level\"", File.ReadAllText(Path.Combine(ProfilePaths.Root, "GlobalProfile.runtime.json")));
             Assert.Equal(png, entry.screenshotPath != null && File.Exists(entry.screenshotPath));
         }
     }
