@@ -381,11 +381,11 @@ namespace VallaNo.Runtime
             }
             // Both names are sanitized before comparing. A rename that differs only in letter case
             // returns true and changes nothing.
-            newDesiredName = ProfilePaths.SanitizeKey(newDesiredName);
             if (string.IsNullOrWhiteSpace(newDesiredName)) return false;
+            newDesiredName = ProfilePaths.SanitizeKey(newDesiredName);
 
-            oldKey = ProfilePaths.SanitizeKey(oldKey);
             if (string.IsNullOrWhiteSpace(oldKey)) return false;
+            oldKey = ProfilePaths.SanitizeKey(oldKey);
 
             if (string.Equals(oldKey, newDesiredName, StringComparison.OrdinalIgnoreCase))
                 return true;
@@ -471,6 +471,7 @@ namespace VallaNo.Runtime
                     }
                 }
             }
+            CoreSaveSystem.RenameRamProfile(oldKey, finalKey);
             if (string.Equals(Asset.selectedProfile, oldKey, StringComparison.OrdinalIgnoreCase))
             {
                 Asset.selectedProfile = finalKey;
@@ -1120,6 +1121,9 @@ namespace VallaNo.Runtime
             ProfileTombstoneStore.Load();
             Asset.Validate();
             TryLoadRuntimeIndexFromDisk();
+            // From here on, every change GlobalProfile makes to its list is written to the index file.
+            GlobalProfile.IndexDirty -= SaveIndex;
+            GlobalProfile.IndexDirty += SaveIndex;
             if (Asset.Find("Default") == null)
             {
                 if (Asset.profiles == null) Asset.profiles = new List<GlobalProfile.ProfileEntry>();

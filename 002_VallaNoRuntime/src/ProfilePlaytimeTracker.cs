@@ -43,11 +43,6 @@ namespace VallaNo.Runtime
                 globalProfile = Resources.Load<GlobalProfile>("GlobalProfile") ??
                                  Resources.Load<GlobalProfile>("AutoSave/GlobalProfile");
 
-            ResolveExcludeCatalog();
-
-            // Unsubscribed in OnDestroy only by the surviving instance.
-            SceneManager.activeSceneChanged += OnActiveSceneChanged;
-
             // Start at the currently selected key (no globals)
             BeginFor(ProfileStorage.Selected);
         }
@@ -56,7 +51,6 @@ namespace VallaNo.Runtime
         {
             if (Instance == this)
             {
-                SceneManager.activeSceneChanged -= OnActiveSceneChanged;
                 Instance = null;
             }
         }
@@ -148,20 +142,6 @@ namespace VallaNo.Runtime
             p.playSeconds = _baselineSeconds + _sessionSeconds;
         }
 
-        private void OnActiveSceneChanged(Scene prev, Scene next)
-        {
-            // Refresh exclusion catalog reference if scene changed
-            if (!excludeCatalog || (excludeCatalog && excludeCatalog.gameObject.scene != next))
-                ResolveExcludeCatalog();
-        }
-
-        private void ResolveExcludeCatalog()
-        {
-            // Only searches when there is no catalog, so one that still exists in another scene is
-            // kept.
-            if (!excludeCatalog)
-                excludeCatalog = FindFirstObjectByType<SceneProfileCatalog>(FindObjectsInactive.Include);
-        }
         private bool IsSceneExcluded(Scene s)
         {
             // 1) Name-based
@@ -229,9 +209,8 @@ namespace VallaNo.Runtime
 
             if (!gp) return false;
 
-            // This also creates an entry for an unknown key, so it returns true with 0 rather than
-            // false for a missing profile.
-            var p = gp.GetOrCreate(profileKey);
+            var p = gp.Find(ProfilePaths.SanitizeKey(profileKey));
+            if (p == null) return false;
             seconds = p.playSeconds;
             return true;
         }
