@@ -320,6 +320,8 @@ namespace VallaNo.Runtime
                     items.Add(ValueToJson(item));
                 return "[" + string.Join(", ", items) + "]";
             }
+            // An enum is written as its number, which JsonToValue reads back.
+            if (t.IsEnum) return ((Enum)value).ToString("D");
             if (t.IsPrimitive || t == typeof(string))
             {
                 if (t == typeof(string))

@@ -8,6 +8,8 @@ using Xunit;
 
 namespace VallaNo.Tests
 {
+    public enum Mood { Calm, Angry }
+
     public class Stats : MonoBehaviour
     {
         public int hp = 10;
@@ -15,6 +17,7 @@ namespace VallaNo.Tests
         public Vector3 spot;
         public List<int> items = new List<int>();
         public GameObject target;
+        public Mood mood;
     }
 
     public class SaveLoadTests
@@ -35,7 +38,7 @@ namespace VallaNo.Tests
             mgr.RegisterAllComponentsOn(root);
             mgr.RegisterAllComponentsOn(a);
             mgr.RegisterAllComponentsOn(b);
-            foreach (var f in new[] { "hp", "title", "spot", "items", "target" }) mgr.SetFieldSaved(stats, f);
+            foreach (var f in new[] { "hp", "title", "spot", "items", "target", "mood" }) mgr.SetFieldSaved(stats, f);
         });
 
         internal static string StartLevel()
@@ -54,14 +57,14 @@ namespace VallaNo.Tests
             var key = StartLevel();
             var stats = StatsOfA;
             stats.hp = 42; stats.title = "say \"hi\" \\ bye"; stats.spot = new Vector3(1, 2, 3);
-            stats.items = new List<int> { 4, 5 }; stats.target = GameObject.Find("B");
+            stats.items = new List<int> { 4, 5 }; stats.target = GameObject.Find("B"); stats.mood = Mood.Angry;
             GameObject.Find("B").transform.position = new Vector3(7, 8, 9);
             Manager.Save();
 
             var file = ProfilePaths.File(key, ".json");
             Assert.Contains(Manager.ManagerGuid, File.ReadAllText(file));
 
-            stats.hp = 1; stats.title = "x"; stats.spot = Vector3.zero; stats.items = new List<int>(); stats.target = null;
+            stats.hp = 1; stats.title = "x"; stats.spot = Vector3.zero; stats.items = new List<int>(); stats.target = null; stats.mood = Mood.Calm;
             Object.Destroy(GameObject.Find("B"));
             var extra = new GameObject("Extra");
             Manager.RegisterAllComponentsOn(extra);
@@ -75,6 +78,7 @@ namespace VallaNo.Tests
             Assert.Equal("say \"hi\" \\ bye", stats.title);
             Assert.Equal(new Vector3(1, 2, 3), stats.spot);
             Assert.Equal(new[] { 4, 5 }, stats.items);
+            Assert.Equal(Mood.Angry, stats.mood);
             var b = GameObject.Find("B");
             Assert.NotNull(b);
             Assert.Equal(new Vector3(7, 8, 9), b.transform.position);
