@@ -303,8 +303,8 @@ namespace VallaNo.Runtime
                 foreach (var key in dict.Keys)
                 {
                     var val = dict[key];
-                    // Keys are always written as strings, so the key type is lost. Only backslash
-                    // and quote are escaped, not control characters.
+                    // Keys are always written as strings; JsonToValue reads them back as the key
+                    // type. Only backslash and quote are escaped, not control characters.
                     string keyStr = (key?.ToString() ?? string.Empty).Replace("\\", "\\\\").Replace("\"", "\\\"");
                     string valStr = ValueToJson(val);
                     items.Add($"\"{keyStr}\":{valStr}");
@@ -636,6 +636,20 @@ namespace VallaNo.Runtime
             }
             // The escapes that ValueToJson adds are reversed, quotes before backslashes.
             if (type == typeof(string)) return str.Replace("\\\"", "\"").Replace("\\\\", "\\");
+            // A dictionary is read back from the {"key":value} object ValueToJson writes; each
+            // quoted key is read as the key type.
+            if (typeof(IDictionary).IsAssignableFrom(type) && type.IsGenericType && json.StartsWith("{"))
+            {
+                var args = type.GetGenericArguments();
+                var dict = (IDictionary)Activator.CreateInstance(type);
+                foreach (var pair in SplitTopLevelArrayValues("[" + json.Substring(1, json.Length - 2) + "]"))
+                {
+                    int end = 1;
+                    while (end < pair.Length && pair[end] != '"') end += pair[end] == '\\' ? 2 : 1;
+                    dict[JsonToValue(pair.Substring(0, end + 1), args[0].AssemblyQualifiedName)] = JsonToValue(pair.Substring(pair.IndexOf(':', end) + 1), args[1].AssemblyQualifiedName);
+                }
+                return dict;
+            }
             try { return JsonUtility.FromJson(json, type); }
             catch (Exception ex) { ASLog.Warn("JsonToValue fallback failed for " + type.Name + ": " + ex.Message, null); }
             // This is the last resort when JsonUtility throws. If the conversion fails, it gives

@@ -346,12 +346,12 @@ namespace VallaNo.Runtime
                 {
                     if (root is IDictionary dict)
                     {
-                        if (!dict.Contains(seg.Key))
+                        if (!dict.Contains(DictKey(dict, seg)))
                         {
 	                        ASLog.Error($"[Reflection] Dictionary does not contain key '{seg.Key}'");
                             return null;
                         }
-                        root = dict[seg.Key];
+                        root = dict[DictKey(dict, seg)];
                         continue;
                     }
 
@@ -562,8 +562,8 @@ namespace VallaNo.Runtime
                     }
                     else if (parent is IDictionary dict)
                     {
-                        if (!dict.Contains(seg.Key)) parent = null;
-                        else parent = dict[seg.Key];
+                        if (!dict.Contains(DictKey(dict, seg))) parent = null;
+                        else parent = dict[DictKey(dict, seg)];
                     }
                     else
                     {
@@ -682,9 +682,9 @@ namespace VallaNo.Runtime
     
                 if (last.IsIndexer && parent is IDictionary dict)
                 {
-                    // Dictionary writes use the raw value with no type conversion, and only string
-                    // keys from the path are usable here.
-                    dict[last.Key] = value;
+                    // Dictionary writes use the raw value with no type conversion; the key from the
+                    // path is converted to the dictionary's key type.
+                    dict[DictKey(dict, last)] = value;
                     return true;
                 }
     
@@ -904,11 +904,11 @@ namespace VallaNo.Runtime
 
                     string idxStr = sb.ToString();  // may be "123"  or  "[0.4293097, 0.7111082, 0.5063164, 1]"
 
-                    // Numeric-looking keys always become integer indexes, so a dictionary keyed by
-                    // the string "3" cannot be addressed through this path syntax.
+                    // Numeric-looking keys also become integer indexes for lists; Key keeps the text
+                    // for dictionaries.
                     if (int.TryParse(idxStr, out int num))
                     {
-                        segments.Add(new PathSegment { IsIndexer = true, Index = num });
+                        segments.Add(new PathSegment { IsIndexer = true, Index = num, Key = idxStr });
                     }
                     else
                     {
@@ -1086,9 +1086,16 @@ namespace VallaNo.Runtime
             }
         }
 
+        /// <summary>The segment's key as the dictionary's key type, e.g. "7" as an int for a Dictionary&lt;int, string&gt;.</summary>
+        private static object DictKey(IDictionary dict, PathSegment seg)
+        {
+            var args = dict.GetType().GetGenericArguments();
+            return args.Length == 2 ? ConvertForType(seg.Key, args[0]) : seg.Key;
+        }
+
         /// <summary>
-        /// A Key segment has Index 0 and an Index segment has a null Key, so IsIndexer together
-        /// with Key decides which one applies.
+        /// Every indexer segment has its text in Key; a numeric one also has it in Index, and a
+        /// non-numeric one has Index 0. Lists use Index and dictionaries use Key.
         /// </summary>
         private struct PathSegment
         {

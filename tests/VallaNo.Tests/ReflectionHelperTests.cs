@@ -13,6 +13,7 @@ namespace VallaNo.Tests
         public List<Vector2> points = new List<Vector2> { new Vector2(1, 1), new Vector2(2, 2) };
         public int[] slots = new int[2];
         public Dictionary<string, int> scores = new Dictionary<string, int>();
+        public Dictionary<int, List<int>> rows = new Dictionary<int, List<int>> { [2] = new List<int> { 0 } };
         public AnimationCurve curve = new AnimationCurve(new Keyframe(0f, 0f, 0f, 0f));
         [SerializeField] float m_Speed = 2f;
         public readonly int fixedValue = 4;
@@ -40,12 +41,14 @@ namespace VallaNo.Tests
             Assert.True(ReflectionPathUtility.SetValueByPath(gear, "points[1].x", "7"));
             Assert.True(ReflectionPathUtility.SetValueByPath(gear, "level", "12"));
             Assert.True(ReflectionPathUtility.SetValueByPath(gear, "scores[bob]", 3));
+            Assert.True(ReflectionPathUtility.SetValueByPath(gear, "rows[2][0]", 5));
 
             Assert.Equal(new Vector3(0f, 2.5f, 0f), gear.offset);
             Assert.Equal(new Vector2(7f, 2f), gear.points[1]);
             Assert.Equal(2.5f, ReflectionPathUtility.GetValueByPath(gear, "offset.y"));
             Assert.Equal(12, ReflectionPathUtility.GetValueByPath(gear, "level"));
             Assert.Equal(3, ReflectionPathUtility.GetValueByPath(gear, "scores[bob]"));
+            Assert.Equal(5, ReflectionPathUtility.GetValueByPath(gear, "rows[2][0]"));
         }
 
         [Fact]
