@@ -102,14 +102,16 @@ namespace VallaNo.Runtime
 
             var t = obj.GetType();
 
-            // Only treat these specific types as leaf values (exclude serializable classes)
+            // Only treat these specific types as leaf values (exclude serializable classes), and
+            // any type a registered type hook handles, which is saved whole through its hook
             if (!string.IsNullOrEmpty(path) &&
                 (t.IsPrimitive ||
                  t.IsEnum ||
                  t == typeof(string) ||
                  typeof(UnityEngine.Object).IsAssignableFrom(t) ||
                  t == typeof(decimal) ||
-                 Nullable.GetUnderlyingType(t) != null))
+                 Nullable.GetUnderlyingType(t) != null ||
+                 AutoSaveHookRegistry.TypeHooks.TryGet(t, out _)))
             {
                 result[path] = obj;
                 return;

@@ -28,6 +28,11 @@ namespace VallaNo.Tests
         public Label label;
     }
 
+    public class Sign : ScriptableObject
+    {
+        public Label label;
+    }
+
     /// <summary>Writes a Label as a prefixed string; throws instead when asked to.</summary>
     public class LabelHook : IAutoSaveTypeHook
     {
@@ -170,20 +175,38 @@ namespace VallaNo.Tests
         }
 
         [Fact]
-        public void ColorFieldGoesThroughItsTypeHookAndComesBack()
+        public void ColorAndGameClassFieldsGoThroughTheirTypeHooksAndComeBack()
         {
             StartLevel();
             Assert.IsType<TypeHook_Color>(AutoSaveHookRegistry.TypeHooks.Get(typeof(Color)));
-            var painted = new GameObject("Painted").AddComponent<Painted>();
-            Manager.RegisterComponent(painted);
-            Manager.SetFieldSaved(painted, "tint");
-            painted.tint = new Color(0.25f, 0.5f, 0.75f, 1f);
-            Manager.Save();
+            var hook = new LabelHook("A:");
+            AutoSaveHookRegistry.RegisterTypeHook(hook);
+            try
+            {
+                var painted = new GameObject("Painted").AddComponent<Painted>();
+                Manager.RegisterComponent(painted);
+                Manager.SetFieldSaved(painted, "tint");
+                Manager.SetFieldSaved(painted, "label");
+                painted.tint = new Color(0.25f, 0.5f, 0.75f, 1f);
+                painted.label = new Label { text = "door" };
+                var sign = ScriptableObject.CreateInstance<Sign>();
+                sign.label = new Label { text = "exit" };
+                Manager.Save();
+                CoreScriptableIO.Save(sign);
+                var file = System.IO.File.ReadAllText(ProfilePaths.File(ProfileStorage.Selected, ".json"));
+                Assert.Contains("A:door", file);
+                Assert.Contains("A:exit", file);
 
-            painted.tint = new Color(0, 0, 0, 0);
-            Manager.Load();
-            TestHost.Settle();
-            Assert.Equal(new Color(0.25f, 0.5f, 0.75f, 1f), painted.tint);
+                painted.tint = new Color(0, 0, 0, 0);
+                painted.label = null; sign.label = null;
+                Manager.Load();
+                TestHost.Settle();
+                CoreScriptableIO.Load(sign);
+                Assert.Equal(new Color(0.25f, 0.5f, 0.75f, 1f), painted.tint);
+                Assert.Equal("door", painted.label.text);
+                Assert.Equal("exit", sign.label.text);
+            }
+            finally { AutoSaveHookRegistry.UnregisterTypeHook(hook); }
         }
 
         [Theory]
