@@ -60,6 +60,8 @@ namespace VallaNo.Runtime
             {
                 var comp = comps[k];
                 if (!comp) continue;
+                // The saver only sees components the manager lists, so each one is registered.
+                mgr.RegisterComponent(comp);
 
                 var t = comp.GetType();
 

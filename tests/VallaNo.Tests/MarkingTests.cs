@@ -115,9 +115,10 @@ namespace VallaNo.Tests
         }
 
         [Fact]
-        public void GeneratedDefaultsMarkWritableMembersUpToTheCap()
+        public void GeneratedDefaultsMarkWritableMembersUpToTheCapAndAreSaved()
         {
             var mgr = StartScene();
+            ProfileStorage.SetSelected(ProfilePipeline.Create("Slot"));
             var go = new GameObject("Spawned");
             var stats = go.AddComponent<Stats>();
             mgr.AdoptGeneratedDefaults(go, maxRootsPerComponent: 2);
@@ -126,6 +127,14 @@ namespace VallaNo.Tests
             Assert.Equal(2, marked.Count);
             Assert.All(marked, f => Assert.Contains(f, new[] { "hp", "title", "spot", "items", "target" }));
             Assert.True(mgr.GetPropertySaved(go.transform, "localRotation"));
+
+            stats.hp = 42; go.transform.localPosition = new Vector3(1, 2, 3);
+            mgr.Save();
+            stats.hp = 0; go.transform.localPosition = Vector3.zero;
+            mgr.Load();
+            TestHost.Settle();
+            Assert.Equal(42, stats.hp);
+            Assert.Equal(new Vector3(1, 2, 3), go.transform.localPosition);
         }
     }
 }
