@@ -845,7 +845,7 @@ namespace VallaNo.Runtime
 
                 // The hook GUID is derived from the hook's full type name and the GameObject ID.
                 // It stays the same across sessions as long as the UniqueId is kept.
-                var baseHookGuid = CoreSaveSystem.FieldGuidUtility.StableGuidFromString(instHook.GetType().FullName + ":" + uid.Id);
+                var baseHookGuid = HookGuid(mb, uid);
                 seenGuids.Add(baseHookGuid);
 
                 // Register exactly once (idempotent if already present)
@@ -912,10 +912,22 @@ namespace VallaNo.Runtime
             if (!comp || hookType == null) return;
             var hook = comp.gameObject.GetComponent(hookType);
             if (!hook) return;
+            // The hook leaves this manager's list and the registry, so it is neither saved nor
+            // replayed.
+            var uid = hook.GetComponent<UniqueId>();
+            if (uid)
+            {
+                _hookGuidsRegistered.Remove(HookGuid(hook, uid));
+                AutoSaveHookRegistry.Unregister(HookGuid(hook, uid));
+            }
             // Unity's Destroy is deferred to the end of the frame, so the hook is still present
             // until then.
             UnityEngine.Object.Destroy(hook);
         }
+
+        /// <summary>The guid a hook is registered and saved under: its type and its object's UniqueId.</summary>
+        static string HookGuid(Component hook, UniqueId uid)
+            => CoreSaveSystem.FieldGuidUtility.StableGuidFromString(hook.GetType().FullName + ":" + uid.Id);
         
         public static void CopyLiveManagers(List<AutoSaveComponents> dst)
         {

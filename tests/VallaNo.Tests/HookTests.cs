@@ -145,6 +145,7 @@ namespace VallaNo.Tests
             Manager.AddHookToComponent(agent, typeof(NavMeshAgentStateHook));
             agent.transform.position = new Vector3(3, 0, 4);
             Manager.Save();
+            var saved = Manager.HookData.Count;
             agent.transform.position = Vector3.zero;
 
             Manager.Load();
@@ -158,6 +159,14 @@ namespace VallaNo.Tests
             Assert.NotNull(agent.GetComponent<NavMeshAgentStateHook>());
             Engine.Step();
             Assert.Null(agent.GetComponent<NavMeshAgentStateHook>());
+
+            Manager.Save();
+            Assert.Equal(saved - 1, Manager.HookData.Count);
+            agent.transform.position = new Vector3(5, 0, 5);
+            Manager.Load();
+            TestHost.Settle();
+            Engine.Step(5);
+            Assert.Equal(new Vector3(5, 0, 5), agent.transform.position);
         }
 
         [Fact]
