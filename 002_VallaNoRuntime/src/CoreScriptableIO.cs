@@ -142,10 +142,9 @@ namespace VallaNo.Runtime
             if (GlobalReferenceLibrary.TryGetGuid(so, out var libGuid) && !string.IsNullOrEmpty(libGuid))
                 return libGuid;
 
-            // Fallback: stable deterministic Guid from type + stable asset key (name is best we have)
-            // Kept stable across sessions as long as the name doesn't change.
-            return CoreSaveSystem.FieldGuidUtility.StableGuidFromString(
-                so.GetType().FullName + ":" + so.name);
+            // Fallback: the id the handle and the runtime registry use; a ScriptableWithId keys by
+            // its id, any other asset by type and name as before.
+            return CoreScriptableGuidUtility.BuildRuntimeSoGuid(so);
         }
 
         private static ScriptableSave BuildSave(ScriptableObject so)

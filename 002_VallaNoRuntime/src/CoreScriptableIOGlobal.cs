@@ -113,14 +113,15 @@ namespace VallaNo.Runtime
         }
 
         /// <summary>
-        /// Prefers the library GUID. Otherwise it hashes "FullName:name", so renaming an asset or
-        /// its type changes its key and orphans the old entry.
+        /// Prefers the library GUID. Otherwise it takes the runtime id: a ScriptableWithId's own id,
+        /// else "FullName:name", so renaming a plain asset or its type changes its key and orphans
+        /// the old entry.
         /// </summary>
         private static string ResolveSoGuid(ScriptableObject so)
         {
             return GlobalReferenceLibrary.TryGetGuid(so, out var gid) && !string.IsNullOrEmpty(gid)
                 ? gid
-                : FieldGuidUtility.StableGuidFromString(so.GetType().FullName + ":" + so.name);
+                : CoreScriptableGuidUtility.BuildRuntimeSoGuid(so);
         }
 
         /// <summary>

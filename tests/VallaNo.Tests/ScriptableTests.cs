@@ -106,11 +106,15 @@ namespace VallaNo.Tests
             a.name = "Ace"; b.name = c.name = "Card";
             var handle = new GameObject("Handle").AddComponent<RuntimeScriptableHandle>();
             handle.RegisterMany(new[] { a, b, c });
-            a.power = 5;
+            a.power = 5; b.power = 7; c.power = 9;
             handle.Save();
-            a.power = 0;
+            CoreScriptableIOGlobal.Save(b, c);
+            a.power = b.power = c.power = 0;
             handle.Load();
-            Assert.Equal(5, a.power);
+            Assert.Equal((5, 7, 9), (a.power, b.power, c.power));
+            b.power = c.power = 0;
+            CoreScriptableIOGlobal.Load(b, c);
+            Assert.Equal((7, 9), (b.power, c.power));
 
             var deck = ScriptableObject.CreateInstance<Deck>();
             deck.top = b;
