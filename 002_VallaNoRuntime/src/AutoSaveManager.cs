@@ -79,11 +79,14 @@ namespace VallaNo.Runtime
             var queue = new List<AutoSaveQueueItem>();
             AutoSaveComponents.CopyLiveManagers(_managers);
             foreach (var m in _managers)
-                queue.Add(new AutoSaveQueueItem { type = AutoSaveUnitType.Manager, phase = AutoSaveUnitPhase.Normal, manager = m });
+                if (m.gameObject.scene == gameObject.scene)
+                    queue.Add(new AutoSaveQueueItem { type = AutoSaveUnitType.Manager, phase = AutoSaveUnitPhase.Normal, manager = m });
             foreach (var so in FindObjectsByType<ScriptableObjectManager>(FindObjectsSortMode.None))
-                queue.Add(new AutoSaveQueueItem { type = AutoSaveUnitType.ScriptableObjectManager, phase = AutoSaveUnitPhase.Finalize, soManager = so });
+                if (so.gameObject.scene == gameObject.scene)
+                    queue.Add(new AutoSaveQueueItem { type = AutoSaveUnitType.ScriptableObjectManager, phase = AutoSaveUnitPhase.Finalize, soManager = so });
             foreach (var h in FindObjectsByType<RuntimeScriptableHandle>(FindObjectsSortMode.None))
-                queue.Add(new AutoSaveQueueItem { type = AutoSaveUnitType.RuntimeScriptableHandle, phase = AutoSaveUnitPhase.Finalize, runtimeHandle = h });
+                if (h.gameObject.scene == gameObject.scene)
+                    queue.Add(new AutoSaveQueueItem { type = AutoSaveUnitType.RuntimeScriptableHandle, phase = AutoSaveUnitPhase.Finalize, runtimeHandle = h });
             return queue;
         }
 

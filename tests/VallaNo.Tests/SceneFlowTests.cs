@@ -42,6 +42,25 @@ namespace VallaNo.Tests
             Assert.Equal(new Vector3(1, 2, 3), FlowHost.BoxPosition);
         }
 
+        /// <summary>A scene opened additively loads its own units only: the open level keeps its unsaved move.</summary>
+        [Fact]
+        public void AdditiveSceneLeavesTheOpenScenesUnits()
+        {
+            TestHost.Start(("Level", () =>
+            {
+                new GameObject("Orchestrator").AddComponent<AutoSaveManager>();
+                new GameObject("Manager").AddComponent<AutoSaveComponents>().RegisterAllComponentsOn(new GameObject("Crate"));
+            }), ("Other", () => new GameObject("Orchestrator").AddComponent<AutoSaveManager>()));
+            Engine.Step();
+            var crate = GameObject.Find("Crate").transform;
+            crate.position = new Vector3(1, 2, 3);
+            Object.FindFirstObjectByType<AutoSaveManager>().SaveAllImmediate();
+            crate.position = new Vector3(99, 9, 9);
+            SceneManager.LoadScene("Other", LoadSceneMode.Additive);
+            TestHost.Settle();
+            Assert.Equal(new Vector3(99, 9, 9), crate.position);
+        }
+
         [Fact]
         public void SmMakesAnAdditiveSceneActive()
         {
