@@ -266,12 +266,12 @@ namespace VallaNo.Runtime
 			{
 				case AutoSaveConfig.RuntimeSaveLoadMode.RamOnly:
 					CoreSaveSystem.SaveToRam(profile, myGuid, componentList, componentProfiles,
-						HookData.ToList());
+						HookData.ToList(), gameObject.scene);
 					break;
 
 				case AutoSaveConfig.RuntimeSaveLoadMode.DiskOnly:
 					CoreSaveSystem.SaveToFile(profile, myGuid, componentList, componentProfiles,
-						HookData.ToList());
+						HookData.ToList(), gameObject.scene);
 					break;
 			}
 		}

@@ -174,7 +174,7 @@ namespace VallaNo.Runtime
             manager.CollectHookData();
             // A copy of the hook data is passed to the save, so the call works on a snapshot.
             var hookList = manager.HookData.ToList();
-            Runtime.CoreSaveSystem.SaveToFile(ProfileStorage.Selected, manager.ManagerGuid, manager.componentList, manager.componentProfiles, hookList);
+            Runtime.CoreSaveSystem.SaveToFile(ProfileStorage.Selected, manager.ManagerGuid, manager.componentList, manager.componentProfiles, hookList, manager.gameObject.scene);
         }
 
         /// <summary>
@@ -281,7 +281,7 @@ namespace VallaNo.Runtime
             // hook data is collected.
             yield return null; // wait a frame so live writes/registerings flush
             autosave.CollectHookData();
-            Runtime.CoreSaveSystem.SaveToFile(ProfileStorage.Selected, autosave.ManagerGuid, autosave.componentList, autosave.componentProfiles, autosave.HookData);
+            Runtime.CoreSaveSystem.SaveToFile(ProfileStorage.Selected, autosave.ManagerGuid, autosave.componentList, autosave.componentProfiles, autosave.HookData, autosave.gameObject.scene);
         }
 
         private static void StripEmbeddedManagers(GameObject root)

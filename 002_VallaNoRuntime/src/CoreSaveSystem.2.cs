@@ -36,12 +36,14 @@ namespace VallaNo.Runtime
 
         /// <param name="profileName">Profile key (logical). Will use ProfilePaths.SanitizeKey().</param>
         /// <param name="managerGuid">Scene Manager GUID to write into.</param>
+        /// <param name="managerScene">The manager's scene, which names the scene block; the active scene when not given.</param>
         public static void SaveToFile(
             string profileName,
             string managerGuid,
             System.Collections.Generic.List<Component> components,
             List<ComponentProfile> profiles,
-            List<HookDataEntry> hookData)
+            List<HookDataEntry> hookData,
+            Scene? managerScene = null)
         {
             // local sanitizer for property-only serialization keys
             string NormName(string raw)
@@ -65,7 +67,7 @@ namespace VallaNo.Runtime
                 if (tag && !string.IsNullOrEmpty(tag.PrefabGuid))
                     return FieldGuidUtility.StableGuidFromString("prefab:" + tag.PrefabGuid + ":" + GetHierarchyPathIndexed(go.transform));
 
-                var sc = SceneManager.GetActiveScene();
+                var sc = go.scene;
                 var scPath = sc.path ?? sc.name;
                 var path = GetHierarchyPathIndexed(go.transform);
                 // Scene objects key on scene path plus indexed path; reordering siblings or
@@ -157,8 +159,8 @@ namespace VallaNo.Runtime
                 var profile = LoadContainer(profileName, ac) ?? new ProfileSave();
                 profile.scenes ??= new System.Collections.Generic.List<SceneSave>();
 
-                // Resolve scene (ACTIVE scene)
-                var scene = SceneManager.GetActiveScene();
+                // Resolve scene (the manager's own, which after a switch is no longer the active one)
+                var scene = managerScene ?? SceneManager.GetActiveScene();
                 var sceneName = scene.name ?? "Unknown";
 
                 // Maintenance

@@ -21,13 +21,13 @@ namespace VallaNo.Runtime
 
         /// <summary>SaveToFile's pass, with the container kept in RAM: no profile file is written.</summary>
         public static void SaveToRam(string profileName, string managerGuid, List<Component> components,
-            List<ComponentProfile> profiles, List<HookDataEntry> hookData)
+            List<ComponentProfile> profiles, List<HookDataEntry> hookData, UnityEngine.SceneManagement.Scene? managerScene = null)
         {
             // Default is promoted first, outside the RAM pass, so the promotion's own flush and
             // switch still reach the disk.
             profileName = ProfileStorage.EnsureWritableProfileForSave(ProfilePaths.SanitizeKey(profileName), "Profile");
             s_SavingToRam = true;
-            try { SaveToFile(profileName, managerGuid, components, profiles, hookData); }
+            try { SaveToFile(profileName, managerGuid, components, profiles, hookData, managerScene); }
             finally { s_SavingToRam = false; }
         }
 

@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -25,7 +26,11 @@ namespace VallaNo.Tests
 
             SceneManager.SetActiveScene(SceneManager.GetSceneByName("Menu"));
             Engine.Step(3);
-            Assert.True(FlowHost.Saved(key));
+            var saved = JsonUtility.FromJson<ProfileSave>(CoreSaveSystem.ReadSaveFile_Public(key, AutoSaveConfig.Instance));
+            Assert.Equal(("Level", "Level"), (saved.lastSceneName, string.Join(",", saved.scenes.Select(s => s.sceneName))));
+            SceneManager.LoadScene("Level");
+            TestHost.Settle();
+            Assert.Equal(new Vector3(1, 2, 3), FlowHost.BoxPosition);
         }
 
         /// <summary>Entering a level makes it active before its Start: that change must not save its unloaded state.</summary>
