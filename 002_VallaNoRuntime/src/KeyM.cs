@@ -56,6 +56,13 @@ public static class KeyM
         return Prefix + Convert.ToBase64String(Seal(ms.ToArray(), aad));
     }
 
+    /// <summary>A sidecar for json made with the settings' sample ratio (clamped to [0, 1]) and minimum samples per line.</summary>
+    public static string SignText(string json, string aad)
+    {
+        var cfg = VallaNo.Runtime.AutoSaveConfig.Instance;
+        return CreateEncryptedKey(json, Math.Clamp(cfg.keyMSampleRatio, 0f, 1f), Math.Max(0, cfg.keyMMinSamplesPerLine), aad);
+    }
+
     /// <summary>
     /// Checks text against a sidecar made by CreateEncryptedKey with the same key and AAD. On a
     /// mismatch, line is 1-based and index is the 0-based position in that line; a sidecar that

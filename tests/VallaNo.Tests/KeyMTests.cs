@@ -104,6 +104,25 @@ namespace VallaNo.Tests
             Assert.Equal(!remove, File.Exists(ProfilePaths.File(key, ".json")));
         }
 
+        /// <summary>A RAM session's save makes a fresh sidecar, so its own load and its flush pass.</summary>
+        [Fact]
+        public void RamSaveMakesAFreshSidecarThatItsLoadAndFlushPass()
+        {
+            var (mgr, gauge, key) = SaveGauge();
+            AutoSaveConfig.Instance.runtimeMode = AutoSaveConfig.RuntimeSaveLoadMode.RamOnly;
+            var other = ProfilePipeline.Create("Other", select: false);
+            ProfileStorage.SetSelected(other);
+            ProfileStorage.SetSelected(key);
+            gauge.level = 8;
+            mgr.Save();
+            gauge.level = 1;
+
+            var log = Log(() => { mgr.Load(); TestHost.Settle(); ProfileStorage.SetSelected(other); });
+            Assert.Equal(8, gauge.level);
+            Assert.DoesNotContain("FAILED", log);
+            Assert.Contains("\"valueJson\": \"8\"", File.ReadAllText(ProfilePaths.File(key, ".json")));
+        }
+
         [Fact]
         public void UntouchedTextVerifies()
         {
