@@ -28,7 +28,7 @@ namespace VallaNo.Runtime
             public List<Op> ops = new List<Op>();
         }
 
-        private static readonly string[] s_Exts = { ".json", ".bin", ".key", ".iv" };
+        private static readonly string[] s_Exts = { ".json", ".bin", ".key", ".iv", ".keym" };
         private static readonly List<Op> s_Ops = new List<Op>();
         // The data folder whose queue file s_Ops was loaded from; another folder means a new run.
         private static string s_LoadedFor;

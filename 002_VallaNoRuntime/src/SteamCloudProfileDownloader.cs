@@ -76,12 +76,14 @@ namespace VallaNo.Runtime
                 candidates.Add(id + ".bin");
                 candidates.Add(id + ".key");
                 candidates.Add(id + ".iv");
+                candidates.Add(id + ".keym");
                 // Example: profile "Slot1" yields "Slot1.json" and also "Slot1/Slot1.json", so
                 // both flat and per-folder layouts are checked.
                 candidates.Add(id + "/" + id + ".json");
                 candidates.Add(id + "/" + id + ".bin");
                 candidates.Add(id + "/" + id + ".key");
                 candidates.Add(id + "/" + id + ".iv");
+                candidates.Add(id + "/" + id + ".keym");
             }
 
             // Only names that both belong to a known profile and are in the cloud listing are

@@ -69,13 +69,14 @@ namespace VallaNo.Tests
         {
             TestHost.Start();
             var cfg = Config(target, both, fallback);
+            cfg.keyMWriteOnSave = true;
             string key = "Sync" + Guid.NewGuid().ToString("N").Substring(0, 6);
 
             CoreSaveSystem.SetManagerFlag(key, "manager-1", "opened", true);
             CloudSyncQueue.Pump(cfg, 10, 10000);
 
             var local = Directory.GetFiles(ProfilePaths.Dir(key)).Where(f => Path.GetFileNameWithoutExtension(f) == key).ToList();
-            Assert.NotEmpty(local);
+            Assert.Contains(local, f => f.EndsWith(".keym"));
             foreach (var f in local)
             {
                 string cloudName = key + "/" + Path.GetFileName(f);
@@ -169,7 +170,7 @@ namespace VallaNo.Tests
 
         [Theory]
         [InlineData(false, 1, "local")]
-        [InlineData(true, 2, "cloud")]
+        [InlineData(true, 3, "cloud")]
         public void DownloadAll_WritesCloudOnlyProfiles_AndKeepsLocalFilesUnlessOverwrite(bool overwrite, int written, string localAfter)
         {
             TestHost.Start();
@@ -177,13 +178,16 @@ namespace VallaNo.Tests
             SteamCloudUtility.WriteFile("Remote/Remote.json", Encoding.UTF8.GetBytes("remote"));
             SteamCloudUtility.WriteFile("Mine/Mine.json", Encoding.UTF8.GetBytes("cloud"));
             SteamCloudUtility.WriteFile("CloudProfiles.json", Encoding.UTF8.GetBytes("{\"profiles\":[\"Remote\",\"Mine\"]}"));
+            SteamCloudUtility.WriteFile("Mine/Mine.keym", Encoding.UTF8.GetBytes("cloud"));
             WriteLocal("Mine", "local");
+            File.WriteAllText(ProfilePaths.File("Mine", ".keym"), "local");
 
             Assert.Equal(written, SteamCloudProfileDownloader.DownloadAllProfilesToLocal(cfg, overwrite));
 
             string root = Path.Combine(Application.persistentDataPath, "AutoSave");
             Assert.Equal("remote", File.ReadAllText(Path.Combine(root, "Remote", "Remote.json")));
             Assert.Equal(localAfter, File.ReadAllText(Path.Combine(root, "Mine", "Mine.json")));
+            Assert.Equal(localAfter, File.ReadAllText(Path.Combine(root, "Mine", "Mine.keym")));
             Assert.Contains("Remote", ProfilePipeline.ListProfiles());
         }
     }
