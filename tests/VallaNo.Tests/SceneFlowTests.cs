@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -25,7 +26,11 @@ namespace VallaNo.Tests
 
             SceneManager.SetActiveScene(SceneManager.GetSceneByName("Menu"));
             Engine.Step(3);
-            Assert.True(FlowHost.Saved(key));
+            var saved = JsonUtility.FromJson<ProfileSave>(CoreSaveSystem.ReadSaveFile_Public(key, AutoSaveConfig.Instance));
+            Assert.Equal(("Level", "Level"), (saved.lastSceneName, string.Join(",", saved.scenes.Select(s => s.sceneName))));
+            SceneManager.LoadScene("Level");
+            TestHost.Settle();
+            Assert.Equal(new Vector3(1, 2, 3), FlowHost.BoxPosition);
         }
 
         /// <summary>Entering a level makes it active before its Start: that change must not save its unloaded state.</summary>
@@ -40,6 +45,25 @@ namespace VallaNo.Tests
             TestHost.Settle();
             Assert.Equal("Level", SceneManager.GetActiveScene().name);
             Assert.Equal(new Vector3(1, 2, 3), FlowHost.BoxPosition);
+        }
+
+        /// <summary>A scene opened additively loads its own units only: the open level keeps its unsaved move.</summary>
+        [Fact]
+        public void AdditiveSceneLeavesTheOpenScenesUnits()
+        {
+            TestHost.Start(("Level", () =>
+            {
+                new GameObject("Orchestrator").AddComponent<AutoSaveManager>();
+                new GameObject("Manager").AddComponent<AutoSaveComponents>().RegisterAllComponentsOn(new GameObject("Crate"));
+            }), ("Other", () => new GameObject("Orchestrator").AddComponent<AutoSaveManager>()));
+            Engine.Step();
+            var crate = GameObject.Find("Crate").transform;
+            crate.position = new Vector3(1, 2, 3);
+            Object.FindFirstObjectByType<AutoSaveManager>().SaveAllImmediate();
+            crate.position = new Vector3(99, 9, 9);
+            SceneManager.LoadScene("Other", LoadSceneMode.Additive);
+            TestHost.Settle();
+            Assert.Equal(new Vector3(99, 9, 9), crate.position);
         }
 
         [Fact]
