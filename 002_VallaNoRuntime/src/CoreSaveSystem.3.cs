@@ -226,7 +226,8 @@ namespace VallaNo.Runtime
                 // it.
                 AsyncApplyRunner.CancelFor(mgr);
 
-                var activeScene = SceneManager.GetActiveScene().name;
+                // The manager's own scene names its block, as on save.
+                var activeScene = mgr.gameObject.scene.name;
                 ManagerSave targetManager = null;
 
                 var raw = ReadSaveFile(profileName, cfg);

@@ -135,7 +135,8 @@ namespace VallaNo.Runtime
                 var container = JsonUtility.FromJson<ProfileSave>(json);
                 if (container == null) return null;
 
-                string active = SceneManager.GetActiveScene().name;
+                // The manager's own scene names its block, as on save.
+                string active = mgr.gameObject.scene.name;
                 MigrateLegacyManagers(container, activeSceneNameFallback: active);
 
                 var scene = FindSceneForLoad(container, active, skipIfSceneMismatch);

@@ -44,7 +44,9 @@ namespace VallaNo.Runtime
                 // runners would write the same components over the same frames.
                 AsyncApplyRunner.CancelFor(mgr);
 
-                var activeScene = SceneManager.GetActiveScene().name;
+                // The manager's own scene names its block, as on save; beside an additive scene
+                // or after a switch it is not the active one.
+                var activeScene = mgr.gameObject.scene.name;
 
                 // ---------------------- RAM READ ----------------------
                 string payloadB64;
@@ -118,7 +120,7 @@ namespace VallaNo.Runtime
                 // scene block before the scene lookup.
                 MigrateLegacyManagers(container, activeScene);
 
-                // When skipIfSceneMismatch is true, only a block named after the active scene is
+                // When skipIfSceneMismatch is true, only a block named after the manager's scene is
                 // accepted.
                 var scene = FindSceneForLoad(container, activeScene, skipIfSceneMismatch);
                 if (scene == null)

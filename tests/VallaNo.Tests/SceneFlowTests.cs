@@ -47,15 +47,19 @@ namespace VallaNo.Tests
             Assert.Equal(new Vector3(1, 2, 3), FlowHost.BoxPosition);
         }
 
-        /// <summary>A scene opened additively loads its own units only: the open level keeps its unsaved move.</summary>
+        /// <summary>
+        /// A scene opened additively loads its own units from its own block only: the open level keeps its
+        /// unsaved move, and the new scene's manager is not handed the level's data.
+        /// </summary>
         [Fact]
         public void AdditiveSceneLeavesTheOpenScenesUnits()
         {
-            TestHost.Start(("Level", () =>
+            void Build(string obj)
             {
                 new GameObject("Orchestrator").AddComponent<AutoSaveManager>();
-                new GameObject("Manager").AddComponent<AutoSaveComponents>().RegisterAllComponentsOn(new GameObject("Crate"));
-            }), ("Other", () => new GameObject("Orchestrator").AddComponent<AutoSaveManager>()));
+                new GameObject("Manager").AddComponent<AutoSaveComponents>().RegisterAllComponentsOn(new GameObject(obj));
+            }
+            TestHost.Start(("Level", () => Build("Crate")), ("Other", () => Build("Lamp")));
             Engine.Step();
             var crate = GameObject.Find("Crate").transform;
             crate.position = new Vector3(1, 2, 3);
@@ -64,6 +68,7 @@ namespace VallaNo.Tests
             SceneManager.LoadScene("Other", LoadSceneMode.Additive);
             TestHost.Settle();
             Assert.Equal(new Vector3(99, 9, 9), crate.position);
+            Assert.NotNull(GameObject.Find("Lamp"));
         }
 
         [Fact]
