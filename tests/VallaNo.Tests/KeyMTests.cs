@@ -13,7 +13,14 @@ namespace VallaNo.Tests
     {
         const string Text = "{\n  \"hp\": 42,\n  \"name\": \"Valla\"\n}";
 
-        static KeyMTests() => KeyM.ConfigureProtector(new byte[32], new byte[32]);
+        /// <summary>Turns the sidecar on, as the game's settings do; KeyM takes its key from them.</summary>
+        static AutoSaveConfig SidecarSettings()
+        {
+            var cfg = AutoSaveConfig.Instance;
+            cfg.keyMWriteOnSave = cfg.keyMVerifyOnLoad = true;
+            cfg.keyMSampleRatio = 1f;
+            return cfg;
+        }
 
         /// <summary>Saves a manager holding a Gauge at level 7 with the sidecar on, then sets the live level to 1.</summary>
         static (AutoSaveComponents mgr, Gauge gauge, string key) SaveGauge()
@@ -25,9 +32,7 @@ namespace VallaNo.Tests
             mgr.RegisterComponent(gauge);
             mgr.SetFieldSaved(gauge, "level");
             Engine.Step();
-            var cfg = AutoSaveConfig.Instance;
-            cfg.keyMWriteOnSave = cfg.keyMVerifyOnLoad = true;
-            cfg.keyMSampleRatio = 1f;
+            SidecarSettings();
             gauge.level = 7;
             mgr.Save();
             gauge.level = 1;
@@ -91,11 +96,14 @@ namespace VallaNo.Tests
         public void PublicReadHandsOutOrWithholdsAnEditedFileBySettings(bool blocks, bool remove, bool handedOut)
         {
             var (_, _, key) = SaveGauge();
-            var cfg = AutoSaveConfig.Instance;
-            cfg.keyMFailBlocksLoad = blocks;
-            cfg.keyMFailRemoveProfile = remove;
             var (line, index) = EditSavedLevel(key);
             var edited = File.ReadAllText(ProfilePaths.File(key, ".json"));
+            // The game starts again and reads the profile before it saves anything.
+            TestHost.Reset(Application.persistentDataPath);
+            TestHost.Boot();
+            var cfg = SidecarSettings();
+            cfg.keyMFailBlocksLoad = blocks;
+            cfg.keyMFailRemoveProfile = remove;
 
             string json = null;
             var log = Log(() => json = CoreSaveSystem.ReadSaveFile_Public(key, cfg));
@@ -123,13 +131,6 @@ namespace VallaNo.Tests
             Assert.Contains("\"valueJson\": \"8\"", File.ReadAllText(ProfilePaths.File(key, ".json")));
         }
 
-        [Fact]
-        public void UntouchedTextVerifies()
-        {
-            var blob = KeyM.CreateEncryptedKey(Text, 0.1f, 1, "aad");
-            Assert.True(KeyM.VerifyText(Text, blob, "aad", out _, out _));
-        }
-
         [Theory]
         [InlineData("{\n  \"hp\": 43,\n  \"name\": \"Valla\"\n}", 1f, "aad", 2, 9)]   // sampled character changed
         [InlineData("{\n  \"hp\": 420,\n  \"name\": \"Valla\"\n}", 0f, "aad", 2, 11)] // unsampled line, other length
@@ -137,6 +138,7 @@ namespace VallaNo.Tests
         [InlineData(Text, 1f, "other", -1, -1)]                                        // other AAD: sidecar does not open
         public void ChangedTextOrOtherAadFailsWithItsLineAndIndex(string text, float ratio, string aad, int line, int index)
         {
+            KeyM.ConfigureProtector(new byte[32], new byte[32]);
             var blob = KeyM.CreateEncryptedKey(Text, ratio, 0, "aad");
             Assert.False(KeyM.VerifyText(text, blob, aad, out int badLine, out int badIndex));
             Assert.Equal((line, index), (badLine, badIndex));

@@ -39,6 +39,7 @@ namespace VallaNo.Tests
             typeof(ProfileTombstoneStore).GetField("s_Loaded", bf).SetValue(null, false);
             typeof(CloudSyncQueue).GetField("s_Loaded", bf).SetValue(null, false);
             typeof(CloudProfileIndex).GetField("s_Loaded", bf).SetValue(null, false);
+            typeof(KeyM).GetField("_sealKey", bf).SetValue(null, null);
             return dir;
         }
 
