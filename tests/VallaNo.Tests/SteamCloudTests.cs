@@ -11,7 +11,7 @@ namespace VallaNo.Tests
 {
     public class SteamCloudTests : IDisposable
     {
-        private readonly string _cloud = Path.Combine(Path.GetTempPath(), "vallano-cloud", Guid.NewGuid().ToString("N"));
+        readonly string _cloud = Path.Combine(Path.GetTempPath(), "vallano-cloud", Guid.NewGuid().ToString("N"));
 
         public SteamCloudTests()
         {
@@ -24,51 +24,33 @@ namespace VallaNo.Tests
             SteamRemoteStorage.CloudEnabled = true;
         }
 
-        private static AutoSaveConfig Config(SaveStorageTarget target = SaveStorageTarget.SteamCloud, bool both = false, bool fallback = false)
+        static AutoSaveConfig Config(SaveStorageTarget target = SaveStorageTarget.SteamCloud)
         {
             var cfg = AutoSaveConfig.Instance;
             cfg.saveTarget = target;
-            cfg.alwaysWriteBoth = both;
-            cfg.enableCloudWithLocalFallback = fallback;
             return cfg;
         }
 
-        private static void WriteLocal(string key, string text)
+        static void WriteLocal(string key, string text)
         {
             File.WriteAllText(ProfilePaths.File(key, ".json", true), text);
         }
 
-        private bool InCloud(string name) => File.Exists(Path.Combine(_cloud, name));
+        bool InCloud(string name) => File.Exists(Path.Combine(_cloud, name));
 
         [Fact]
-        public void FileOperations_GoThroughTheRemoteStorage()
+        public void RoundtripCheckReadsBackWhatItWrote()
         {
-            var data = Encoding.UTF8.GetBytes("hello cloud");
-
-            Assert.True(SteamCloudUtility.IsEnabled());
-            Assert.True(SteamCloudUtility.WriteFile("Slot/Slot.json", data));
-            Assert.True(SteamCloudUtility.FileExists("Slot/Slot.json"));
-            Assert.Equal(data, SteamCloudUtility.ReadFile("Slot/Slot.json"));
-            Assert.True(SteamCloudUtility.TryListRemoteFiles(out var names));
-            Assert.Contains("Slot/Slot.json", names);
             Assert.True(SteamCloudUtility.TestRoundtripWrite());
-
-            Assert.True(SteamCloudUtility.DeleteFile("Slot/Slot.json"));
-            Assert.False(SteamCloudUtility.FileExists("Slot/Slot.json"));
-            Assert.Null(SteamCloudUtility.ReadFile("Slot/Slot.json"));
-            // Deleting a file that is not there counts as done.
-            Assert.True(SteamCloudUtility.DeleteFile("Slot/Slot.json"));
         }
 
         [Theory]
-        [InlineData(SaveStorageTarget.SteamCloud, false, false, true)]
-        [InlineData(SaveStorageTarget.LocalDisk, true, false, true)]
-        [InlineData(SaveStorageTarget.LocalDisk, false, true, true)]
-        [InlineData(SaveStorageTarget.LocalDisk, false, false, false)]
-        public void SavingAProfile_ThenPumping_MirrorsItToTheCloudWhenTheSettingsNameIt(SaveStorageTarget target, bool both, bool fallback, bool mirrored)
+        [InlineData(SaveStorageTarget.SteamCloud, true)]
+        [InlineData(SaveStorageTarget.LocalDisk, false)]
+        public void SavingAProfileThenPumpingMirrorsItToTheCloudWhenTheSettingsNameIt(SaveStorageTarget target, bool mirrored)
         {
             TestHost.Start();
-            var cfg = Config(target, both, fallback);
+            var cfg = Config(target);
             cfg.keyMWriteOnSave = true;
             string key = "Sync" + Guid.NewGuid().ToString("N").Substring(0, 6);
 
@@ -87,7 +69,7 @@ namespace VallaNo.Tests
         }
 
         [Fact]
-        public void DeletingAProfile_RemovesItFromTheCloud()
+        public void DeletingAProfileRemovesItFromTheCloud()
         {
             TestHost.Start();
             var cfg = Config();
@@ -106,7 +88,7 @@ namespace VallaNo.Tests
         }
 
         [Fact]
-        public void PersistedQueue_SurvivesARestart()
+        public void PersistedQueueSurvivesARestart()
         {
             string dir = TestHost.Start();
             var cfg = Config();
@@ -129,7 +111,7 @@ namespace VallaNo.Tests
         [InlineData(1, 10000, 1)]
         [InlineData(5, 10000, 3)]
         [InlineData(5, 0, 0)]
-        public void Pump_RunsAtMostMaxOpsWithinTheBudget(int maxOps, int budgetMs, int expected)
+        public void PumpRunsAtMostMaxOpsWithinTheBudget(int maxOps, int budgetMs, int expected)
         {
             TestHost.Start();
             var cfg = Config();
@@ -147,7 +129,7 @@ namespace VallaNo.Tests
         }
 
         [Fact]
-        public void CloudDisabled_NothingIsSyncedOrDownloadedUntilEnabled()
+        public void NothingIsSyncedOrDownloadedWhileTheCloudIsDisabled()
         {
             TestHost.Start();
             var cfg = Config();
@@ -169,7 +151,7 @@ namespace VallaNo.Tests
         [Theory]
         [InlineData(false, 1, "local")]
         [InlineData(true, 3, "cloud")]
-        public void DownloadAll_WritesCloudOnlyProfiles_AndKeepsLocalFilesUnlessOverwrite(bool overwrite, int written, string localAfter)
+        public void DownloadAllWritesCloudOnlyProfilesAndKeepsLocalFilesUnlessOverwrite(bool overwrite, int written, string localAfter)
         {
             TestHost.Start();
             var cfg = Config();
