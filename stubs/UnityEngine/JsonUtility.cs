@@ -112,8 +112,9 @@ namespace UnityEngine
             if (root.Type != JTokenType.Object)
                 throw new ArgumentException("JSON must represent an object type.");
 
+            // A type it can't fill, such as a dictionary, comes back as an empty instance.
             if (!IsTopLevelObjectType(type))
-                return DefaultOf(type);
+                return type.IsClass && type.GetConstructor(Type.EmptyTypes) != null ? Activator.CreateInstance(type) : DefaultOf(type);
             if (type.IsAbstract || type.IsInterface)
                 throw new ArgumentException("Cannot deserialize JSON to new instances of type '" + type.Name + ".'");
 
