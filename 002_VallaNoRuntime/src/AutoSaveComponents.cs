@@ -917,8 +917,9 @@ namespace VallaNo.Runtime
             var uid = hook.GetComponent<UniqueId>();
             if (uid)
             {
-                _hookGuidsRegistered.Remove(HookGuid(hook, uid));
-                AutoSaveHookRegistry.Unregister(HookGuid(hook, uid));
+                var guid = HookGuid(hook, uid);
+                _hookGuidsRegistered.Remove(guid);
+                AutoSaveHookRegistry.Unregister(guid);
             }
             // Unity's Destroy is deferred to the end of the frame, so the hook is still present
             // until then.
