@@ -219,6 +219,7 @@ namespace VallaNo.Runtime
 
             // Load existing container and locate ACTIVE SCENE block
             var container = GetContainer(profile);
+            if (container == null) return;
             var sceneBlock = GetActiveSceneBlock(container);
 
             // Map existing for this-scene saves into a dictionary by our resolved guid
@@ -282,8 +283,8 @@ namespace VallaNo.Runtime
             }
 
             var profile = ResolveProfile(profileOverride);
-            // Unlike the save path, an unreadable or corrupt file gives null here, so load becomes
-            // a no-op and does not fall back to an empty container.
+            // An unreadable file gives null here as on the save path, and unlike it so does a
+            // corrupt one, so load becomes a no-op and does not fall back to an empty container.
             var container = TryGetContainer(profile);
             if (container?.scenes == null || container.scenes.Count == 0)
             {
@@ -350,9 +351,12 @@ namespace VallaNo.Runtime
         {
             var cfg = Cfg ?? AutoSaveConfig.Instance;       // fallback if Cfg is static
 
-            var json = Read(profile, cfg);
+            var json = Read(profile, cfg, out var failed);
+            // A file that exists but could not be read gives no container, so the save writes
+            // nothing over the scenes and managers it holds.
+            if (failed) return null;
 
-            // No file / unreadable -> build a fresh container
+            // No file -> build a fresh container
             if (string.IsNullOrEmpty(json))
             {
                 // Having no file is not an error when saving. The first save creates the container
@@ -382,7 +386,7 @@ namespace VallaNo.Runtime
         {
             var cfg = Cfg ?? AutoSaveConfig.Instance;
 
-            var json = Read(profile, cfg);
+            var json = Read(profile, cfg, out _);
             if (string.IsNullOrEmpty(json)) return null;
 
             var container = JsonUtility.FromJson<ProfileSave>(json);
@@ -392,14 +396,16 @@ namespace VallaNo.Runtime
             return container;
         }
 
-        private static string Read(string profile, AutoSaveConfig cfg)
+        private static string Read(string profile, AutoSaveConfig cfg, out bool failed)
         {
-            // The core's failures, including a failed bind, are logged and turned into null.
-            // Callers treat null the same as having no file.
+            // The core's failures, including a failed bind, are logged and turned into null with
+            // failed set, so the save path can tell them from having no file.
+            failed = false;
             try { return CoreSaveBridge.ReadSaveFile(profile, cfg ?? AutoSaveConfig.Instance); }
             catch (Exception ex)
             {
                 ASLog.Error($"[SO Local] Read failed: {ex}");
+                failed = true;
                 return null;
             }
         }

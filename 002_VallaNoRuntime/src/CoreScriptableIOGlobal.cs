@@ -184,6 +184,7 @@ namespace VallaNo.Runtime
 
             string profile = ResolveProfile(profileOverride);
             var container = GetContainer(profile);
+            if (container == null) return;
             var gScene = GetGlobalSceneBlock(container);
 
             // Ordinal index of existing entries. With duplicate guids the last one wins, and only
@@ -289,12 +290,14 @@ namespace VallaNo.Runtime
 
         /// <summary>
         /// Used by save. Missing or empty data yields a fresh empty container, so the first save
-        /// creates the file.
+        /// creates the file. A file that could not be read yields null, so nothing is written over
+        /// it.
         /// </summary>
         private static ProfileSave GetContainer(string profile)
         {
             var cfg = Cfg ?? AutoSaveConfig.Instance;
-            string json = Read(profile, cfg);
+            string json = Read(profile, cfg, out var failed);
+            if (failed) return null;
             if (string.IsNullOrEmpty(json)) return new ProfileSave { scenes = new List<SceneSave>() };
 
             var container = JsonUtility.FromJson<ProfileSave>(json) ?? new ProfileSave();
@@ -309,7 +312,7 @@ namespace VallaNo.Runtime
         private static ProfileSave TryGetContainer(string profile)
         {
             var cfg = Cfg ?? AutoSaveConfig.Instance;
-            string json = Read(profile, cfg);
+            string json = Read(profile, cfg, out _);
             if (string.IsNullOrEmpty(json)) return null;
 
             var container = JsonUtility.FromJson<ProfileSave>(json);
@@ -319,13 +322,14 @@ namespace VallaNo.Runtime
         }
 
         /// <summary>
-        /// Read errors are logged and turned into null, so a corrupt or unreadable file looks the
-        /// same as a missing one.
+        /// Read errors are logged and turned into null with failed set, so the save path can tell
+        /// an unreadable file from a missing one.
         /// </summary>
-        private static string Read(string profile, AutoSaveConfig cfg)
+        private static string Read(string profile, AutoSaveConfig cfg, out bool failed)
         {
+            failed = false;
             try { return CoreSaveBridge.ReadSaveFile(profile, cfg ?? AutoSaveConfig.Instance); }
-            catch (Exception ex) { ASLog.Error($"[SO Global] Read failed: {ex}"); return null; }
+            catch (Exception ex) { ASLog.Error($"[SO Global] Read failed: {ex}"); failed = true; return null; }
         }
 
         /// <summary>

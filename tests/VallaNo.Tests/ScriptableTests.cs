@@ -60,6 +60,37 @@ namespace VallaNo.Tests
             Assert.Equal("cave", local.title);
         }
 
+        [Fact]
+        public void ASaveWhoseReadFailsLeavesTheProfileAsItWas()
+        {
+            TestHost.Start(("Level", () => { }));
+            ProfileStorage.SetSelected(ProfilePipeline.Create("Slot"));
+            var shared = Asset("Shared");
+            var local = Asset("Local");
+            var mgr = new GameObject("SO").AddComponent<ScriptableObjectManager>();
+            mgr.globalScriptables.Add(shared);
+            mgr.localScriptables.Add(local);
+            mgr.SaveAll();
+            var file = ProfilePaths.File(ProfileStorage.Selected, ".json");
+            var saved = File.ReadAllText(file);
+
+            // Another program holds the file while it is read, and lets it go just after.
+            FileStream held = null;
+            System.Action<string, string, LogType, Object> release = (m, s, t, c) => { if (m.Contains("Read failed")) held.Dispose(); };
+            ConsoleBridge.OnMessage += release;
+            try
+            {
+                foreach (var save in new System.Action[] { () => CoreScriptableIO.Save(local), () => CoreScriptableIOGlobal.Save(shared) })
+                {
+                    held = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None);
+                    save();
+                    held.Dispose();
+                    Assert.Equal(saved, File.ReadAllText(file));
+                }
+            }
+            finally { ConsoleBridge.OnMessage -= release; }
+        }
+
         [Theory]
         [InlineData("Level", "cave")]
         [InlineData("Other", "x")]
