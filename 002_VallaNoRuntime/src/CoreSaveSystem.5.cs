@@ -298,10 +298,10 @@ public static partial class CoreSaveSystem
 
             if (!string.IsNullOrEmpty(plainJson))
             {
-                // A parse failure is only logged. The partly filled or empty container is still
-                // cached, so later Get calls will not retry the read.
+                // A parse failure gives null and is not cached, so the next Get reads the file
+                // again instead of handing out an empty container as the profile.
                 try { JsonUtility.FromJsonOverwrite(plainJson, container); }
-                catch (Exception ex) { ASLog.Warn($"LoadContainer overwrite failed for '{profile}': {ex.Message}"); }
+                catch (Exception ex) { ASLog.Warn($"LoadContainer overwrite failed for '{profile}': {ex.Message}"); return null; }
             }
 
             ProfileSave x = container;

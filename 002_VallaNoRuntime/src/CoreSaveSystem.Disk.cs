@@ -25,13 +25,15 @@ namespace VallaNo.Runtime
 
         /// <summary>
         /// The profile's container, parsed once and cached. Callers flatten and edit what they get,
-        /// so each call hands back its own copy; a profile without a file gives an empty container.
+        /// so each call hands back its own copy; a profile without a file gives an empty container,
+        /// one whose file does not parse gives null.
         /// </summary>
         internal static ProfileSave LoadContainer(string profileName, AutoSaveConfig cfg)
         {
             profileName = ProfilePaths.SanitizeKey(profileName);
             if (s_SavingToRam) return LoadRamContainer(profileName);
             var cached = ProfileCache.Get(profileName, cfg, ReadSaveFile);
+            if (cached == null) return null;
             return JsonUtility.FromJson<ProfileSave>(JsonUtility.ToJson(cached)) ?? new ProfileSave();
         }
 

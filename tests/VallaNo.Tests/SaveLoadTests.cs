@@ -183,6 +183,24 @@ namespace VallaNo.Tests
         }
 
         [Fact]
+        public void AProfileReadWhileHalfWrittenIsReadAgainOnceWhole()
+        {
+            var key = StartLevel();
+            var guid = Manager.ManagerGuid;
+            Manager.Save();
+            var file = ProfilePaths.File(key, ".json");
+            var text = File.ReadAllText(file);
+
+            // A new run reads the file while it is half written, then once it is whole again.
+            TestHost.Reset(Application.persistentDataPath);
+            TestHost.Boot();
+            File.WriteAllText(file, text.Substring(0, text.Length / 2));
+            Assert.False(CoreSaveSystem.HasManagerDataExact(key, guid));
+            File.WriteAllText(file, text);
+            Assert.True(CoreSaveSystem.HasManagerDataExact(key, guid));
+        }
+
+        [Fact]
         public void PruneDropsEntriesWhoseToggleWasTurnedOff()
         {
             var key = StartLevel();
