@@ -337,7 +337,7 @@ namespace VallaNo.Runtime
 
                         bool jsonDestroyRequested =
                             (prof.properties != null) &&
-                            prof.properties.Any(p => p.propertyName == "__isDestroyed" && p.isSaved);
+                            prof.properties.Any(p => p != null && p.propertyName == "__isDestroyed" && p.isSaved);
 
                         // ---------- Chunked JSON extraction for strict allowlist ----------
                         int maxPerChunk = Mathf.Max(1, (ac.reflectionChunkSize > 0 ? ac.reflectionChunkSize : 24));

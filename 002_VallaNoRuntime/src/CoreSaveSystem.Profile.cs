@@ -50,7 +50,7 @@ namespace VallaNo.Runtime
             {
                 var roots = new HashSet<string>(
                     prof.fields.Where(f => f.isSaved).Select(f => ToPropertyName(f.fieldName))
-                    .Concat(prof.properties.Where(t => t.isSaved).Select(t => ToPropertyName(t.propertyName)))
+                    .Concat(prof.properties.Where(t => t != null && t.isSaved).Select(t => ToPropertyName(t.propertyName)))
                 );
 
                 // compKey is "guid|AssemblyQualifiedName", so a component whose type moved to

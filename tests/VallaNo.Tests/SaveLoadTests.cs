@@ -65,6 +65,7 @@ namespace VallaNo.Tests
             stats.scores = new Dictionary<string, int> { ["ann"] = 3, ["bob"] = 4 };
             stats.byId = new Dictionary<int, string> { [7] = "seven", [8] = "eight" };
             GameObject.Find("B").transform.position = new Vector3(7, 8, 9);
+            Manager.componentProfiles.Find(p => p.component is Stats).properties.Insert(0, null);
             Manager.Save();
 
             var file = ProfilePaths.File(key, ".json");
@@ -207,6 +208,7 @@ namespace VallaNo.Tests
             Manager.Save();
             var stats = StatsOfA;
             Manager.SetFieldSaved(stats, "hp", false);
+            Manager.componentProfiles.Find(p => p.component is Stats).properties.Insert(0, null);
             CoreSaveSystem.PruneObsoleteEntries(key, Manager.ManagerGuid, Manager.componentProfiles);
             Assert.True(CoreSaveSystem.TryLoadManagerBlob(key, Manager.ManagerGuid, out var blob));
             var paths = blob.objects.SelectMany(o => o.components).SelectMany(cs => cs.reflectionData.entries).Select(e => e.path).ToList();
