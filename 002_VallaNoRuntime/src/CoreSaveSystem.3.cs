@@ -250,13 +250,15 @@ namespace VallaNo.Runtime
                         string altPath      = Path.Combine(Path.GetDirectoryName(saveKeyMPath) ?? string.Empty, profileName + ".json.keym");
                         string keyText      = File.Exists(altPath) ? altPath : (File.Exists(saveKeyMPath) ? saveKeyMPath : null);
 
+                        // With no sidecar the file cannot be shown authentic: the check below
+                        // runs without one and fails, and the settings decide the load.
                         if (keyText == null)
                         {
-                            ASLog.Log($"KeyM file not found for profile '{profileName}' (verification skipped).");
+                            ASLog.Warn($"KeyM file not found for profile '{profileName}'.");
                         }
-                        else
+
                         {
-                            string kmText = File.ReadAllText(keyText);
+                            string kmText = keyText != null ? File.ReadAllText(keyText) : null;
 
                             // A null AAD is passed when the source is BuildGUID and no build GUID
                             // is available, or when the source is neither option. Custom turns a

@@ -96,9 +96,10 @@ namespace VallaNo.Runtime
                         var keymDir = Path.GetDirectoryName(path) ?? string.Empty;
                         var keymOut = Path.Combine(keymDir, profileName + ".json.keym");
                         // The "<profile>.json.keym" file next to the save takes precedence over
-                        // the SavePath ".keym" file. If neither exists, verification is skipped
-                        // and the load continues.
+                        // the SavePath ".keym" file. If neither exists, the file cannot be shown
+                        // authentic and the check fails.
                         var keymPath = File.Exists(keymOut) ? keymOut : (File.Exists(path) ? path : null);
+                        keyMFailed = keymPath == null;
                         if (keymPath != null)
                         {
                             var wire = File.ReadAllText(keymPath);

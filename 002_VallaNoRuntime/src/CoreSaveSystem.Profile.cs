@@ -738,11 +738,12 @@ namespace VallaNo.Runtime
         internal static bool VerifyKeyMForRamLoad(string plainJson, AutoSaveConfig c, string keymBlob, out bool verified)
         {
             verified = false;
-            // A missing config, verification turned off, or an empty blob all count as a pass, and
-            // verified stays false in those cases.
+            // A missing config or verification turned off count as a pass, and verified stays
+            // false in those cases. An empty blob cannot show the text authentic, so it fails as a
+            // mismatch does.
             if (c == null) return true;
             if (!c.keyMVerifyOnLoad) return true;             
-            if (string.IsNullOrEmpty(keymBlob)) return true; 
+            if (string.IsNullOrEmpty(keymBlob)) return !c.keyMFailBlocksLoad; 
             try
             {
                 string aad = c.keyMAadSource switch

@@ -89,6 +89,26 @@ namespace VallaNo.Tests
             Assert.Equal(!remove, File.Exists(ProfilePaths.File(key, ".json")));
         }
 
+        [Fact]
+        public void EditedFileWhoseSidecarIsGoneFailsAsWell()
+        {
+            var (mgr, gauge, key) = SaveGauge();
+            EditSavedLevel(key);
+            File.Delete(ProfilePaths.File(key, ".keym"));
+
+            Assert.Null(CoreSaveSystem.PrepareRunnerBlobFor(key, mgr));
+            mgr.Load();
+            TestHost.Settle();
+            Assert.Equal(1, gauge.level);
+
+            // A RAM session takes the file in without a sidecar.
+            AutoSaveConfig.Instance.runtimeMode = AutoSaveConfig.RuntimeSaveLoadMode.RamOnly;
+            CoreSaveSystem.EnsureRamProfilePrimed(key, forceReload: true);
+            mgr.Load();
+            TestHost.Settle();
+            Assert.Equal(1, gauge.level);
+        }
+
         [Theory]
         [InlineData(false, false, true)]
         [InlineData(true, false, false)]
