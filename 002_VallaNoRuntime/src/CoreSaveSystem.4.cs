@@ -578,9 +578,8 @@ namespace VallaNo.Runtime
 
             while (jobs.Count > 0)
             {
-                // The timer restarts at the start of each batch, so a batch that ends under budget
-                // does not carry its elapsed time into the next one.
-                frameTimer.Restart();
+                // The timer restarts only after a yield, so batches that end under budget add up
+                // until the frame has spent it.
                 for (int processed = 0; processed < batchSize && jobs.Count > 0; processed++)
                 {
                     var (comp, path, aqn, json, label) = jobs.Dequeue();
@@ -629,7 +628,10 @@ namespace VallaNo.Runtime
 
                 // Yield between batches if frame budget was exceeded
                 if (frameTimer.Elapsed.TotalMilliseconds >= budget)
+                {
                     yield return null;
+                    frameTimer.Restart();
+                }
             }
 
             ASLog.Log($"Batched apply complete: {done}/{total} entries.");

@@ -127,6 +127,20 @@ namespace VallaNo.Tests
         }
 
         [Fact]
+        public void BatchedApplyYieldsOnceAFrameHasSpentItsBudget()
+        {
+            var key = StartLevel();
+            Manager.Save();
+            Assert.True(CoreSaveSystem.TryLoadManagerBlob(key, Manager.ManagerGuid, out var blob));
+
+            // Each entry takes a millisecond, so batches of one under a 3 ms budget fit at most three to a frame.
+            int done = 0, last = 0, most = 0;
+            var apply = CoreSaveSystem.ApplyValuesWithDependenciesBatched(Manager, blob, 1, 3, (d, t, _) => { done = d; System.Threading.Thread.Sleep(1); });
+            while (apply.MoveNext()) { most = System.Math.Max(most, done - last); last = done; }
+            Assert.InRange(System.Math.Max(most, done - last), 1, 3);
+        }
+
+        [Fact]
         public void SceneBlockOfAnotherSceneIsSkippedUnlessMismatchIsAllowed()
         {
             var key = StartLevel();
