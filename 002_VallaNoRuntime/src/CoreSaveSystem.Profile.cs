@@ -102,9 +102,9 @@ namespace VallaNo.Runtime
             if (val == null) return "null";
             var t = val.GetType();
 
-            if (t == typeof(string))
+            if (t == typeof(string) || t == typeof(char))
             {
-                var s = (string)val;
+                var s = val.ToString();
                 // The backslash is escaped first so that the backslashes added by the later
                 // replacements are not doubled.
                 s = s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n").Replace("\r", "\\r").Replace("\t", "\\t");
@@ -112,7 +112,9 @@ namespace VallaNo.Runtime
             }
 
             // Primitives are formatted with the invariant culture, so 1.5f becomes "1.5" and never
-            // "1,5". Everything else goes through reflection-based JSON.
+            // "1,5"; a bool is the JSON literal. Everything else goes through reflection-based JSON.
+            if (t == typeof(bool))
+                return (bool)val ? "true" : "false";
             if (t.IsPrimitive)
                 return Convert.ToString(val, System.Globalization.CultureInfo.InvariantCulture);
             return ReflectionJsonUtility.ToJsonReflection(val);
