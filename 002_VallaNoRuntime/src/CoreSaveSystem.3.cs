@@ -433,7 +433,7 @@ namespace VallaNo.Runtime
 
                 try
                 {
-                    typeof(AutoSaveHookRegistry).GetMethod("ClearData", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static);
+                    typeof(AutoSaveHookRegistry).GetMethod("ClearData", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static)?.Invoke(null, null);
                 } catch { /*fail silently*/ }
                 // Hook data is replaced only when the save contains a hooks list. If it has none,
                 // the manager's current hook data is left untouched.
