@@ -645,14 +645,15 @@ namespace VallaNo.Runtime
 
             container.scenes ??= new();
             ManagerSave mgr = null;
-            // The flag is written on the first matching manager across scenes. Managers with the
-            // same GUID in later scenes are not touched.
+            // The flag is written on the matching manager with the most objects across scenes,
+            // the first of them on a tie, which is the one TryReadManagerFlag's flattened view
+            // keeps. Managers with the same GUID in other scenes are not touched.
             foreach (var s in container.scenes)
             {
                 if (s == null) continue;
                 s.managers ??= new();
-                mgr = s.managers.FirstOrDefault(m => m != null && m.managerGuid == managerGuid);
-                if (mgr != null) break;
+                var m = s.managers.FirstOrDefault(x => x != null && x.managerGuid == managerGuid);
+                if (m != null && (mgr == null || (m.objects?.Count ?? 0) > (mgr.objects?.Count ?? 0))) mgr = m;
             }
             if (mgr == null)
             {
