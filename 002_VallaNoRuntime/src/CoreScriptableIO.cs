@@ -154,8 +154,8 @@ namespace VallaNo.Runtime
             // The reflection JSON is parsed back into an object so it is stored as structured data
             // inside the container, not as a nested string.
             var data = JsonUtility.FromJson<JsonReflectionData>(json);
-            // An empty result only logs a warning. The empty block is still saved and will
-            // overwrite any earlier values for this asset.
+            // An empty result only logs a warning. The empty block is still saved for a new asset,
+            // but SaveCore keeps any earlier values for this asset over it.
             if (data == null || data.entries == null || data.entries.Count == 0)
                 ASLog.Warn($"[SO Local] BuildSave: '{so.name}' produced EMPTY reflection data. " + "Check ReflectionJsonUtility.ToJsonReflection.");
 
@@ -252,7 +252,7 @@ namespace VallaNo.Runtime
                     existing.typeAqn = newSave.typeAqn;
                     existing.name = newSave.name;
                     existing.assetGuid = newSave.assetGuid;
-                    existing.reflectionData = newSave.reflectionData;
+                    if (newSave.reflectionData?.entries?.Count > 0) existing.reflectionData = newSave.reflectionData;
                 }
                 else
                 {

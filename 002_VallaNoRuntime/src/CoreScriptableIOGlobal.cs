@@ -125,8 +125,8 @@ namespace VallaNo.Runtime
         }
 
         /// <summary>
-        /// Logs an error on empty reflection data but still returns an entry, so an empty record
-        /// can overwrite an earlier good one.
+        /// Logs an error on empty reflection data but still returns an entry; SaveCore keeps an
+        /// earlier entry's data rather than overwrite it with an empty record.
         /// </summary>
         private static ScriptableSave BuildSave(ScriptableObject so)
         {
@@ -211,7 +211,7 @@ namespace VallaNo.Runtime
                     existing.typeAqn = fresh.typeAqn;
                     existing.name = fresh.name;
                     existing.assetGuid = fresh.assetGuid;
-                    existing.reflectionData = fresh.reflectionData;
+                    if (fresh.reflectionData?.entries?.Count > 0) existing.reflectionData = fresh.reflectionData;
                 }
                 else
                 {
