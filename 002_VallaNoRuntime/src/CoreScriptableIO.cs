@@ -367,8 +367,10 @@ namespace VallaNo.Runtime
                 };
             }
 
-            // Parse existing container
-            var container = JsonUtility.FromJson<ProfileSave>(json);
+            // Parse existing container; malformed text throws, which counts as unparseable too
+            ProfileSave container;
+            try { container = JsonUtility.FromJson<ProfileSave>(json); }
+            catch (ArgumentException) { container = null; }
             // Unparseable content is replaced by an empty container. The next write then replaces
             // what was in the file.
             if (container == null)
@@ -389,7 +391,9 @@ namespace VallaNo.Runtime
             var json = Read(profile, cfg, out _);
             if (string.IsNullOrEmpty(json)) return null;
 
-            var container = JsonUtility.FromJson<ProfileSave>(json);
+            ProfileSave container;
+            try { container = JsonUtility.FromJson<ProfileSave>(json); }
+            catch (ArgumentException) { return null; }
             if (container == null) return null;
 
             container.scenes ??= new List<SceneSave>();

@@ -300,7 +300,10 @@ namespace VallaNo.Runtime
             if (failed) return null;
             if (string.IsNullOrEmpty(json)) return new ProfileSave { scenes = new List<SceneSave>() };
 
-            var container = JsonUtility.FromJson<ProfileSave>(json) ?? new ProfileSave();
+            // Malformed text throws; like unparseable text it gives a fresh container.
+            ProfileSave container;
+            try { container = JsonUtility.FromJson<ProfileSave>(json) ?? new ProfileSave(); }
+            catch (ArgumentException) { container = new ProfileSave(); }
             if (container.scenes == null) container.scenes = new List<SceneSave>();
             return container;
         }
@@ -315,7 +318,9 @@ namespace VallaNo.Runtime
             string json = Read(profile, cfg, out _);
             if (string.IsNullOrEmpty(json)) return null;
 
-            var container = JsonUtility.FromJson<ProfileSave>(json);
+            ProfileSave container;
+            try { container = JsonUtility.FromJson<ProfileSave>(json); }
+            catch (ArgumentException) { return null; }
             if (container == null) return null;
             if (container.scenes == null) container.scenes = new List<SceneSave>();
             return container;
