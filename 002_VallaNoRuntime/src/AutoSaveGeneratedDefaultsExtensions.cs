@@ -115,8 +115,9 @@ namespace VallaNo.Runtime
                 if (paths == null || paths.Length == 0) continue;
 
                 int marked = 0;
+                var seenRoots = new HashSet<string>(StringComparer.Ordinal);
                 // The cap counts only roots that were actually marked; skipped or unwritable paths
-                // do not use it up. Several paths sharing one root mark it again and count again.
+                // do not use it up. Several paths sharing one root mark and count it once.
                 for (int i = 0; i < paths.Length && marked < maxRootsPerComponent; i++)
                 {
                     var p = paths[i];
@@ -128,6 +129,7 @@ namespace VallaNo.Runtime
                     root = CanonicalizeRoot(t, root);
                     if (string.IsNullOrEmpty(root)) continue;
                     if (SkipRoots.Contains(root)) continue;
+                    if (!seenRoots.Add(root)) continue;
 
                     // 先嘗試 property；不行就 field
                     if (TrySetIfWritable(mgr, comp, root))

@@ -121,10 +121,10 @@ namespace VallaNo.Tests
             ProfileStorage.SetSelected(ProfilePipeline.Create("Slot"));
             var go = new GameObject("Spawned");
             var stats = go.AddComponent<Stats>();
-            mgr.AdoptGeneratedDefaults(go, maxRootsPerComponent: 2);
+            mgr.AdoptGeneratedDefaults(go, maxRootsPerComponent: 4);
 
             var marked = mgr.componentProfiles.Single(p => p.component == stats).fields.Where(f => f.isSaved).Select(f => f.fieldName).ToList();
-            Assert.Equal(2, marked.Count);
+            Assert.Equal(4, marked.Count); // spot's paths spot.x, spot.y, spot.z take one of the four
             Assert.All(marked, f => Assert.Contains(f, new[] { "hp", "title", "spot", "items", "target" }));
             Assert.True(mgr.GetPropertySaved(go.transform, "localRotation"));
 
