@@ -563,7 +563,8 @@ namespace VallaNo.Runtime
                 var go = c.gameObject;
 
                 // Ensure UniqueId
-                var uid = go.GetComponent<UniqueId>() ?? go.AddComponent<UniqueId>();
+                var uid = go.GetComponent<UniqueId>();
+                if (!uid) uid = go.AddComponent<UniqueId>();
                 // A missing ID, or an ID already seen on another component in this pass, gets a
                 // fresh GUID. After this pass the owners have distinct IDs.
                 if (string.IsNullOrEmpty(uid.Id) || !seen.Add(uid.Id))
@@ -624,7 +625,8 @@ namespace VallaNo.Runtime
             }
 
             var go = c.gameObject;
-            var uid = go.GetComponent<UniqueId>() ?? go.AddComponent<UniqueId>();
+            var uid = go.GetComponent<UniqueId>();
+            if (!uid) uid = go.AddComponent<UniqueId>();
             if (string.IsNullOrEmpty(uid.Id))
             {
                 uid.ForceId(Guid.NewGuid().ToString());
@@ -839,7 +841,7 @@ namespace VallaNo.Runtime
                 var uid = go.GetComponent<UniqueId>();
                 if (!uid || string.IsNullOrEmpty(uid.Id))
                 {
-                    uid = go.GetComponent<UniqueId>() ?? go.AddComponent<UniqueId>();
+                    if (!uid) uid = go.AddComponent<UniqueId>();
                     if (string.IsNullOrEmpty(uid.Id)) uid.ForceId(Guid.NewGuid().ToString());
                 }
 

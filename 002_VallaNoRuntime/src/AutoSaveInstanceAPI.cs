@@ -194,7 +194,8 @@ namespace VallaNo.Runtime
             // replacement of an id held by another object.
             if (!go) return;
 
-            var uid = go.GetComponent<UniqueId>() ?? go.AddComponent<UniqueId>();
+            var uid = go.GetComponent<UniqueId>();
+            if (!uid) uid = go.AddComponent<UniqueId>();
 
             // Always have a non-empty ID for runtime saves.
             if (string.IsNullOrEmpty(uid.Id))

@@ -155,7 +155,8 @@ namespace VallaNo.Runtime
 
                 if (go)
                 {
-                    var uid = go.GetComponent<UniqueId>() ?? go.AddComponent<UniqueId>();
+                    var uid = go.GetComponent<UniqueId>();
+                    if (!uid) uid = go.AddComponent<UniqueId>();
                     // ForceId keeps the saved guid instead of minting one, so parent links and
                     // profiles that name this guid still resolve.
                     uid.ForceId(o.objectGuid);
@@ -309,7 +310,8 @@ namespace VallaNo.Runtime
                     StripEmbeddedManagers(inst);
                     inst.name = string.IsNullOrEmpty(obj.name) ? prefab.name : obj.name;
 
-                    var uid = inst.GetComponent<UniqueId>() ?? inst.AddComponent<UniqueId>();
+                    var uid = inst.GetComponent<UniqueId>();
+                    if (!uid) uid = inst.AddComponent<UniqueId>();
                     uid.ForceId(obj.objectGuid); // IMPORTANT: do NOT mint a new id
 
                     return inst;
@@ -325,7 +327,8 @@ namespace VallaNo.Runtime
                         : "Recovered")
             );
 
-            var fallbackUid = go.GetComponent<UniqueId>() ?? go.AddComponent<UniqueId>();
+            var fallbackUid = go.GetComponent<UniqueId>();
+            if (!fallbackUid) fallbackUid = go.AddComponent<UniqueId>();
             fallbackUid.ForceId(obj.objectGuid);
             return go;
         }
@@ -971,7 +974,8 @@ namespace VallaNo.Runtime
 
             // create a stub with the GUID so children can reference it
             var stub = new GameObject(string.IsNullOrEmpty(nameHint) ? "(Recovered Parent)" : nameHint);
-            var uid = stub.GetComponent<UniqueId>() ?? stub.AddComponent<UniqueId>();
+            var uid = stub.GetComponent<UniqueId>();
+            if (!uid) uid = stub.AddComponent<UniqueId>();
             uid.ForceId(parentGuid);
             return stub;
         }
