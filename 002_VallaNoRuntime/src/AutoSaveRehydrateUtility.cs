@@ -500,6 +500,9 @@ namespace VallaNo.Runtime
                 return t != null ? ComponentTypePriority(t) : int.MaxValue;
             }).ToList();
 
+            // Components already matched to a save of this object, so two saves of one type never
+            // share a component.
+            var taken = new HashSet<Component>();
             foreach (var cs in triedSaves)
             {
                 var kv = cs.compKey.Split('|');
@@ -533,8 +536,10 @@ namespace VallaNo.Runtime
                     continue;
                 }
 
-                // Find existing on the bound object; else try Add; else skip loudly
-                var comp = go.GetComponent(compType);
+                // Find existing on the bound object (the one this guid's profile holds, else the
+                // first one not taken); else try Add; else skip loudly
+                var free = go.GetComponents<Component>().Where(c => c && compType.IsInstanceOfType(c) && !taken.Contains(c)).ToList();
+                var comp = _liveByGuid != null && _liveByGuid.TryGetValue(compGuid, out var own) && free.Contains(own) ? own : free.FirstOrDefault();
                 if (!comp)
                 {
                     // AddComponent cannot create an abstract type, so such entries are skipped
@@ -555,6 +560,7 @@ namespace VallaNo.Runtime
                         continue;
                     }
                 }
+                taken.Add(comp);
 
                 var entries = cs.reflectionData?.entries;
                 if (entries != null && entries.Count > 0)

@@ -96,6 +96,22 @@ namespace VallaNo.Tests
         }
 
         [Fact]
+        public void TwoComponentsOfOneTypeOnAnObjectKeepTheirOwnValues()
+        {
+            StartLevel();
+            var b = GameObject.Find("B");
+            var pair = new[] { b.AddComponent<Stats>(), b.AddComponent<Stats>() };
+            foreach (var s in pair) { Manager.RegisterComponent(s); Manager.SetFieldSaved(s, "hp"); }
+            pair[0].hp = 1; pair[1].hp = 2;
+            Manager.Save();
+            pair[0].hp = pair[1].hp = 0;
+
+            Manager.Load();
+            TestHost.Settle();
+            Assert.Equal(new[] { 1, 2 }, b.GetComponents<Stats>().Select(s => s.hp));
+        }
+
+        [Fact]
         public void LoadOfAProfileWithoutFileLeavesTheSceneAndCompletes()
         {
             var key = StartLevel();
