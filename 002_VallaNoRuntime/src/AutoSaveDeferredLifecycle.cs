@@ -60,7 +60,9 @@ namespace VallaNo.Runtime
 
         private static void EnsureScheduled()
         {
-            if (s_Scheduled)
+            // A runner destroyed with a flush pending took its coroutine with it, so a new one is
+            // scheduled.
+            if (s_Scheduled && s_Runner)
                 return;
             s_Scheduled = true;
             EnsureRunner();
