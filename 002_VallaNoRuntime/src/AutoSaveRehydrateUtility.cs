@@ -210,7 +210,7 @@ namespace VallaNo.Runtime
                     // Only objects bound during the first pass are processed here; entries skipped
                     // as destroyed or without a guid never enter s_GoByGuid, so they are neither
                     // reparented nor renamed.
-                    if (!s_GoByGuid.TryGetValue(o.objectGuid, out var go) || !go)
+                    if (string.IsNullOrEmpty(o.objectGuid) || !s_GoByGuid.TryGetValue(o.objectGuid, out var go) || !go)
                         continue;
 
                     if (!string.IsNullOrEmpty(o.parentGuid) &&
@@ -232,7 +232,7 @@ namespace VallaNo.Runtime
                 for (int i = 0; i < objs.Count; i++)
                 {
                     var o = objs[i];
-                    if (!s_GoByGuid.ContainsKey(o.objectGuid))
+                    if (string.IsNullOrEmpty(o.objectGuid) || !s_GoByGuid.ContainsKey(o.objectGuid))
                         continue;
 
                     RebuildSingleObject_WithMap(o, s_GoByGuid, liveComponents, profiles, destructiveOps);

@@ -112,6 +112,20 @@ namespace VallaNo.Tests
         }
 
         [Fact]
+        public void RehydrateSkipsAnObjectSavedWithoutAGuid()
+        {
+            var key = StartLevel();
+            StatsOfA.hp = 42;
+            Manager.Save();
+            Assert.True(CoreSaveSystem.TryLoadManagerBlob(key, Manager.ManagerGuid, out var blob));
+            blob.objects.Single(o => o.name == "B").objectGuid = null;
+            StatsOfA.hp = 1;
+
+            AutoSaveRehydrateUtility.RehydrateManagerObjects(blob, Manager.componentList, Manager.componentProfiles);
+            Assert.Equal(42, StatsOfA.hp);
+        }
+
+        [Fact]
         public void LoadOfAProfileWithoutFileLeavesTheSceneAndCompletes()
         {
             var key = StartLevel();
