@@ -1130,12 +1130,11 @@ namespace VallaNo.Runtime
         }
 
         /// <summary>
-        /// Throws when reflectionData, its entries, or an entry is null; callers must pass complete
-        /// saves.
+        /// A save with no reflectionData or entries, and null entries, count as not destroyed.
         /// </summary>
         private static bool ComponentWasDestroyed(ComponentSave cs)
         {
-            var e = cs.reflectionData.entries.FirstOrDefault(x => x.path == "__isDestroyed");
+            var e = cs.reflectionData?.entries?.FirstOrDefault(x => x != null && x.path == "__isDestroyed");
             return e != null && Convert.ToBoolean(ReflectionJsonUtility.JsonToValue(e.valueJson, e.type));
         }
 

@@ -112,13 +112,14 @@ namespace VallaNo.Tests
         }
 
         [Fact]
-        public void RehydrateSkipsAnObjectSavedWithoutAGuid()
+        public void RehydrateSkipsAnObjectWithoutAGuidOrComponentsWithoutReflectionDataAndRestoresTheRest()
         {
             var key = StartLevel();
             StatsOfA.hp = 42;
             Manager.Save();
             Assert.True(CoreSaveSystem.TryLoadManagerBlob(key, Manager.ManagerGuid, out var blob));
             blob.objects.Single(o => o.name == "B").objectGuid = null;
+            blob.objects.Single(o => o.name.StartsWith("World")).components.ForEach(cs => cs.reflectionData = null);
             StatsOfA.hp = 1;
 
             AutoSaveRehydrateUtility.RehydrateManagerObjects(blob, Manager.componentList, Manager.componentProfiles);
