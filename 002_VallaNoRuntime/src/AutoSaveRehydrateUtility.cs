@@ -839,13 +839,13 @@ namespace VallaNo.Runtime
                     }
                 }
 
-                // target can be null when no object resolves; GetComponent on it then throws.
+                // target is null when no object resolves; the component is then skipped.
                 var target = ResolveTargetGameObjectForGuid(compGuid, obj);
 
                 if (compType == typeof(Transform))
                     continue;
 
-                if (compType != null)
+                if (compType != null && target)
                 {
                     comp = target.GetComponent(compType);
                     if (comp == null)

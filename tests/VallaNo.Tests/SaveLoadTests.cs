@@ -127,6 +127,22 @@ namespace VallaNo.Tests
         }
 
         [Fact]
+        public void RebuildingAnObjectOutsideALoadSkipsWhatItCannotPlaceAndGoesOn()
+        {
+            var key = StartLevel();
+            var a = GameObject.Find("A");
+            a.AddComponent<Refs>();
+            Manager.RegisterAllComponentsOn(a);
+            Manager.Save();
+            Assert.True(CoreSaveSystem.TryLoadManagerBlob(key, Manager.ManagerGuid, out var blob));
+            var saved = blob.objects.Single(o => o.name == "A");
+            saved.components.Last().reflectionData.entries.Single(e => e.path == "__isDestroyed").valueJson = "true"; // Refs, saved after Stats
+
+            AutoSaveRehydrateUtility.RebuildSingleObject(saved, Manager.componentList, Manager.componentProfiles);
+            Assert.True(Manager.componentProfiles.Single(p => p.component is Refs).isRemoved);
+        }
+
+        [Fact]
         public void LoadOfAProfileWithoutFileLeavesTheSceneAndCompletes()
         {
             var key = StartLevel();
