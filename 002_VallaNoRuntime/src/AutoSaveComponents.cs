@@ -480,8 +480,10 @@ namespace VallaNo.Runtime
                 // The manager itself is never registered.
                 if (comp is AutoSaveComponents) return; // don't self-register the manager
                 RegisterComponent(comp);
-                // Every registered component gets the __isDestroyed toggle regardless of its type.
-                SetPropertySaved(comp, "__isDestroyed", true);
+                // Every registered component gets the __isDestroyed toggle; a Transform only when
+                // setTransformDestroyedToggle is set.
+                if (setTransformDestroyedToggle || !(comp is Transform))
+                    SetPropertySaved(comp, "__isDestroyed", true);
                 switch (comp)
                 {
                     case Transform:
