@@ -558,7 +558,7 @@ namespace VallaNo.Runtime
 
         private void StampAllIdsRuntime()
         {
-            var seen = new HashSet<string>(StringComparer.Ordinal);
+            var seen = new Dictionary<string, GameObject>(StringComparer.Ordinal);
             foreach (var c in componentList)
             {
                 if (!c) continue;
@@ -567,10 +567,12 @@ namespace VallaNo.Runtime
                 // Ensure UniqueId
                 var uid = go.GetComponent<UniqueId>();
                 if (!uid) uid = go.AddComponent<UniqueId>();
-                // A missing ID, or an ID already seen on another component in this pass, gets a
-                // fresh GUID. After this pass the owners have distinct IDs.
-                if (string.IsNullOrEmpty(uid.Id) || !seen.Add(uid.Id))
+                // A missing ID, or an ID already seen on another GameObject in this pass, gets a
+                // fresh GUID; components of one GameObject share its ID. After this pass the owners
+                // have distinct IDs.
+                if (string.IsNullOrEmpty(uid.Id) || (seen.TryGetValue(uid.Id, out var owner) && owner != go))
                     uid.ForceId(Guid.NewGuid().ToString());
+                seen[uid.Id] = go;
 
                 var prof = componentProfiles.Find(p => p != null && p.component == c);
                 if (prof != null) prof.ownerGuid = uid.Id;
