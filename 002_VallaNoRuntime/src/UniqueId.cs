@@ -140,6 +140,8 @@ namespace VallaNo.Runtime
                 Register(owner);
             }
 
+            // prefer's entry under its previous id is dropped, so that id no longer finds it.
+            Unregister(prefer);
             prefer._id = id;
             Register(prefer);
         }
