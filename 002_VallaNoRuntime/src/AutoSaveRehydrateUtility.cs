@@ -647,6 +647,7 @@ namespace VallaNo.Runtime
                 }
 
                 // Profile asks for a destroyed flag the save never wrote: drop that toggle
+                bool pruned = false;
                 if (destructiveOps)
                 {
                     string tGuid = transformSave.compKey.Split('|')[0];
@@ -665,6 +666,7 @@ namespace VallaNo.Runtime
 
                         if (!HasAnySavedToggles(tProfile))
                         {
+                            pruned = true;
                             tProfile.isRemoved = true;
                             tProfile.component = null;
                             liveComponents?.RemoveAll(c =>
@@ -678,10 +680,13 @@ namespace VallaNo.Runtime
                 }
 
                 ApplyReflectionWithGuidCheck(trans, transformSave);
-                // This rebinding clears isRemoved, so a profile tombstoned just above becomes
-                // active again.
-                BindProfileToOwner(compGuid, obj.objectGuid, trans);
-                AdoptTogglesIfEmpty(profiles.FirstOrDefault(x => x != null && x.guid == compGuid), trans, transformSave);
+                // This rebinding clears isRemoved, so a profile tombstoned just above is not
+                // rebound.
+                if (!pruned)
+                {
+                    BindProfileToOwner(compGuid, obj.objectGuid, trans);
+                    AdoptTogglesIfEmpty(profiles.FirstOrDefault(x => x != null && x.guid == compGuid), trans, transformSave);
+                }
             }
         }
 
