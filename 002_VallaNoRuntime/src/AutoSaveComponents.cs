@@ -480,8 +480,10 @@ namespace VallaNo.Runtime
                 // The manager itself is never registered.
                 if (comp is AutoSaveComponents) return; // don't self-register the manager
                 RegisterComponent(comp);
-                // Every registered component gets the __isDestroyed toggle regardless of its type.
-                SetPropertySaved(comp, "__isDestroyed", true);
+                // Every registered component gets the __isDestroyed toggle; a Transform only when
+                // setTransformDestroyedToggle is set.
+                if (setTransformDestroyedToggle || !(comp is Transform))
+                    SetPropertySaved(comp, "__isDestroyed", true);
                 switch (comp)
                 {
                     case Transform:
@@ -556,18 +558,21 @@ namespace VallaNo.Runtime
 
         private void StampAllIdsRuntime()
         {
-            var seen = new HashSet<string>(StringComparer.Ordinal);
+            var seen = new Dictionary<string, GameObject>(StringComparer.Ordinal);
             foreach (var c in componentList)
             {
                 if (!c) continue;
                 var go = c.gameObject;
 
                 // Ensure UniqueId
-                var uid = go.GetComponent<UniqueId>() ?? go.AddComponent<UniqueId>();
-                // A missing ID, or an ID already seen on another component in this pass, gets a
-                // fresh GUID. After this pass the owners have distinct IDs.
-                if (string.IsNullOrEmpty(uid.Id) || !seen.Add(uid.Id))
+                var uid = go.GetComponent<UniqueId>();
+                if (!uid) uid = go.AddComponent<UniqueId>();
+                // A missing ID, or an ID already seen on another GameObject in this pass, gets a
+                // fresh GUID; components of one GameObject share its ID. After this pass the owners
+                // have distinct IDs.
+                if (string.IsNullOrEmpty(uid.Id) || (seen.TryGetValue(uid.Id, out var owner) && owner != go))
                     uid.ForceId(Guid.NewGuid().ToString());
+                seen[uid.Id] = go;
 
                 var prof = componentProfiles.Find(p => p != null && p.component == c);
                 if (prof != null) prof.ownerGuid = uid.Id;
@@ -624,7 +629,8 @@ namespace VallaNo.Runtime
             }
 
             var go = c.gameObject;
-            var uid = go.GetComponent<UniqueId>() ?? go.AddComponent<UniqueId>();
+            var uid = go.GetComponent<UniqueId>();
+            if (!uid) uid = go.AddComponent<UniqueId>();
             if (string.IsNullOrEmpty(uid.Id))
             {
                 uid.ForceId(Guid.NewGuid().ToString());
@@ -839,7 +845,7 @@ namespace VallaNo.Runtime
                 var uid = go.GetComponent<UniqueId>();
                 if (!uid || string.IsNullOrEmpty(uid.Id))
                 {
-                    uid = go.GetComponent<UniqueId>() ?? go.AddComponent<UniqueId>();
+                    if (!uid) uid = go.AddComponent<UniqueId>();
                     if (string.IsNullOrEmpty(uid.Id)) uid.ForceId(Guid.NewGuid().ToString());
                 }
 

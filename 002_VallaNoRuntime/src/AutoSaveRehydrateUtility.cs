@@ -155,7 +155,8 @@ namespace VallaNo.Runtime
 
                 if (go)
                 {
-                    var uid = go.GetComponent<UniqueId>() ?? go.AddComponent<UniqueId>();
+                    var uid = go.GetComponent<UniqueId>();
+                    if (!uid) uid = go.AddComponent<UniqueId>();
                     // ForceId keeps the saved guid instead of minting one, so parent links and
                     // profiles that name this guid still resolve.
                     uid.ForceId(o.objectGuid);
@@ -209,7 +210,7 @@ namespace VallaNo.Runtime
                     // Only objects bound during the first pass are processed here; entries skipped
                     // as destroyed or without a guid never enter s_GoByGuid, so they are neither
                     // reparented nor renamed.
-                    if (!s_GoByGuid.TryGetValue(o.objectGuid, out var go) || !go)
+                    if (string.IsNullOrEmpty(o.objectGuid) || !s_GoByGuid.TryGetValue(o.objectGuid, out var go) || !go)
                         continue;
 
                     if (!string.IsNullOrEmpty(o.parentGuid) &&
@@ -231,7 +232,7 @@ namespace VallaNo.Runtime
                 for (int i = 0; i < objs.Count; i++)
                 {
                     var o = objs[i];
-                    if (!s_GoByGuid.ContainsKey(o.objectGuid))
+                    if (string.IsNullOrEmpty(o.objectGuid) || !s_GoByGuid.ContainsKey(o.objectGuid))
                         continue;
 
                     RebuildSingleObject_WithMap(o, s_GoByGuid, liveComponents, profiles, destructiveOps);
@@ -309,7 +310,8 @@ namespace VallaNo.Runtime
                     StripEmbeddedManagers(inst);
                     inst.name = string.IsNullOrEmpty(obj.name) ? prefab.name : obj.name;
 
-                    var uid = inst.GetComponent<UniqueId>() ?? inst.AddComponent<UniqueId>();
+                    var uid = inst.GetComponent<UniqueId>();
+                    if (!uid) uid = inst.AddComponent<UniqueId>();
                     uid.ForceId(obj.objectGuid); // IMPORTANT: do NOT mint a new id
 
                     return inst;
@@ -325,7 +327,8 @@ namespace VallaNo.Runtime
                         : "Recovered")
             );
 
-            var fallbackUid = go.GetComponent<UniqueId>() ?? go.AddComponent<UniqueId>();
+            var fallbackUid = go.GetComponent<UniqueId>();
+            if (!fallbackUid) fallbackUid = go.AddComponent<UniqueId>();
             fallbackUid.ForceId(obj.objectGuid);
             return go;
         }
@@ -497,6 +500,9 @@ namespace VallaNo.Runtime
                 return t != null ? ComponentTypePriority(t) : int.MaxValue;
             }).ToList();
 
+            // Components already matched to a save of this object, so two saves of one type never
+            // share a component.
+            var taken = new HashSet<Component>();
             foreach (var cs in triedSaves)
             {
                 var kv = cs.compKey.Split('|');
@@ -530,8 +536,10 @@ namespace VallaNo.Runtime
                     continue;
                 }
 
-                // Find existing on the bound object; else try Add; else skip loudly
-                var comp = go.GetComponent(compType);
+                // Find existing on the bound object (the one this guid's profile holds, else the
+                // first one not taken); else try Add; else skip loudly
+                var free = go.GetComponents<Component>().Where(c => c && compType.IsInstanceOfType(c) && !taken.Contains(c)).ToList();
+                var comp = _liveByGuid != null && _liveByGuid.TryGetValue(compGuid, out var own) && free.Contains(own) ? own : free.FirstOrDefault();
                 if (!comp)
                 {
                     // AddComponent cannot create an abstract type, so such entries are skipped
@@ -552,6 +560,7 @@ namespace VallaNo.Runtime
                         continue;
                     }
                 }
+                taken.Add(comp);
 
                 var entries = cs.reflectionData?.entries;
                 if (entries != null && entries.Count > 0)
@@ -638,6 +647,7 @@ namespace VallaNo.Runtime
                 }
 
                 // Profile asks for a destroyed flag the save never wrote: drop that toggle
+                bool pruned = false;
                 if (destructiveOps)
                 {
                     string tGuid = transformSave.compKey.Split('|')[0];
@@ -656,6 +666,7 @@ namespace VallaNo.Runtime
 
                         if (!HasAnySavedToggles(tProfile))
                         {
+                            pruned = true;
                             tProfile.isRemoved = true;
                             tProfile.component = null;
                             liveComponents?.RemoveAll(c =>
@@ -669,10 +680,13 @@ namespace VallaNo.Runtime
                 }
 
                 ApplyReflectionWithGuidCheck(trans, transformSave);
-                // This rebinding clears isRemoved, so a profile tombstoned just above becomes
-                // active again.
-                BindProfileToOwner(compGuid, obj.objectGuid, trans);
-                AdoptTogglesIfEmpty(profiles.FirstOrDefault(x => x != null && x.guid == compGuid), trans, transformSave);
+                // This rebinding clears isRemoved, so a profile tombstoned just above is not
+                // rebound.
+                if (!pruned)
+                {
+                    BindProfileToOwner(compGuid, obj.objectGuid, trans);
+                    AdoptTogglesIfEmpty(profiles.FirstOrDefault(x => x != null && x.guid == compGuid), trans, transformSave);
+                }
             }
         }
 
@@ -830,13 +844,13 @@ namespace VallaNo.Runtime
                     }
                 }
 
-                // target can be null when no object resolves; GetComponent on it then throws.
+                // target is null when no object resolves; the component is then skipped.
                 var target = ResolveTargetGameObjectForGuid(compGuid, obj);
 
                 if (compType == typeof(Transform))
                     continue;
 
-                if (compType != null)
+                if (compType != null && target)
                 {
                     comp = target.GetComponent(compType);
                     if (comp == null)
@@ -971,7 +985,8 @@ namespace VallaNo.Runtime
 
             // create a stub with the GUID so children can reference it
             var stub = new GameObject(string.IsNullOrEmpty(nameHint) ? "(Recovered Parent)" : nameHint);
-            var uid = stub.GetComponent<UniqueId>() ?? stub.AddComponent<UniqueId>();
+            var uid = stub.GetComponent<UniqueId>();
+            if (!uid) uid = stub.AddComponent<UniqueId>();
             uid.ForceId(parentGuid);
             return stub;
         }
@@ -1120,12 +1135,11 @@ namespace VallaNo.Runtime
         }
 
         /// <summary>
-        /// Throws when reflectionData, its entries, or an entry is null; callers must pass complete
-        /// saves.
+        /// A save with no reflectionData or entries, and null entries, count as not destroyed.
         /// </summary>
         private static bool ComponentWasDestroyed(ComponentSave cs)
         {
-            var e = cs.reflectionData.entries.FirstOrDefault(x => x.path == "__isDestroyed");
+            var e = cs.reflectionData?.entries?.FirstOrDefault(x => x != null && x.path == "__isDestroyed");
             return e != null && Convert.ToBoolean(ReflectionJsonUtility.JsonToValue(e.valueJson, e.type));
         }
 

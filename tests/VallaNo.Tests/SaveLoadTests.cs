@@ -97,6 +97,53 @@ namespace VallaNo.Tests
         }
 
         [Fact]
+        public void TwoComponentsOfOneTypeOnAnObjectKeepTheirOwnValues()
+        {
+            StartLevel();
+            var b = GameObject.Find("B");
+            var pair = new[] { b.AddComponent<Stats>(), b.AddComponent<Stats>() };
+            foreach (var s in pair) { Manager.RegisterComponent(s); Manager.SetFieldSaved(s, "hp"); }
+            pair[0].hp = 1; pair[1].hp = 2;
+            Manager.Save();
+            pair[0].hp = pair[1].hp = 0;
+
+            Manager.Load();
+            TestHost.Settle();
+            Assert.Equal(new[] { 1, 2 }, b.GetComponents<Stats>().Select(s => s.hp));
+        }
+
+        [Fact]
+        public void RehydrateSkipsAnObjectWithoutAGuidOrComponentsWithoutReflectionDataAndRestoresTheRest()
+        {
+            var key = StartLevel();
+            StatsOfA.hp = 42;
+            Manager.Save();
+            Assert.True(CoreSaveSystem.TryLoadManagerBlob(key, Manager.ManagerGuid, out var blob));
+            blob.objects.Single(o => o.name == "B").objectGuid = null;
+            blob.objects.Single(o => o.name.StartsWith("World")).components.ForEach(cs => cs.reflectionData = null);
+            StatsOfA.hp = 1;
+
+            AutoSaveRehydrateUtility.RehydrateManagerObjects(blob, Manager.componentList, Manager.componentProfiles);
+            Assert.Equal(42, StatsOfA.hp);
+        }
+
+        [Fact]
+        public void RebuildingAnObjectOutsideALoadSkipsWhatItCannotPlaceAndGoesOn()
+        {
+            var key = StartLevel();
+            var a = GameObject.Find("A");
+            a.AddComponent<Refs>();
+            Manager.RegisterAllComponentsOn(a);
+            Manager.Save();
+            Assert.True(CoreSaveSystem.TryLoadManagerBlob(key, Manager.ManagerGuid, out var blob));
+            var saved = blob.objects.Single(o => o.name == "A");
+            saved.components.Last().reflectionData.entries.Single(e => e.path == "__isDestroyed").valueJson = "true"; // Refs, saved after Stats
+
+            AutoSaveRehydrateUtility.RebuildSingleObject(saved, Manager.componentList, Manager.componentProfiles);
+            Assert.True(Manager.componentProfiles.Single(p => p.component is Refs).isRemoved);
+        }
+
+        [Fact]
         public void LoadOfAProfileWithoutFileLeavesTheSceneAndCompletes()
         {
             var key = StartLevel();
