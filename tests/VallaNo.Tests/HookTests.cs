@@ -188,6 +188,8 @@ namespace VallaNo.Tests
         {
             StartLevel();
             Assert.IsType<TypeHook_Color>(AutoSaveHookRegistry.TypeHooks.Get(typeof(Color)));
+            var ints = AutoSaveHookRegistry.TypeHooks.Get(typeof(int));
+            Assert.Equal(42, ints.Deserialize(ints.Serialize(42), typeof(int)));
             var hook = new LabelHook("A:");
             AutoSaveHookRegistry.RegisterTypeHook(hook);
             try

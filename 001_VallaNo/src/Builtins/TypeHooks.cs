@@ -60,13 +60,15 @@ namespace VallaNo.Builtins
 
         public string Serialize(object value)
         {
-            return value == null ? "{}" : UnityEngine.JsonUtility.ToJson(value);
+            // JsonUtility writes no bare number, so the integer is written as its own text.
+            return value == null ? "{}" : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         public object Deserialize(string json, Type tt)
         {
-            // Empty or null JSON gives null rather than a default value.
-            return string.IsNullOrEmpty(json) ? null : UnityEngine.JsonUtility.FromJson(json, tt);
+            // Empty or null JSON gives null rather than a default value; the "{}" of a null value
+            // still goes to JsonUtility.
+            return string.IsNullOrEmpty(json) ? null : int.TryParse(json, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int i) ? i : UnityEngine.JsonUtility.FromJson(json, tt);
         }
 
         public IEnumerable<string> ExtraUsings => Array.Empty<string>();
