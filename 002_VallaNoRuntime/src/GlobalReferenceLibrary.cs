@@ -121,8 +121,8 @@ namespace VallaNo.Runtime
             // If a plain guid was requested but the library stores composite keys "guid|fileId", match the single entry for that guid.
             if (key.Contains("|") == false && _guid2Obj != null)
             {
-                // try finding uniquely matching prefix
-                var matches = _guid2Obj.Where(kv => kv.Key.StartsWith(key, StringComparison.Ordinal)).Select(kv => kv.Value).ToList();
+                // try finding uniquely matching prefix: the guid followed by its bar
+                var matches = _guid2Obj.Where(kv => kv.Key.StartsWith(key + "|", StringComparison.Ordinal)).Select(kv => kv.Value).ToList();
                 // Any other count gives null: zero prefix matches, or more than one, since an
                 // ambiguous guid is never guessed.
                 if (matches.Count == 1) return matches[0];

@@ -35,6 +35,7 @@ namespace VallaNo.Tests
         [Theory]
         [InlineData("sword", "Sword")]
         [InlineData("gem", null)]
+        [InlineData("swo", null)]
         [InlineData("shield", "Shield")]
         public void LibraryFindsEntriesByExactKeyOrByTheirOnlyComposite(string key, string expected)
         {
