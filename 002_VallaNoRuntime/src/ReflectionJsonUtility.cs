@@ -322,7 +322,7 @@ namespace VallaNo.Runtime
             }
             // An enum is written as its number, which JsonToValue reads back.
             if (t.IsEnum) return ((Enum)value).ToString("D");
-            if (t.IsPrimitive || t == typeof(string))
+            if (t.IsPrimitive || t == typeof(string) || t == typeof(decimal))
             {
                 if (t == typeof(string))
                 {

@@ -18,6 +18,7 @@ namespace VallaNo.Tests
         public List<int> items = new List<int>();
         public GameObject target;
         public Mood mood;
+        public decimal price;
         public Dictionary<string, int> scores = new Dictionary<string, int>();
         public Dictionary<int, string> byId = new Dictionary<int, string>();
     }
@@ -40,7 +41,7 @@ namespace VallaNo.Tests
             mgr.RegisterAllComponentsOn(root);
             mgr.RegisterAllComponentsOn(a);
             mgr.RegisterAllComponentsOn(b);
-            foreach (var f in new[] { "hp", "title", "spot", "items", "target", "mood", "scores", "byId" }) mgr.SetFieldSaved(stats, f);
+            foreach (var f in new[] { "hp", "title", "spot", "items", "target", "mood", "price", "scores", "byId" }) mgr.SetFieldSaved(stats, f);
         });
 
         internal static string StartLevel()
@@ -61,7 +62,7 @@ namespace VallaNo.Tests
             stats.byId[7] = "old";
             Manager.Save(); // the member paths of Stats are known from here on: byId[7], and no key of scores
             stats.hp = 42; stats.title = "say \"hi\" \\ bye"; stats.spot = new Vector3(1, 2, 3);
-            stats.items = new List<int> { 4, 5 }; stats.target = GameObject.Find("B"); stats.mood = Mood.Angry;
+            stats.items = new List<int> { 4, 5 }; stats.target = GameObject.Find("B"); stats.mood = Mood.Angry; stats.price = 2.5m;
             stats.scores = new Dictionary<string, int> { ["ann"] = 3, ["bob"] = 4 };
             stats.byId = new Dictionary<int, string> { [7] = "seven", [8] = "eight" };
             GameObject.Find("B").transform.position = new Vector3(7, 8, 9);
@@ -70,7 +71,7 @@ namespace VallaNo.Tests
             var file = ProfilePaths.File(key, ".json");
             Assert.Contains(Manager.ManagerGuid, File.ReadAllText(file));
 
-            stats.hp = 1; stats.title = "x"; stats.spot = Vector3.zero; stats.items = new List<int>(); stats.target = null; stats.mood = Mood.Calm;
+            stats.hp = 1; stats.title = "x"; stats.spot = Vector3.zero; stats.items = new List<int>(); stats.target = null; stats.mood = Mood.Calm; stats.price = 0m;
             stats.scores = new Dictionary<string, int>(); stats.byId = new Dictionary<int, string>();
             Object.Destroy(GameObject.Find("B"));
             var extra = new GameObject("Extra");
@@ -86,6 +87,7 @@ namespace VallaNo.Tests
             Assert.Equal(new Vector3(1, 2, 3), stats.spot);
             Assert.Equal(new[] { 4, 5 }, stats.items);
             Assert.Equal(Mood.Angry, stats.mood);
+            Assert.Equal(2.5m, stats.price);
             Assert.Equal(new Dictionary<string, int> { ["ann"] = 3, ["bob"] = 4 }, stats.scores);
             Assert.Equal(new Dictionary<int, string> { [7] = "seven", [8] = "eight" }, stats.byId);
             var b = GameObject.Find("B");
