@@ -128,9 +128,11 @@ namespace VallaNo.Runtime
             var t = v.GetType();
             if (t == typeof(string)) return "\"" + ((string)v).Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
             if (t == typeof(bool)) return (bool)v ? "true" : "false";
-            if (t.IsPrimitive) return Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture);
-            // JsonUtility only handles serializable objects and structs. Other types, including
-            // enums, produce JSON that may not round-trip.
+            // An enum is written as its number, as ReflectionJsonUtility.JsonToValue reads it.
+            if (t.IsEnum) return ((Enum)v).ToString("D");
+            if (t.IsPrimitive || t == typeof(decimal)) return Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture);
+            // JsonUtility only handles serializable objects and structs. Other types produce JSON
+            // that may not round-trip.
             return JsonUtility.ToJson(v);
         }
     }

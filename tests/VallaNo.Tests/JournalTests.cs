@@ -9,6 +9,7 @@ namespace VallaNo.Tests
     public class Health : MonoBehaviour
     {
         public int hp = 10;
+        public Mood mood;
     }
 
     public class JournalTests
@@ -45,17 +46,19 @@ namespace VallaNo.Tests
             DeltaJournal.Init(key);
             var a = GameObject.Find("A").GetComponent<Health>();
             DeltaJournal.Set(Manager, a, "hp", 99);
+            DeltaJournal.Set(Manager, a, "mood", Mood.Angry);
 
             var sidecar = Path.Combine(Application.persistentDataPath, key + ".journal.json");
             Assert.Contains("\"valueJson\":\"99\"", File.ReadAllText(sidecar));
             DeltaJournal.Init(key);
-            Assert.Single(DeltaJournal.Capture());
+            Assert.Equal(2, DeltaJournal.Capture().Count);
 
             Manager.Save();
-            a.hp = 1;
+            a.hp = 1; a.mood = Mood.Calm;
             Manager.Load();
             TestHost.Settle();
             Assert.Equal(99, a.hp);
+            Assert.Equal(Mood.Angry, a.mood);
         }
 
         [Fact]
