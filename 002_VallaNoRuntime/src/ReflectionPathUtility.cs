@@ -398,7 +398,7 @@ namespace VallaNo.Runtime
                 }
                 // -- End custom surrogates
 
-                System.Reflection.FieldInfo fi = t.GetField(seg.Name, Flags);
+                System.Reflection.FieldInfo fi = FindField(t, seg.Name);
                 if (fi != null)
                 {
                     root = fi.GetValue(root);
@@ -529,7 +529,7 @@ namespace VallaNo.Runtime
                 if (parentObj != null && parentObj.GetType().IsValueType)
                 {
                     var parentType = parentObj.GetType();
-                    var fi = parentType.GetField(lastSegPre.Name, Flags);
+                    var fi = FindField(parentType, lastSegPre.Name);
                     if (fi != null)
                     {
                         fi.SetValue(parentObj, ConvertForType(value, fi.FieldType));
@@ -577,7 +577,7 @@ namespace VallaNo.Runtime
                     var t = parent?.GetType();
                     if (t == null) return false;
     
-                    var fi = t.GetField(seg.Name, Flags);
+                    var fi = FindField(t, seg.Name);
                     if (fi != null)
                     {
                         parent = fi.GetValue(parent);
@@ -716,7 +716,7 @@ namespace VallaNo.Runtime
                     pi2.SetValue(parent, ConvertForType(payload, pi2.PropertyType));
                     return true;
                 }
-                var fi2 = refType.GetField(last.Name, Flags);
+                var fi2 = FindField(refType, last.Name);
                 if (fi2 != null)
                 {
                     fi2.SetValue(parent, ConvertForType(value, fi2.FieldType));
@@ -1087,6 +1087,14 @@ namespace VallaNo.Runtime
                 return false;
             }
         }
+
+        /// <summary>
+        /// The field a path segment names: its own, else, when no property has that name, the
+        /// "m_" field Recurse records under it, e.g. m_Speed for "speed".
+        /// </summary>
+        private static FieldInfo FindField(Type t, string name)
+            => t.GetField(name, Flags) ?? (t.GetProperty(name, Flags) != null ? null
+                : t.GetFields(Flags).FirstOrDefault(f => f.Name.StartsWith("m_") && ConvertInternalNameToPropertyName(f.Name) == name));
 
         /// <summary>The segment's key as the dictionary's key type, e.g. "7" as an int for a Dictionary&lt;int, string&gt;.</summary>
         private static object DictKey(IDictionary dict, PathSegment seg)

@@ -42,6 +42,7 @@ namespace VallaNo.Tests
             Assert.True(ReflectionPathUtility.SetValueByPath(gear, "level", "12"));
             Assert.True(ReflectionPathUtility.SetValueByPath(gear, "scores[bob]", 3));
             Assert.True(ReflectionPathUtility.SetValueByPath(gear, "rows[2][0]", 5));
+            Assert.True(ReflectionPathUtility.SetValueByPath(gear, "speed", 4f));
 
             Assert.Equal(new Vector3(0f, 2.5f, 0f), gear.offset);
             Assert.Equal(new Vector2(7f, 2f), gear.points[1]);
@@ -49,6 +50,8 @@ namespace VallaNo.Tests
             Assert.Equal(12, ReflectionPathUtility.GetValueByPath(gear, "level"));
             Assert.Equal(3, ReflectionPathUtility.GetValueByPath(gear, "scores[bob]"));
             Assert.Equal(5, ReflectionPathUtility.GetValueByPath(gear, "rows[2][0]"));
+            Assert.Equal(4f, gear.Speed);
+            Assert.Equal(4f, ReflectionPathUtility.GetValueByPath(gear, "speed"));
         }
 
         [Fact]
