@@ -532,7 +532,9 @@ namespace VallaNo.Runtime
                     var fi = FindField(parentType, lastSegPre.Name);
                     if (fi != null)
                     {
-                        fi.SetValue(parentObj, ConvertForType(value, fi.FieldType));
+                        // A value that can't be converted fails the call, as in the try below.
+                        try { fi.SetValue(parentObj, ConvertForType(value, fi.FieldType)); }
+                        catch (Exception ex) { ASLog.Warn("SetValueByPath error at '" + path + "': " + ex.Message); return false; }
                         // Recursion ends because parentPath is one segment shorter; nested structs
                         // are written back one level per call.
                         return SetValueByPath(root, parentPath, parentObj);
@@ -540,7 +542,8 @@ namespace VallaNo.Runtime
                     var pi = parentType.GetProperty(lastSegPre.Name, Flags);
                     if (pi != null && pi.CanWrite)
                     {
-                        pi.SetValue(parentObj, ConvertForType(value, pi.PropertyType));
+                        try { pi.SetValue(parentObj, ConvertForType(value, pi.PropertyType)); }
+                        catch (Exception ex) { ASLog.Warn("SetValueByPath error at '" + path + "': " + ex.Message); return false; }
                         return SetValueByPath(root, parentPath, parentObj);
                     }
                 }
