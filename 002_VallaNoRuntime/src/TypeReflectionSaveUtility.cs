@@ -103,9 +103,14 @@ namespace VallaNo.Runtime
                 foreach (var path in map.Keys)
                 {
                     // A path is kept only if its last member resolves through public instance
-                    // members and is writable.
-                    if (IsMemberSaveable(sample.GetType(), path))
-                        typeInfo.DeepPaths.Add(path);
+                    // members and is writable. A name that hides an inherited member makes the
+                    // lookup ambiguous; that path alone is skipped.
+                    try
+                    {
+                        if (IsMemberSaveable(sample.GetType(), path))
+                            typeInfo.DeepPaths.Add(path);
+                    }
+                    catch (AmbiguousMatchException) { }
                 }
             }
             catch { /* keep whatever DeepPaths were collected on any error */ }
