@@ -551,7 +551,14 @@ namespace VallaNo.Runtime
             foreach (var r in roots)
             {
                 var fs = new FixedString128Bytes();
-                fs.Append(r);
+                // A root longer than the fixed string's capacity can't be held whole, so the
+                // whole set goes through Managed, as CountMatches does.
+                try { fs.Append(r); }
+                catch
+                {
+                    nativeRoots.Dispose(); redundant.Dispose();
+                    return Managed(roots);
+                }
                 nativeRoots[idx++] = fs;
             }
 
