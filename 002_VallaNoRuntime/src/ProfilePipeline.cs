@@ -376,7 +376,7 @@ namespace VallaNo.Runtime
         {
             void TryMove(string from, string to)
             {
-                try { if (File.Exists(from) && !File.Exists(to)) File.Move(from, to); }
+                try { if (File.Exists(from)) { if (File.Exists(to)) File.Delete(to); File.Move(from, to); } }
                 catch { }
             }
             // Both names are sanitized before comparing. A rename that differs only in letter case
@@ -396,6 +396,8 @@ namespace VallaNo.Runtime
             // If the sanitized name is already taken, the new key gets a numeric suffix. For
             // example, with "Slot" already present, "Slot" becomes "Slot 1".
             string finalKey = GenerateUniqueKey(newDesiredName);
+            // A deleted profile's name can be taken again, so its tombstone is cleared as Create does.
+            ProfileTombstoneStore.UnmarkDead(finalKey, writeThrough: true);
             if (moveStorage)
             {
                 try
@@ -413,15 +415,15 @@ namespace VallaNo.Runtime
                             string dst = Path.Combine(newDir, rel);
                             string parent = Path.GetDirectoryName(dst);
                             if (!string.IsNullOrEmpty(parent)) Directory.CreateDirectory(parent);
-                            // A file that already exists at the destination is left in the old
-                            // folder. RobustDeleteDirectory then deletes the old folder together
-                            // with that file.
-                            if (!File.Exists(dst)) File.Move(f, dst);
+                            // A file already at the destination, left by an earlier failed delete of
+                            // that key, is replaced by the profile's own file.
+                            if (File.Exists(dst)) File.Delete(dst);
+                            File.Move(f, dst);
                         }
                         RobustDeleteDirectory(oldDir);
                     }
                     // Files named after the old key are renamed after they move into the new
-                    // folder. Each TryMove leaves any existing target file untouched.
+                    // folder. Each TryMove replaces a target file left by an earlier failed delete.
                     TryMove(Path.Combine(newDir, oldKey + ".json"), Path.Combine(newDir, finalKey + ".json"));
                     TryMove(Path.Combine(newDir, oldKey + ".bin"), Path.Combine(newDir, finalKey + ".bin"));
                     TryMove(Path.Combine(newDir, oldKey + ".key"), Path.Combine(newDir, finalKey + ".key"));

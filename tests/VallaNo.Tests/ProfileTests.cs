@@ -34,6 +34,17 @@ namespace VallaNo.Tests
             Assert.False(Directory.Exists(ProfilePaths.Dir("Mage")));
             Assert.Contains("Mage", File.ReadAllText(Path.Combine(ProfilePaths.Root, "ProfileTombstones.json")));
             Assert.True(changes > 0);
+
+            // Renamed to the deleted name, whose folder a failed delete left behind, the profile takes it over.
+            Directory.CreateDirectory(ProfilePaths.Dir("Mage"));
+            File.WriteAllText(ProfilePaths.File("Mage", ".json"), "{}");
+            File.WriteAllText(Path.Combine(ProfilePaths.Dir("Mage"), a + ".json"), "{}");
+            var save = File.ReadAllText(ProfilePaths.File(a, ".json"));
+            Assert.True(ProfilePipeline.Rename(a, "Mage"));
+            Assert.Equal(save, File.ReadAllText(ProfilePaths.File("Mage", ".json")));
+            TestHost.Reset(Application.persistentDataPath);
+            TestHost.Boot();
+            Assert.Contains("Mage", ProfileStorage.All);
         }
 
         [Fact]
