@@ -180,9 +180,8 @@ namespace VallaNo.Runtime
                             string name = Path.GetFileName(d);
 
                             // ProfileShots is kept unless deleteProfileShots is set. Every other
-                            // folder under Root is deleted, including the "Default" folder.
-                            // EnsureStorageStub ran before this loop, so "Default" has no stub
-                            // afterwards until something calls EnsureStorageStub again.
+                            // folder under Root is deleted, including the "Default" folder, whose
+                            // stub is written again after this loop.
                             if (!deleteProfileShots &&
                                 string.Equals(name, "ProfileShots", StringComparison.OrdinalIgnoreCase))
                                 continue;
@@ -195,6 +194,7 @@ namespace VallaNo.Runtime
                 {
                     ASLog.Warn("[ProfilePipeline] ResetAllProfilesToDefault storage delete failed: " + e.Message);
                 }
+                EnsureStorageStub("Default");
                 try
                 {
                     string pdp = Application.persistentDataPath;
@@ -390,6 +390,7 @@ namespace VallaNo.Runtime
             if (string.Equals(oldKey, newDesiredName, StringComparison.OrdinalIgnoreCase))
                 return true;
 
+            EnsureBootstrapped();
             Asset.Validate();
             if (Asset.Find(oldKey) == null) return false;
 
@@ -955,9 +956,8 @@ namespace VallaNo.Runtime
                 if (string.IsNullOrEmpty(Asset.selectedProfile) || Asset.Find(Asset.selectedProfile) == null)
                 {
                     string pick = PickFallbackKeyExcluding(null);
-                    // The second call can return the same key again, which leaves a tombstoned
-                    // pick in place.
-                    if (ProfileTombstoneStore.IsDead(pick)) pick = PickFallbackKeyExcluding(null);
+                    // A tombstoned pick is excluded from the second call.
+                    if (ProfileTombstoneStore.IsDead(pick)) pick = PickFallbackKeyExcluding(pick);
 
                     if (Asset.Find(pick) == null)
                     {
