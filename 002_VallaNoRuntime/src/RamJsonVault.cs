@@ -339,6 +339,8 @@ public sealed class RamJsonVault : IDisposable
             if (_map.TryGetValue(toKey, out Entry existing))
             {
                 if (!overwrite) return false;
+                // A key moved onto itself stays as it is.
+                if (existing == fromEntry) return true;
                 RemoveInternal_NoLock(toKey, existing);
             }
 

@@ -21,6 +21,9 @@ namespace VallaNo.Tests
             Assert.False(vault.ContainsKey("a"));
             Assert.True(vault.TryGetJson("b", out json));
             Assert.Equal("{\"name\":\"Ænne\"}", json);
+            Assert.True(vault.TryMoveKey("b", "b"));
+            Assert.True(vault.TryGetJson("b", out json));
+            Assert.Equal("{\"name\":\"Ænne\"}", json);
 
             vault.SetJson("c", "{}");
             Assert.False(vault.TryMoveKey("b", "c", overwrite: false));
