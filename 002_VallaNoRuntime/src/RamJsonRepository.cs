@@ -62,8 +62,10 @@ public sealed class RamJsonRepository
         if (!_bindings.TryGetValue(key, out var path)) return false;
 
         // If the vault evicted the entry under its size cap, nothing is written and the key stays
-        // dirty.
-        if (!_vault.TryGetBytes(key, out var seg))
+        // dirty. The bytes are copied under the vault's lock, since its pooled buffer can be
+        // reused as soon as another thread sets or evicts the key.
+        byte[] bytes = null;
+        if (!_vault.WithBytes(key, b => bytes = b.ToArray()))
             return false;
 
         if (createDirs)
@@ -75,7 +77,7 @@ public sealed class RamJsonRepository
 
         // Write raw UTF-8 bytes
         using (var fs = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024))
-            fs.Write(seg.Array, seg.Offset, seg.Count);
+            fs.Write(bytes, 0, bytes.Length);
 
         _dirty.Remove(key);
         return true;

@@ -1,4 +1,6 @@
+using System.Buffers;
 using System.IO;
+using System.Threading;
 using UnityEngine;
 using Xunit;
 
@@ -85,6 +87,24 @@ namespace VallaNo.Tests
             Assert.False(repo.TrySave("hero"));
             Assert.True(repo.TryGetJson("hero", out var json));
             Assert.Equal("{\"hp\":3}", json);
+        }
+
+        [Fact]
+        public void SaveWritesTheKeysBytesWhileAnotherThreadSetsKeys()
+        {
+            var file = Path.Combine(TestHost.Reset(), "hero.json");
+            var vault = new RamJsonVault(pool: ArrayPool<byte>.Create());
+            var repo = new RamJsonRepository(vault);
+            repo.Bind("hero", file, loadIfMissing: false);
+            bool stop = false;
+            var other = new Thread(() => { while (!Volatile.Read(ref stop)) { vault.SetJson("hero", "{\"hp\":1}"); vault.SetJson("foe", "{\"hp\":2}"); } });
+            other.Start();
+            try
+            {
+                for (int i = 0; i < 300; i++)
+                    if (repo.TrySave("hero")) Assert.Equal("{\"hp\":1}", File.ReadAllText(file));
+            }
+            finally { Volatile.Write(ref stop, true); other.Join(); }
         }
     }
 }
