@@ -444,9 +444,10 @@ namespace VallaNo.Runtime
                 }
                 catch (Exception ex)
                 {
-                    // A failed read or unprotect is only logged, and then a new DEK replaces the
-                    // file, so the previous key is lost.
+                    // A failed read or unprotect fails closed: the file is kept, since a new DEK
+                    // would replace the key that older blobs need.
                     ASLog.Warn("Failed to read or unprotect existing DEK file: " + ex.Message);
+                    throw;
                 }
             }
 

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Reflection;
 using System.Text;
 using VallaNo.Runtime;
 using Xunit;
@@ -54,6 +56,30 @@ namespace VallaNo.Tests
 
             EncryptedSave.ClearDek();
             Assert.False(EncryptedSave.HasDek());
+        }
+
+        sealed class UnreadableKeyProtector : IKeyProtector
+        {
+            public byte[] Protect(byte[] key) => (byte[])key.Clone();
+            public byte[] Unprotect(byte[] key) => throw new IOException("not now");
+        }
+
+        [Fact]
+        public void StoredKeyIsKeptWhenItCannotBeReadForABlobWithoutEncDek()
+        {
+            TestHost.Start();
+            EncryptedSave.RotateDek();
+            string dekFile = Path.Combine(UnityEngine.Application.persistentDataPath, "user.dat");
+            string stored = File.ReadAllText(dekFile);
+            string blob = EncryptedSave.EncryptToJsonBlob(Json);
+            blob = blob.Substring(0, blob.IndexOf(",\"encDek\"", StringComparison.Ordinal)) + "}";
+
+            var field = typeof(EncryptedSave).GetField("_protector", BindingFlags.NonPublic | BindingFlags.Static);
+            var protector = field.GetValue(null);
+            EncryptedSave.ConfigureProtector(new UnreadableKeyProtector());
+            try { Assert.False(EncryptedSave.TryDecryptFromJsonBlob(blob, out _)); }
+            finally { field.SetValue(null, protector); }
+            Assert.Equal(stored, File.ReadAllText(dekFile));
         }
     }
 }
