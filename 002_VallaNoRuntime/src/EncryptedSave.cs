@@ -318,6 +318,7 @@ namespace VallaNo.Runtime
                     else
                     {
                         // Legacy v1 path: we may still rely on a pre-existing DEK file.
+                        if (!HasDek()) return false;
                         dek = GetOrCreateDek();
                     }
 
