@@ -18,15 +18,15 @@ namespace VallaNo.Runtime
         /// </summary>
         public static SteamConfig Instance
         {
-            // Resources.Load looks only at the root of a Resources folder, so an asset stored in a
-            // subfolder under Resources is not found by this name.
+            // Resources.Load takes the path below the Resources folder, so the asset saved at
+            // SettingsPath is loaded as "VallaNo/SteamConfig".
             get
             {
                 // Check if the instance has not been set.
                 if (s_Instance == null)
                 {
                     // Attempt to load the asset from the default Resources location
-                    s_Instance = Resources.Load<SteamConfig>("SteamConfig");
+                    s_Instance = Resources.Load<SteamConfig>("VallaNo/SteamConfig");
                 }
 
                 // If the asset still doesn't exist, create a temporary instance.

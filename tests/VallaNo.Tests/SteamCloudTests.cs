@@ -44,6 +44,16 @@ namespace VallaNo.Tests
             Assert.True(SteamCloudUtility.TestRoundtripWrite());
         }
 
+        [Fact]
+        public void SteamConfigIsReadFromItsAssetUnderResources()
+        {
+            TestHost.Reset();
+            var asset = ScriptableObject.CreateInstance<SteamConfig>();
+            asset.enableSteamFeatures = true;
+            Engine.RegisterResource("VallaNo/SteamConfig", asset);
+            Assert.True(SteamConfig.Instance.UseSteamFeatures);
+        }
+
         [Theory]
         [InlineData(SaveStorageTarget.SteamCloud, true)]
         [InlineData(SaveStorageTarget.LocalDisk, false)]
