@@ -127,8 +127,8 @@ namespace VallaNo.Runtime
             {
                 if (DynamicSteamRemoteStorage.Available)
                 {
-                    bool appEnabled = SafeBoolCall(() => DynamicSteamRemoteStorage.IsCloudEnabledForApp());
-                    bool accountEnabled = SafeBoolCall(() => DynamicSteamRemoteStorage.IsCloudEnabledForAccount());
+                    bool appEnabled = DynamicSteamRemoteStorage.IsCloudEnabledForApp();
+                    bool accountEnabled = DynamicSteamRemoteStorage.IsCloudEnabledForAccount();
 
                     // If wrapper responds, use its opinion only (prevents blind "true" positives).
                     return appEnabled && accountEnabled;
@@ -545,16 +545,16 @@ namespace VallaNo.Runtime
                 // Preferred: wrapper
                 if (DynamicSteamRemoteStorage.Available)
                 {
-                    bool exists = SafeBoolCall(() => DynamicSteamRemoteStorage.FileExists(filename));
+                    bool exists = DynamicSteamRemoteStorage.FileExists(filename);
                     if (!exists)
                     {
                         ASLog.Log($"[SteamCloud] File '{filename}' not found (dynamic).");
                         return null;
                     }
 
-                    int size = SafeIntCall(() => DynamicSteamRemoteStorage.GetFileSize(filename));
-                    // A size of zero, or a failed size call that returns 0, gives an empty array
-                    // instead of null.
+                    int size = DynamicSteamRemoteStorage.GetFileSize(filename);
+                    // A size of zero gives an empty array instead of null; a failed size call
+                    // throws into the catch below and falls back to reflection.
                     if (size <= 0)
                         return new byte[0];
 
@@ -676,7 +676,7 @@ namespace VallaNo.Runtime
                 {
                     // The wrapper's answer is final whenever it is available; reflection runs only
                     // when the wrapper check throws.
-                    return SafeBoolCall(() => DynamicSteamRemoteStorage.FileExists(filename));
+                    return DynamicSteamRemoteStorage.FileExists(filename);
                 }
             }
             catch (Exception ex)
@@ -708,9 +708,9 @@ namespace VallaNo.Runtime
                 {
                     // Deleting a missing file counts as success, so repeated deletes stay
                     // harmless.
-                    if (!SafeBoolCall(() => DynamicSteamRemoteStorage.FileExists(filename)))
+                    if (!DynamicSteamRemoteStorage.FileExists(filename))
                         return true;
-                    return SafeBoolCall(() => DynamicSteamRemoteStorage.FileDelete(filename));
+                    return DynamicSteamRemoteStorage.FileDelete(filename);
                 }
             }
             catch (Exception ex)
@@ -757,7 +757,7 @@ namespace VallaNo.Runtime
         }
         private static int SafeIntCall(Func<int> f)
         {
-            // Exceptions become 0, which ReadFile treats as an empty or failed read.
+            // Exceptions become 0, which ReadFile treats as a failed read.
             try { return f(); }
             catch { return 0; }
         }
