@@ -511,8 +511,8 @@ namespace VallaNo.Runtime
             try
             {
                 var testName = "__autosave_probe_test";
-                // The timestamp makes each payload unique, but only the fixed prefix is checked,
-                // so a leftover file from an earlier run also passes.
+                // The timestamp makes each payload unique, and the read must match it, so a
+                // leftover file from an earlier run does not pass.
                 var testPayload = System.Text.Encoding.UTF8.GetBytes($"autosave-test-{DateTime.UtcNow:o}");
                 ASLog.Log($"[SteamCloudUtility] TestRoundtripWrite: attempting WriteFile('{testName}') bytes={testPayload.Length}");
                 var writeOk = WriteFile(testName, testPayload);
@@ -523,8 +523,8 @@ namespace VallaNo.Runtime
                 if (read == null) return false;
                 var s = System.Text.Encoding.UTF8.GetString(read);
                 ASLog.Log($"[SteamCloudUtility] TestRoundtripWrite content: '{s}'");
-                // False also results when the read comes back truncated before the prefix ends.
-                return s.StartsWith("autosave-test-");
+                // False also results when the read comes back truncated.
+                return read.SequenceEqual(testPayload);
             }
             catch (Exception ex)
             {
@@ -730,9 +730,9 @@ namespace VallaNo.Runtime
 
                     var resultObj = s_fileDeleteMethod.Invoke(null, new object[] { filename });
                     if (resultObj is bool resB) return resB;
-                    // A non-bool result counts as success when not null; a void method gives null
-                    // and so counts as failure.
-                    return resultObj != null;
+                    // A non-bool result counts as success when not null, and so does a void
+                    // method, whose Invoke gives null.
+                    return resultObj != null || s_fileDeleteMethod.ReturnType == typeof(void);
                 }
                 catch (Exception ex)
                 {
