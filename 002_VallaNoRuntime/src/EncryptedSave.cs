@@ -318,6 +318,7 @@ namespace VallaNo.Runtime
                     else
                     {
                         // Legacy v1 path: we may still rely on a pre-existing DEK file.
+                        if (!HasDek()) return false;
                         dek = GetOrCreateDek();
                     }
 
@@ -444,9 +445,10 @@ namespace VallaNo.Runtime
                 }
                 catch (Exception ex)
                 {
-                    // A failed read or unprotect is only logged, and then a new DEK replaces the
-                    // file, so the previous key is lost.
+                    // A failed read or unprotect fails closed: the file is kept, since a new DEK
+                    // would replace the key that older blobs need.
                     ASLog.Warn("Failed to read or unprotect existing DEK file: " + ex.Message);
+                    throw;
                 }
             }
 

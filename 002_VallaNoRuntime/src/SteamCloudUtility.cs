@@ -127,8 +127,8 @@ namespace VallaNo.Runtime
             {
                 if (DynamicSteamRemoteStorage.Available)
                 {
-                    bool appEnabled = SafeBoolCall(() => DynamicSteamRemoteStorage.IsCloudEnabledForApp());
-                    bool accountEnabled = SafeBoolCall(() => DynamicSteamRemoteStorage.IsCloudEnabledForAccount());
+                    bool appEnabled = DynamicSteamRemoteStorage.IsCloudEnabledForApp();
+                    bool accountEnabled = DynamicSteamRemoteStorage.IsCloudEnabledForAccount();
 
                     // If wrapper responds, use its opinion only (prevents blind "true" positives).
                     return appEnabled && accountEnabled;
@@ -511,8 +511,8 @@ namespace VallaNo.Runtime
             try
             {
                 var testName = "__autosave_probe_test";
-                // The timestamp makes each payload unique, but only the fixed prefix is checked,
-                // so a leftover file from an earlier run also passes.
+                // The timestamp makes each payload unique, and the read must match it, so a
+                // leftover file from an earlier run does not pass.
                 var testPayload = System.Text.Encoding.UTF8.GetBytes($"autosave-test-{DateTime.UtcNow:o}");
                 ASLog.Log($"[SteamCloudUtility] TestRoundtripWrite: attempting WriteFile('{testName}') bytes={testPayload.Length}");
                 var writeOk = WriteFile(testName, testPayload);
@@ -523,8 +523,8 @@ namespace VallaNo.Runtime
                 if (read == null) return false;
                 var s = System.Text.Encoding.UTF8.GetString(read);
                 ASLog.Log($"[SteamCloudUtility] TestRoundtripWrite content: '{s}'");
-                // False also results when the read comes back truncated before the prefix ends.
-                return s.StartsWith("autosave-test-");
+                // False also results when the read comes back truncated.
+                return read.SequenceEqual(testPayload);
             }
             catch (Exception ex)
             {
@@ -545,16 +545,16 @@ namespace VallaNo.Runtime
                 // Preferred: wrapper
                 if (DynamicSteamRemoteStorage.Available)
                 {
-                    bool exists = SafeBoolCall(() => DynamicSteamRemoteStorage.FileExists(filename));
+                    bool exists = DynamicSteamRemoteStorage.FileExists(filename);
                     if (!exists)
                     {
                         ASLog.Log($"[SteamCloud] File '{filename}' not found (dynamic).");
                         return null;
                     }
 
-                    int size = SafeIntCall(() => DynamicSteamRemoteStorage.GetFileSize(filename));
-                    // A size of zero, or a failed size call that returns 0, gives an empty array
-                    // instead of null.
+                    int size = DynamicSteamRemoteStorage.GetFileSize(filename);
+                    // A size of zero gives an empty array instead of null; a failed size call
+                    // throws into the catch below and falls back to reflection.
                     if (size <= 0)
                         return new byte[0];
 
@@ -676,7 +676,7 @@ namespace VallaNo.Runtime
                 {
                     // The wrapper's answer is final whenever it is available; reflection runs only
                     // when the wrapper check throws.
-                    return SafeBoolCall(() => DynamicSteamRemoteStorage.FileExists(filename));
+                    return DynamicSteamRemoteStorage.FileExists(filename);
                 }
             }
             catch (Exception ex)
@@ -708,9 +708,9 @@ namespace VallaNo.Runtime
                 {
                     // Deleting a missing file counts as success, so repeated deletes stay
                     // harmless.
-                    if (!SafeBoolCall(() => DynamicSteamRemoteStorage.FileExists(filename)))
+                    if (!DynamicSteamRemoteStorage.FileExists(filename))
                         return true;
-                    return SafeBoolCall(() => DynamicSteamRemoteStorage.FileDelete(filename));
+                    return DynamicSteamRemoteStorage.FileDelete(filename);
                 }
             }
             catch (Exception ex)
@@ -730,9 +730,9 @@ namespace VallaNo.Runtime
 
                     var resultObj = s_fileDeleteMethod.Invoke(null, new object[] { filename });
                     if (resultObj is bool resB) return resB;
-                    // A non-bool result counts as success when not null; a void method gives null
-                    // and so counts as failure.
-                    return resultObj != null;
+                    // A non-bool result counts as success when not null, and so does a void
+                    // method, whose Invoke gives null.
+                    return resultObj != null || s_fileDeleteMethod.ReturnType == typeof(void);
                 }
                 catch (Exception ex)
                 {
@@ -757,7 +757,7 @@ namespace VallaNo.Runtime
         }
         private static int SafeIntCall(Func<int> f)
         {
-            // Exceptions become 0, which ReadFile treats as an empty or failed read.
+            // Exceptions become 0, which ReadFile treats as a failed read.
             try { return f(); }
             catch { return 0; }
         }
