@@ -83,10 +83,15 @@ namespace VallaNo.Runtime
                 _sw = new System.Diagnostics.Stopwatch();
 
             // Non-stopwatch modes always reload startValue on enable, clamped to at least 0,
-            // whatever autoResetOnStart says.
+            // whatever autoResetOnStart says. A running stopwatch restarts from zero and keeps
+            // ticking, as in ResetCounter.
             if (mode == Mode.StopwatchWallClock)
             {
-                if (autoResetOnStart) _sw.Reset();
+                if (autoResetOnStart)
+                {
+                    if (running) _sw.Restart();
+                    else _sw.Reset();
+                }
             }
             else
             {

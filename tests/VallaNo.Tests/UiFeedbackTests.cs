@@ -158,6 +158,13 @@ namespace VallaNo.Tests
             counter.ResetCounter();
             Assert.Equal(10f, counter.Value);
             Assert.Equal("10.00", label.text);
+
+            counter.StartCounter();
+            counter.gameObject.SetActive(false);
+            counter.gameObject.SetActive(true);
+            System.Threading.Thread.Sleep(5);
+            Assert.True(counter.Running);
+            Assert.True(counter.Value > 10f);
         }
     }
 }
