@@ -23,6 +23,18 @@ namespace VallaNo.Tests
         }
 
         [Fact]
+        public void EndOfFrameRestoreQueuedByAnotherRunsAtTheNextEndOfFrame()
+        {
+            TestHost.Start(("Level", () => { }));
+            bool ran = false;
+            AutoSaveRestoreScheduler.Enqueue(() => AutoSaveRestoreScheduler.Enqueue(() => ran = true, AutoSaveRestoreDelay.EndOfFrame), AutoSaveRestoreDelay.EndOfFrame);
+            Engine.Step();
+            Assert.False(ran);
+            Engine.Step();
+            Assert.True(ran);
+        }
+
+        [Fact]
         public void DeferredDeactivateAndDestroyHappenOnTheNextFrameOrOnFlush()
         {
             TestHost.Start(("Level", () => { }));

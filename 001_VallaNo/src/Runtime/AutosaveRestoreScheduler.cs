@@ -83,8 +83,14 @@ namespace VallaNo.Runtime
 
         internal static IEnumerator DrainEndOfFrame()
         {
-            yield return new WaitForEndOfFrame();
-            Drain(_endOfFrame);
+            // Actions enqueued by a drained action find the runner's flag still set, so they are
+            // drained here at the next end of frame.
+            do
+            {
+                yield return new WaitForEndOfFrame();
+                Drain(_endOfFrame);
+            }
+            while (_endOfFrame.Count > 0);
         }
 
         private static void Drain(Queue<Action> q)
