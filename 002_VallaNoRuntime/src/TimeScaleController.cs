@@ -104,7 +104,9 @@ namespace VallaNo.Runtime
 
         private void OnDisable()
         {
-            // Leaving the controller disabled never keeps the game paused or sped up.
+            // Leaving the controller disabled never keeps the game paused or sped up. A duplicate
+            // that Awake destroys leaves the scale alone.
+            if (Instance != this) return;
             if (Time.timeScale != NormalTimeScale)
                 Time.timeScale = NormalTimeScale;
         }

@@ -36,12 +36,13 @@ namespace VallaNo.Tests
         {
             TestHost.Start();
             var ctl = new GameObject("Time").AddComponent<TimeScaleController>();
+            ctl.Pause();
             var second = new GameObject("Time2").AddComponent<TimeScaleController>();
             Engine.Step();
             Assert.False(second);
             Assert.Same(ctl, TimeScaleController.Instance);
+            Assert.Equal(0f, Time.timeScale);
 
-            ctl.Pause();
             ctl.enabled = false;
             Assert.Equal(1f, Time.timeScale);
         }
