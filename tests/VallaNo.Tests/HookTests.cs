@@ -122,6 +122,15 @@ namespace VallaNo.Tests
             var g = (Gradient)GradientField.GetValue(Find<GradientHook>());
             Assert.Equal(new Color(0, 0, 1, 1), g.colorKeys[1].color);
             Assert.Equal(0.5f, g.alphaKeys[0].alpha);
+
+            anim.Play(Animator.StringToHash("Open"), 0, 1f);
+            Manager.Save();
+            anim.Play(Animator.StringToHash("Run"), 0, 0f);
+            Manager.Load();
+            TestHost.Settle();
+            Engine.Step(5);
+            Assert.Equal(Animator.StringToHash("Open"), anim.GetCurrentAnimatorStateInfo(0).fullPathHash);
+            Assert.Equal(1f, anim.GetCurrentAnimatorStateInfo(0).normalizedTime);
         }
 
         [Fact]

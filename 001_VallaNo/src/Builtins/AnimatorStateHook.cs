@@ -255,8 +255,8 @@ namespace VallaNo.Builtins
                             // played.
                             if (!SafeHasState(a, desc.layerIndex, targetHash)) continue;
 
-                            // Only the fraction is kept, so 2.75 plays at 0.75 and the loop count
-                            // is lost.
+                            // A time of 1 or more is passed on as saved: a looping state plays at
+                            // its fraction, a finished non-looping one holds its last pose.
                             SafePlay(a, targetHash, desc.layerIndex, NormalizeWrap(targetNorm));
                         }
 
@@ -307,11 +307,13 @@ namespace VallaNo.Builtins
             private static void SafeUpdate(Animator a, float dt) { try { a.Update(dt); } catch { } }
 
             /// <summary>
-            /// NaN and infinity become 0. Negative times wrap, so -0.25 becomes 0.75.
+            /// NaN and infinity become 0. Negative times wrap, so -0.25 becomes 0.75; other times
+            /// are kept.
             /// </summary>
             private static float NormalizeWrap(float normalized)
             {
                 if (float.IsNaN(normalized) || float.IsInfinity(normalized)) return 0f;
+                if (normalized >= 0f) return normalized;
                 float f = normalized - Mathf.Floor(normalized);
                 return f < 0f ? f + 1f : f;
             }
