@@ -231,8 +231,9 @@ namespace VallaNo.Runtime
             // 2) Batch size: fixed or auto based on pending jobs
             var batchSize = ComputeInitialBatch();
 
-            // 3) Feed loop
-            while (_queuedCount > 0 || IsPlanning)
+            // 3) Feed loop. IsPlanning is read first: once it is false every job is counted, so a
+            // planner that enqueues its last jobs and ends between the two reads cannot end the loop.
+            while (IsPlanning || _queuedCount > 0)
             {
                 // --- Priority: process any PreSize jobs at the head of the queue this frame ---
                 frameTimer.Restart();
