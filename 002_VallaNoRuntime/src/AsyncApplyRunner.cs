@@ -156,12 +156,13 @@ namespace VallaNo.Runtime
 
         private void Begin()
         {
-            _cts = new CancellationTokenSource();
+            var cts = _cts = new CancellationTokenSource();
             try
             {
                 // The planner runs on a pool thread. It reads only the saved blob and never
-                // touches Unity objects, which is why that is allowed.
-                _planner = Task.Run(() => PlanJobsBackground(_cts.Token));
+                // touches Unity objects, which is why that is allowed. It disposes the source
+                // when it ends.
+                _planner = Task.Run(() => { using (cts) PlanJobsBackground(cts.Token); });
             }
             catch (Exception ex)
             {
@@ -287,9 +288,9 @@ namespace VallaNo.Runtime
 
                     // WRITE job
                     steps++;
-                    // Progress is capped at _total, because _total may still be growing while the
-                    // planner is running.
-                    _done = Mathf.Min(_done + 1, _total);
+                    // Every write counts; while the planner is running, _total may trail _done
+                    // until the planner finishes the component.
+                    _done++;
 
                     if (liveByGuid.TryGetValue(job.guid, out var target) && target)
                     {
