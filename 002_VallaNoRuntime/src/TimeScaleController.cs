@@ -47,7 +47,7 @@ namespace VallaNo.Runtime
             if (Time.timeScale == 0f)
             {
                 // If it was at 0, restore to the preferred normal scale
-                float targetScale = Mathf.Max(NormalTimeScale, _lastKnownTimeScale);
+                float targetScale = NormalTimeScale;
                 Time.timeScale = targetScale;
                 _lastKnownTimeScale = targetScale;
                 ASLog.Log($"[TimeScale] Game Resumed. New Scale: {Time.timeScale}");

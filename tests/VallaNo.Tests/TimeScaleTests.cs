@@ -24,11 +24,11 @@ namespace VallaNo.Tests
             ctl.Pause();
             Assert.Equal(0f, Time.timeScale);
             ctl.TogglePause();
-            Assert.Equal(2f, Time.timeScale);
+            Assert.Equal(1f, Time.timeScale);
             ctl.SetTimeScale(-1f);
             Assert.Equal(0f, Time.timeScale);
             ctl.Resume();
-            Assert.Equal(2f, Time.timeScale);
+            Assert.Equal(1f, Time.timeScale);
         }
 
         [Fact]
