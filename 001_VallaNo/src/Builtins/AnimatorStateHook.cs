@@ -179,7 +179,6 @@ namespace VallaNo.Builtins
                 bool ready = a.isActiveAndEnabled && a.runtimeAnimatorController != null && IsAnimatorInitializedSafe(a);
 
                 float prevSpeed = a.speed;
-                AnimatorUpdateMode prevMode = a.updateMode;
                 bool prevFire = a.fireEvents;
                 bool prevWarn = a.logWarnings;
 
@@ -273,9 +272,8 @@ namespace VallaNo.Builtins
                     // A saved speed of 0 counts as unset. For example, saved 0 with a previous
                     // speed of 1 leaves the speed at 1.
                     a.speed = Mathf.Approximately(snap.speed, 0f) ? prevSpeed : snap.speed;
-                    // The update mode returns to its value from before the restore, so the saved
-                    // mode only applies while the state is being forced.
-                    a.updateMode = prevMode;
+                    // The saved update mode is kept after the restore.
+                    a.updateMode = snap.updateMode;
                 }
             }
 
