@@ -44,10 +44,13 @@ namespace VallaNo.Runtime
             CloudSyncQueue.Initialize();
             PumpCloudOnce();
             RefreshVisibility();
+            // RefreshVisibility may hide this object itself; the handler is then kept once for the
+            // next enable, and no coroutine is started on the inactive object.
+            ProfileStorage.ProfilesChanged -= RefreshVisibility;
             ProfileStorage.ProfilesChanged += RefreshVisibility;
             // Only one wait coroutine runs at a time; OnDisable stops it, so re-enabling cannot
             // start a second one.
-            if (ShouldUseCloud(AutoSaveConfig.Instance) && _steamWait == null)
+            if (isActiveAndEnabled && ShouldUseCloud(AutoSaveConfig.Instance) && _steamWait == null)
                 _steamWait = StartCoroutine(RefreshWhenSteamReady());
         }
 

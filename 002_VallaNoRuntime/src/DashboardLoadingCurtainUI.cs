@@ -190,7 +190,7 @@ public sealed class DashboardLoadingCurtainUI : MonoBehaviour
         while (_shown)
         {
             // max=3: Loading... -> Loading.. -> Loading. -> Loading...
-            string suffix = new string('.', dots);
+            string suffix = new string('.', Mathf.Max(0, dots));
             label.text = baseText + suffix;
 
             dots--;
