@@ -156,12 +156,13 @@ namespace VallaNo.Runtime
 
         private void Begin()
         {
-            _cts = new CancellationTokenSource();
+            var cts = _cts = new CancellationTokenSource();
             try
             {
                 // The planner runs on a pool thread. It reads only the saved blob and never
-                // touches Unity objects, which is why that is allowed.
-                _planner = Task.Run(() => PlanJobsBackground(_cts.Token));
+                // touches Unity objects, which is why that is allowed. It disposes the source
+                // when it ends.
+                _planner = Task.Run(() => { using (cts) PlanJobsBackground(cts.Token); });
             }
             catch (Exception ex)
             {
@@ -231,8 +232,9 @@ namespace VallaNo.Runtime
             // 2) Batch size: fixed or auto based on pending jobs
             var batchSize = ComputeInitialBatch();
 
-            // 3) Feed loop
-            while (_queuedCount > 0 || IsPlanning)
+            // 3) Feed loop. IsPlanning is read first: once it is false every job is counted, so a
+            // planner that enqueues its last jobs and ends between the two reads cannot end the loop.
+            while (IsPlanning || _queuedCount > 0)
             {
                 // --- Priority: process any PreSize jobs at the head of the queue this frame ---
                 frameTimer.Restart();
@@ -286,9 +288,9 @@ namespace VallaNo.Runtime
 
                     // WRITE job
                     steps++;
-                    // Progress is capped at _total, because _total may still be growing while the
-                    // planner is running.
-                    _done = Mathf.Min(_done + 1, _total);
+                    // Every write counts; while the planner is running, _total may trail _done
+                    // until the planner finishes the component.
+                    _done++;
 
                     if (liveByGuid.TryGetValue(job.guid, out var target) && target)
                     {

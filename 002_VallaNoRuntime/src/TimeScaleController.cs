@@ -47,7 +47,7 @@ namespace VallaNo.Runtime
             if (Time.timeScale == 0f)
             {
                 // If it was at 0, restore to the preferred normal scale
-                float targetScale = Mathf.Max(NormalTimeScale, _lastKnownTimeScale);
+                float targetScale = NormalTimeScale;
                 Time.timeScale = targetScale;
                 _lastKnownTimeScale = targetScale;
                 ASLog.Log($"[TimeScale] Game Resumed. New Scale: {Time.timeScale}");
@@ -104,7 +104,9 @@ namespace VallaNo.Runtime
 
         private void OnDisable()
         {
-            // Leaving the controller disabled never keeps the game paused or sped up.
+            // Leaving the controller disabled never keeps the game paused or sped up. A duplicate
+            // that Awake destroys leaves the scale alone.
+            if (Instance != this) return;
             if (Time.timeScale != NormalTimeScale)
                 Time.timeScale = NormalTimeScale;
         }

@@ -24,11 +24,11 @@ namespace VallaNo.Tests
             ctl.Pause();
             Assert.Equal(0f, Time.timeScale);
             ctl.TogglePause();
-            Assert.Equal(2f, Time.timeScale);
+            Assert.Equal(1f, Time.timeScale);
             ctl.SetTimeScale(-1f);
             Assert.Equal(0f, Time.timeScale);
             ctl.Resume();
-            Assert.Equal(2f, Time.timeScale);
+            Assert.Equal(1f, Time.timeScale);
         }
 
         [Fact]
@@ -36,12 +36,13 @@ namespace VallaNo.Tests
         {
             TestHost.Start();
             var ctl = new GameObject("Time").AddComponent<TimeScaleController>();
+            ctl.Pause();
             var second = new GameObject("Time2").AddComponent<TimeScaleController>();
             Engine.Step();
             Assert.False(second);
             Assert.Same(ctl, TimeScaleController.Instance);
+            Assert.Equal(0f, Time.timeScale);
 
-            ctl.Pause();
             ctl.enabled = false;
             Assert.Equal(1f, Time.timeScale);
         }

@@ -179,7 +179,6 @@ namespace VallaNo.Builtins
                 bool ready = a.isActiveAndEnabled && a.runtimeAnimatorController != null && IsAnimatorInitializedSafe(a);
 
                 float prevSpeed = a.speed;
-                AnimatorUpdateMode prevMode = a.updateMode;
                 bool prevFire = a.fireEvents;
                 bool prevWarn = a.logWarnings;
 
@@ -255,8 +254,8 @@ namespace VallaNo.Builtins
                             // played.
                             if (!SafeHasState(a, desc.layerIndex, targetHash)) continue;
 
-                            // Only the fraction is kept, so 2.75 plays at 0.75 and the loop count
-                            // is lost.
+                            // A time of 1 or more is passed on as saved: a looping state plays at
+                            // its fraction, a finished non-looping one holds its last pose.
                             SafePlay(a, targetHash, desc.layerIndex, NormalizeWrap(targetNorm));
                         }
 
@@ -273,9 +272,8 @@ namespace VallaNo.Builtins
                     // A saved speed of 0 counts as unset. For example, saved 0 with a previous
                     // speed of 1 leaves the speed at 1.
                     a.speed = Mathf.Approximately(snap.speed, 0f) ? prevSpeed : snap.speed;
-                    // The update mode returns to its value from before the restore, so the saved
-                    // mode only applies while the state is being forced.
-                    a.updateMode = prevMode;
+                    // The saved update mode is kept after the restore.
+                    a.updateMode = snap.updateMode;
                 }
             }
 
@@ -307,11 +305,13 @@ namespace VallaNo.Builtins
             private static void SafeUpdate(Animator a, float dt) { try { a.Update(dt); } catch { } }
 
             /// <summary>
-            /// NaN and infinity become 0. Negative times wrap, so -0.25 becomes 0.75.
+            /// NaN and infinity become 0. Negative times wrap, so -0.25 becomes 0.75; other times
+            /// are kept.
             /// </summary>
             private static float NormalizeWrap(float normalized)
             {
                 if (float.IsNaN(normalized) || float.IsInfinity(normalized)) return 0f;
+                if (normalized >= 0f) return normalized;
                 float f = normalized - Mathf.Floor(normalized);
                 return f < 0f ? f + 1f : f;
             }
