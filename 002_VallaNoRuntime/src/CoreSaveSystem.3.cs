@@ -250,13 +250,13 @@ namespace VallaNo.Runtime
                         string altPath      = Path.Combine(Path.GetDirectoryName(saveKeyMPath) ?? string.Empty, profileName + ".json.keym");
                         string keyText      = File.Exists(altPath) ? altPath : (File.Exists(saveKeyMPath) ? saveKeyMPath : null);
 
-                        // With no sidecar the file cannot be shown authentic: the check below
-                        // runs without one and fails, and the settings decide the load.
-                        if (keyText == null)
+                        // Where the settings sign every save, a missing sidecar cannot show the
+                        // file authentic: the check below runs without one and fails.
+                        if (keyText == null && !cfg.keyMWriteOnSave)
                         {
-                            ASLog.Warn($"KeyM file not found for profile '{profileName}'.");
+                            ASLog.Log($"KeyM file not found for profile '{profileName}' (verification skipped).");
                         }
-
+                        else
                         {
                             string kmText = keyText != null ? File.ReadAllText(keyText) : null;
 

@@ -96,10 +96,10 @@ namespace VallaNo.Runtime
                         var keymDir = Path.GetDirectoryName(path) ?? string.Empty;
                         var keymOut = Path.Combine(keymDir, profileName + ".json.keym");
                         // The "<profile>.json.keym" file next to the save takes precedence over
-                        // the SavePath ".keym" file. If neither exists, the file cannot be shown
-                        // authentic and the check fails.
+                        // the SavePath ".keym" file. If neither exists, the check fails where the
+                        // settings sign every save; otherwise it is skipped and the load continues.
                         var keymPath = File.Exists(keymOut) ? keymOut : (File.Exists(path) ? path : null);
-                        keyMFailed = keymPath == null;
+                        keyMFailed = keymPath == null && csCfg.keyMWriteOnSave;
                         if (keymPath != null)
                         {
                             var wire = File.ReadAllText(keymPath);

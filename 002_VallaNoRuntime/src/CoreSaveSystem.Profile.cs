@@ -416,7 +416,7 @@ namespace VallaNo.Runtime
 		{
 			WriteContainer(profile, c, cfg);
 		}
-		static bool TryGenerateKeyMForProfile(string profile, string json, AutoSaveConfig cfg, out string path, out string reasonOrError)
+		internal static bool TryGenerateKeyMForProfile(string profile, string json, AutoSaveConfig cfg, out string path, out string reasonOrError)
 		{
 			path = SavePath(profile, ".keym");
 			reasonOrError = null;
@@ -741,11 +741,11 @@ namespace VallaNo.Runtime
         {
             verified = false;
             // A missing config or verification turned off count as a pass, and verified stays
-            // false in those cases. An empty blob cannot show the text authentic, so it fails as a
-            // mismatch does.
+            // false in those cases. So does an empty blob, unless the settings sign every save:
+            // then it cannot show the text authentic and fails as a mismatch does.
             if (c == null) return true;
             if (!c.keyMVerifyOnLoad) return true;             
-            if (string.IsNullOrEmpty(keymBlob)) return !c.keyMFailBlocksLoad; 
+            if (string.IsNullOrEmpty(keymBlob)) return !c.keyMWriteOnSave || !c.keyMFailBlocksLoad; 
             try
             {
                 string aad = c.keyMAadSource switch

@@ -998,6 +998,9 @@ namespace VallaNo.Runtime
             File.WriteAllText(jsonCore,
                 "{\"lastSceneName\":\"\",\"scenes\":[],\"managers\":[]}",
                 new UTF8Encoding(false));
+            // Where the settings sign every save, the skeleton is signed too, so its first load
+            // verifies.
+            CoreSaveSystem.TryGenerateKeyMForProfile(key, File.ReadAllText(jsonCore), AutoSaveConfig.Instance, out _, out _);
         }
         private static void DeleteStorage(string key)
         {

@@ -110,6 +110,22 @@ namespace VallaNo.Tests
         }
 
         [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void NewProfileLoadsWhatItSavesUnderTheSidecarSettings(bool ram)
+        {
+            var (mgr, gauge, _) = SaveGauge();
+            AutoSaveConfig.Instance.keyMFailRemoveProfile = true;
+            if (ram) AutoSaveConfig.Instance.runtimeMode = AutoSaveConfig.RuntimeSaveLoadMode.RamOnly;
+            var key = ProfilePipeline.Create("Fresh");
+            ProfileStorage.SetSelected(key);
+
+            var log = Log(() => { mgr.Load(); TestHost.Settle(); gauge.level = 5; mgr.Save(); gauge.level = 1; mgr.Load(); TestHost.Settle(); });
+            Assert.Equal(5, gauge.level);
+            Assert.DoesNotMatch("FAILED|blocked", log);
+        }
+
+        [Theory]
         [InlineData(false, false, true)]
         [InlineData(true, false, false)]
         [InlineData(false, true, false)]
