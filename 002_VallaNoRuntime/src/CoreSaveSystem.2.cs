@@ -219,7 +219,8 @@ namespace VallaNo.Runtime
                     if (!usedOuterGuids.Add(outerGuid))
                     {
                         var replacement = Guid.NewGuid().ToString();
-                        var uidCollision = go.GetComponent<UniqueId>() ?? go.AddComponent<UniqueId>();
+                        var uidCollision = go.GetComponent<UniqueId>();
+                        if (!uidCollision) uidCollision = go.AddComponent<UniqueId>();
                         // ForceId is looked up by reflection with non-public binding; if it is
                         // absent, the private "_id" field is written directly, and if neither
                         // exists the replacement is used for this pass only.
