@@ -995,12 +995,13 @@ namespace VallaNo.Runtime
             // An existing JSON or binary core file is never overwritten. Only a profile with
             // neither file gets the empty JSON skeleton.
             if (File.Exists(jsonCore) || File.Exists(binCore)) return;
+            const string skeleton = "{\"lastSceneName\":\"\",\"scenes\":[],\"managers\":[]}";
             File.WriteAllText(jsonCore,
-                "{\"lastSceneName\":\"\",\"scenes\":[],\"managers\":[]}",
+                skeleton,
                 new UTF8Encoding(false));
             // Where the settings sign every save, the skeleton is signed too, so its first load
             // verifies.
-            CoreSaveSystem.TryGenerateKeyMForProfile(key, File.ReadAllText(jsonCore), AutoSaveConfig.Instance, out _, out _);
+            CoreSaveSystem.TryGenerateKeyMForProfile(key, skeleton, AutoSaveConfig.Instance, out _, out _);
         }
         private static void DeleteStorage(string key)
         {
