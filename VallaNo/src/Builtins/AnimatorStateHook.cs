@@ -112,8 +112,8 @@ namespace VallaNo.Builtins
                 if (!a.isActiveAndEnabled || a.runtimeAnimatorController == null || !IsAnimatorInitializedSafe(a))
                     return JsonUtility.ToJson(snap);
 
-                int layers = a.layerCount;
-                for (int i = 0; i < layers; i++)
+                int layerCount = a.layerCount;
+                for (int i = 0; i < layerCount; i++)
                 {
                     var lay = new AnimatorSnapshot.Layer
                     {
