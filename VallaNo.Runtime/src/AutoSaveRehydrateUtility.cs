@@ -591,7 +591,7 @@ namespace VallaNo.Runtime
                 }
 
                 // Reflection data is applied again in full after the per-entry writes above.
-                ApplyReflectionWithGuidCheck(comp, cs);
+                ApplyReflectionData(comp, cs);
                 BindProfileToOwner(compGuid, obj.objectGuid, comp);
                 // Looks the profile up again because BindProfileToOwner may have adopted or
                 // created it.
@@ -679,7 +679,7 @@ namespace VallaNo.Runtime
                     }
                 }
 
-                ApplyReflectionWithGuidCheck(trans, transformSave);
+                ApplyReflectionData(trans, transformSave);
                 // This rebinding clears isRemoved, so a profile tombstoned just above is not
                 // rebound.
                 if (!pruned)
@@ -838,7 +838,7 @@ namespace VallaNo.Runtime
                     // did not resolve.
                     if (compType == null || compType.IsAssignableFrom(liveComp.GetType()))
                     {
-                        ApplyReflectionWithGuidCheck(liveComp, cs);
+                        ApplyReflectionData(liveComp, cs);
                         BindProfile(compGuid, liveComp, profiles, liveComponents);
                         continue;
                     }
@@ -866,7 +866,7 @@ namespace VallaNo.Runtime
                         }
                     }
 
-                    ApplyReflectionWithGuidCheck(comp, cs);
+                    ApplyReflectionData(comp, cs);
                     BindProfile(compGuid, comp, profiles, liveComponents);
                 }
             }
@@ -885,7 +885,7 @@ namespace VallaNo.Runtime
 
                 if (trans != null)
                 {
-                    ApplyReflectionWithGuidCheck(trans, transformSave);
+                    ApplyReflectionData(trans, transformSave);
                     BindProfile(compGuid, trans, profiles, liveComponents);
                 }
             }
@@ -1243,7 +1243,7 @@ namespace VallaNo.Runtime
             }
         }
 
-        private static void ApplyReflectionWithGuidCheck(Component comp, ComponentSave save)
+        private static void ApplyReflectionData(Component comp, ComponentSave save)
         {
             ReflectionJsonUtility.ApplyReflectionData(comp, save.reflectionData);
         }
