@@ -94,7 +94,7 @@ namespace VallaNo.Runtime
             // Profiles are removed here but only tombstoned elsewhere, so this must run only once
             // tombstones are no longer needed.
             int removed = profiles.RemoveAll(p => p == null || p.isRemoved);
-            var toRemove = liveComponents.RemoveAll(c => !c);
+            var removedLive = liveComponents.RemoveAll(c => !c);
 
             int deleted = 0;
             var probe = UnityEngine.Object.FindObjectsByType<GameObject>(FindObjectsSortMode.None);
@@ -480,21 +480,21 @@ namespace VallaNo.Runtime
                 profiles = new System.Collections.Generic.List<ComponentProfile>();
 
             // Materialize non-null saves once (works for List or Array)
-            var triedSaves = (obj.components ?? System.Linq.Enumerable.Empty<ComponentSave>())
+            var savedComps = (obj.components ?? System.Linq.Enumerable.Empty<ComponentSave>())
                                 .Where(cs => cs != null && !string.IsNullOrEmpty(cs.compKey))
                                 .ToList();
 
             // Split Transform/RectTransform
-            var transformSave = triedSaves.FirstOrDefault(cs =>
+            var transformSave = savedComps.FirstOrDefault(cs =>
             {
                 var parts = cs.compKey.Split('|');
                 var type = ResolveTypeAqn(parts.Length > 1 ? parts[1] : null);
                 return type == typeof(Transform) || (type != null && typeof(RectTransform).IsAssignableFrom(type));
             });
-            if (transformSave != null) triedSaves.Remove(transformSave);
+            if (transformSave != null) savedComps.Remove(transformSave);
 
             // Priority order: MeshFilter -> MeshRenderer -> MeshCollider -> rest
-            triedSaves = triedSaves.OrderBy(cs =>
+            savedComps = savedComps.OrderBy(cs =>
             {
                 var t = ResolveTypeAqn(cs.compKey.Split('|').ElementAtOrDefault(1));
                 return t != null ? ComponentTypePriority(t) : int.MaxValue;
@@ -503,13 +503,13 @@ namespace VallaNo.Runtime
             // Components already matched to a save of this object, so two saves of one type never
             // share a component.
             var taken = new HashSet<Component>();
-            foreach (var cs in triedSaves)
+            foreach (var cs in savedComps)
             {
-                var kv = cs.compKey.Split('|');
+                var parts = cs.compKey.Split('|');
                 // compKey is "guid|typeAqn"; an entry without a separator has no type and is
                 // skipped with a warning.
-                string compGuid = kv[0];
-                string typeAqn = kv.Length > 1 ? kv[1] : null;
+                string compGuid = parts[0];
+                string typeAqn = parts.Length > 1 ? parts[1] : null;
 
                 var compType = ResolveTypeAqn(typeAqn);
                 if (compType == null) { ASLog.Warn("Type not found: " + typeAqn); continue; }
@@ -1189,11 +1189,11 @@ namespace VallaNo.Runtime
         {
             var parts = compKey.Split('|');
             var guid = parts[0];
-            var name = parts[1].Trim();          // safety vs stray spaces in chunk
-            var type = ResolveUnityType(name);
+            var typeName = parts[1].Trim();          // safety vs stray spaces in chunk
+            var type = ResolveUnityType(typeName);
 
             if (type == null)                               // log so we KNOW why it failed
-                ASLog.Error("Type resolve FAILED → " + name);
+                ASLog.Error("Type resolve FAILED → " + typeName);
 
             return (guid, type);
         }
@@ -1215,10 +1215,10 @@ namespace VallaNo.Runtime
             // ignore version/culture/token – match by full type name only
             var targetFullName = qName.Split(',')[0].Trim();   // keep first chunk
 
-            var asm = AppDomain.CurrentDomain.GetAssemblies();
-            foreach (var a in asm)
+            var asms = AppDomain.CurrentDomain.GetAssemblies();
+            foreach (var asm in asms)
             {
-                var cand = a.GetType(targetFullName, false);
+                var cand = asm.GetType(targetFullName, false);
                 if (cand != null) return s_TypeCache[qName] = cand;
             }
 
