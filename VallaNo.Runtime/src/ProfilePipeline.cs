@@ -126,9 +126,9 @@ namespace VallaNo.Runtime
                 foreach (var p in Asset.profiles)
                 {
                     if (p == null) continue;
-                    string k0 = p.key;
-                    if (string.IsNullOrWhiteSpace(k0)) continue;
-                    allKeys.Add(ProfilePaths.SanitizeKey(k0));
+                    string rawKey = p.key;
+                    if (string.IsNullOrWhiteSpace(rawKey)) continue;
+                    allKeys.Add(ProfilePaths.SanitizeKey(rawKey));
                 }
             }
             foreach (var k in EnumerateLocalProfiles())
