@@ -327,7 +327,7 @@ namespace VallaNo.Runtime
             if (root == null || string.IsNullOrEmpty(path))
                 return null;
 
-            // --- Extra: transform any legacy "m_" segments to public properties before traversal ---
+            // --- Transform any legacy "m_" segments to public properties before traversal ---
             var segs = path.Split('.');
             for (int i = 0; i < segs.Length; i++)
             {
@@ -703,26 +703,26 @@ namespace VallaNo.Runtime
                 if (WriteRedirects.TrySet(parent, last.Name, value))
                     return true;
 
-                var pi2 = refType.GetProperty(last.Name, Flags);
-                if (pi2 != null && pi2.CanWrite)
+                var pi = refType.GetProperty(last.Name, Flags);
+                if (pi != null && pi.CanWrite)
                 {
                     object payload = value;
                     // A list assigned to an array property is copied into a new typed array,
                     // converting each element.
-                    if (pi2.PropertyType.IsArray && value is System.Collections.IList colList)
+                    if (pi.PropertyType.IsArray && value is System.Collections.IList colList)
                     {
-                        var elemType = pi2.PropertyType.GetElementType();
+                        var elemType = pi.PropertyType.GetElementType();
                         var typedArr = System.Array.CreateInstance(elemType, colList.Count);
                         for (int j = 0; j < colList.Count; j++) typedArr.SetValue(ConvertForType(colList[j], elemType), j);
                         payload = typedArr;
                     }
-                    pi2.SetValue(parent, ConvertForType(payload, pi2.PropertyType));
+                    pi.SetValue(parent, ConvertForType(payload, pi.PropertyType));
                     return true;
                 }
-                var fi2 = FindField(refType, last.Name);
-                if (fi2 != null)
+                var fi = FindField(refType, last.Name);
+                if (fi != null)
                 {
-                    fi2.SetValue(parent, ConvertForType(value, fi2.FieldType));
+                    fi.SetValue(parent, ConvertForType(value, fi.FieldType));
                     return true;
                 }
             }
@@ -911,9 +911,9 @@ namespace VallaNo.Runtime
 
                     // Numeric-looking keys also become integer indexes for lists; Key keeps the text
                     // for dictionaries.
-                    if (int.TryParse(idxStr, out int num))
+                    if (int.TryParse(idxStr, out int index))
                     {
-                        segments.Add(new PathSegment { IsIndexer = true, Index = num, Key = idxStr });
+                        segments.Add(new PathSegment { IsIndexer = true, Index = index, Key = idxStr });
                     }
                     else
                     {
