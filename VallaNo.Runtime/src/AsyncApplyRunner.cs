@@ -406,16 +406,14 @@ namespace VallaNo.Runtime
                 // component.
                 int writes = 0;
 
-                var objectsEnumerable = _mgrBlob.objects;
-                var objectsList = objectsEnumerable ?? Enumerable.Empty<ObjectSave>();
+                var objectsList = _mgrBlob.objects ?? Enumerable.Empty<ObjectSave>();
                 foreach (var objectSave in objectsList)
                 {
                     // A cancelled planner simply returns. The drain loop then ends once the queue
                     // empties and IsPlanning turns false.
                     if (ct.IsCancellationRequested) return;
 
-                    var compsEnumerable = objectSave.components;
-                    var comps = compsEnumerable ?? new List<ComponentSave>();
+                    var comps = objectSave.components ?? new List<ComponentSave>();
                     if (comps.Count == 0) continue;
 
                     for (var ci = 0; ci < comps.Count; ci++)
@@ -654,13 +652,11 @@ namespace VallaNo.Runtime
         /// </summary>
         private void PreSizeAllRoots(Dictionary<string, Component> liveByGuid)
         {
-            var objectsEnumerable = _mgrBlob.objects;
-            var objects = objectsEnumerable ?? Enumerable.Empty<ObjectSave>();
+            var objects = _mgrBlob.objects ?? Enumerable.Empty<ObjectSave>();
 
             foreach (var os in objects)
             {
-                var compsEnumerable = os.components;
-                var comps = compsEnumerable ?? Enumerable.Empty<ComponentSave>();
+                var comps = os.components ?? Enumerable.Empty<ComponentSave>();
 
                 foreach (var cs in comps)
                 {
