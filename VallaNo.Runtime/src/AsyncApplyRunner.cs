@@ -568,22 +568,22 @@ namespace VallaNo.Runtime
             }
 
             // Renderer special-case: grow sharedMaterials for "materials"
-            if (target is Renderer r2 && member == "materials")
+            if (target is Renderer r && member == "materials")
             {
-                var mats = r2.sharedMaterials ?? Array.Empty<Material>();
+                var mats = r.sharedMaterials ?? Array.Empty<Material>();
                 if (mats.Length <= maxIndex)
                 {
                     Array.Resize(ref mats, maxIndex + 1);
-                    r2.sharedMaterials = mats;
+                    r.sharedMaterials = mats;
                 }
 
                 return;
             }
 
-            var tt = target.GetType();
-            var fi = tt.GetField(member,
+            var targetType = target.GetType();
+            var fi = targetType.GetField(member,
                 BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            var pi = tt.GetProperty(member,
+            var pi = targetType.GetProperty(member,
                 BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 
             // A field takes precedence over a property of the same name. A write-only property
@@ -660,8 +660,8 @@ namespace VallaNo.Runtime
 
                 foreach (var cs in comps)
                 {
-                    var comp_guid = SafeGuidFromCompKey(cs.compKey);
-                    if (string.IsNullOrEmpty(comp_guid) || !liveByGuid.TryGetValue(comp_guid, out var target) ||
+                    var compGuid = SafeGuidFromCompKey(cs.compKey);
+                    if (string.IsNullOrEmpty(compGuid) || !liveByGuid.TryGetValue(compGuid, out var target) ||
                         !target)
                         continue;
 
@@ -867,10 +867,10 @@ namespace VallaNo.Runtime
             }
 
             // Reflection to the member (instance field or property, public or non-public)
-            var tt = target.GetType();
-            var fi = tt.GetField(member,
+            var targetType = target.GetType();
+            var fi = targetType.GetField(member,
                 BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            var pi = tt.GetProperty(member,
+            var pi = targetType.GetProperty(member,
                 BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 
             // If neither exists, nothing to do (will be caught later during actual apply)
