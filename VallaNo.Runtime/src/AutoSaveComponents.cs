@@ -873,8 +873,8 @@ namespace VallaNo.Runtime
                 }
 
                 // Register per-type hook helper once (non spammy)
-                if (mb is IAutoSaveTypeHook ta && !AutoSaveHookRegistry.TypeHooks.Contains(ta))
-                    AutoSaveHookRegistry.RegisterTypeHook(ta);
+                if (mb is IAutoSaveTypeHook typeHook && !AutoSaveHookRegistry.TypeHooks.Contains(typeHook))
+                    AutoSaveHookRegistry.RegisterTypeHook(typeHook);
             }
 
             if (logSummary) ASLog.Log($"Component hook scan complete. +{count} registered/updated (runtime; no stale cleanup).");
