@@ -365,8 +365,8 @@ namespace VallaNo.Runtime
         static Type SafeResolveType(string aqn)
         {
             if (string.IsNullOrEmpty(aqn)) return null;
-            var safe = Type.GetType(aqn);
-            if (safe != null) return safe;
+            var resolved = Type.GetType(aqn);
+            if (resolved != null) return resolved;
             // Type.GetType needs the assembly to resolve. This retries with just the full type
             // name across all loaded assemblies. The first match wins when several assemblies
             // define the same name.
@@ -530,8 +530,8 @@ namespace VallaNo.Runtime
                 string wrapped = "{\"items\":" + json + "}";
                 try
                 {
-                    object w = JsonUtility.FromJson(wrapped, wrapperType);
-                    var items = (Array)wrapperType.GetField("items")?.GetValue(w) ?? System.Array.CreateInstance(elemType, 0);
+                    object wrapper = JsonUtility.FromJson(wrapped, wrapperType);
+                    var items = (Array)wrapperType.GetField("items")?.GetValue(wrapper) ?? System.Array.CreateInstance(elemType, 0);
                     if (type.IsArray) return items;
                     IList list;
                     try { list = (IList)Activator.CreateInstance(type); }
@@ -565,8 +565,8 @@ namespace VallaNo.Runtime
                 // Accepts "true" or "false" in any case, plus "0" and "1". Anything else becomes
                 // false.
                 string bs = str.Trim();
-                if (bool.TryParse(bs, out bool b0))
-                    return b0;
+                if (bool.TryParse(bs, out bool boolValue))
+                    return boolValue;
                 if (bs == "0") return false;
                 if (bs == "1") return true;
                 ASLog.Warn("Cannot parse Boolean from '" + json + "', defaulting to false.", null);
@@ -593,8 +593,8 @@ namespace VallaNo.Runtime
                 }
                 // A numeric value is accepted even if it is not a defined member of the enum.
                 // Enum.ToObject does not validate it.
-                if (long.TryParse(es, NumberStyles.Integer, CultureInfo.InvariantCulture, out long iw))
-                    return Enum.ToObject(type, iw);
+                if (long.TryParse(es, NumberStyles.Integer, CultureInfo.InvariantCulture, out long ordinal))
+                    return Enum.ToObject(type, ordinal);
                 // Name matching ignores case. A comma-separated list of names parses as a flags
                 // combination.
                 try { return Enum.Parse(type, es, true); }
@@ -604,14 +604,14 @@ namespace VallaNo.Runtime
             {
                 // NaN, infinities and unparsable text all become 0. AllowThousands lets "1,000"
                 // parse as 1000.
-                if (!double.TryParse(str.Trim(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double dd) || double.IsNaN(dd) || double.IsInfinity(dd))
+                if (!double.TryParse(str.Trim(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double number) || double.IsNaN(number) || double.IsInfinity(number))
                 {
                     ASLog.Warn("Invalid numeric value '" + json + "', replaced with 0.", null);
-                    dd = 0d;
+                    number = 0d;
                 }
                 // Narrowing a double to float can lose precision. A value beyond float range
                 // becomes infinity and is not checked.
-                return type == typeof(float) ? (object)(float)dd : dd;
+                return type == typeof(float) ? (object)(float)number : number;
             }
             if (type == typeof(byte) || type == typeof(sbyte) || type == typeof(short) || type == typeof(ushort) || type == typeof(int) || type == typeof(uint) || type == typeof(long) || type == typeof(ulong))
             {
