@@ -406,16 +406,14 @@ namespace VallaNo.Runtime
                 // component.
                 int writes = 0;
 
-                var objectsEnumerable = _mgrBlob.objects;
-                var objectsList = objectsEnumerable ?? Enumerable.Empty<ObjectSave>();
+                var objectsList = _mgrBlob.objects ?? Enumerable.Empty<ObjectSave>();
                 foreach (var objectSave in objectsList)
                 {
                     // A cancelled planner simply returns. The drain loop then ends once the queue
                     // empties and IsPlanning turns false.
                     if (ct.IsCancellationRequested) return;
 
-                    var compsEnumerable = objectSave.components;
-                    var comps = compsEnumerable ?? new List<ComponentSave>();
+                    var comps = objectSave.components ?? new List<ComponentSave>();
                     if (comps.Count == 0) continue;
 
                     for (var ci = 0; ci < comps.Count; ci++)
@@ -570,22 +568,22 @@ namespace VallaNo.Runtime
             }
 
             // Renderer special-case: grow sharedMaterials for "materials"
-            if (target is Renderer r2 && member == "materials")
+            if (target is Renderer r && member == "materials")
             {
-                var mats = r2.sharedMaterials ?? Array.Empty<Material>();
+                var mats = r.sharedMaterials ?? Array.Empty<Material>();
                 if (mats.Length <= maxIndex)
                 {
                     Array.Resize(ref mats, maxIndex + 1);
-                    r2.sharedMaterials = mats;
+                    r.sharedMaterials = mats;
                 }
 
                 return;
             }
 
-            var tt = target.GetType();
-            var fi = tt.GetField(member,
+            var targetType = target.GetType();
+            var fi = targetType.GetField(member,
                 BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            var pi = tt.GetProperty(member,
+            var pi = targetType.GetProperty(member,
                 BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 
             // A field takes precedence over a property of the same name. A write-only property
@@ -654,18 +652,16 @@ namespace VallaNo.Runtime
         /// </summary>
         private void PreSizeAllRoots(Dictionary<string, Component> liveByGuid)
         {
-            var objectsEnumerable = _mgrBlob.objects;
-            var objects = objectsEnumerable ?? Enumerable.Empty<ObjectSave>();
+            var objects = _mgrBlob.objects ?? Enumerable.Empty<ObjectSave>();
 
             foreach (var os in objects)
             {
-                var compsEnumerable = os.components;
-                var comps = compsEnumerable ?? Enumerable.Empty<ComponentSave>();
+                var comps = os.components ?? Enumerable.Empty<ComponentSave>();
 
                 foreach (var cs in comps)
                 {
-                    var comp_guid = SafeGuidFromCompKey(cs.compKey);
-                    if (string.IsNullOrEmpty(comp_guid) || !liveByGuid.TryGetValue(comp_guid, out var target) ||
+                    var compGuid = SafeGuidFromCompKey(cs.compKey);
+                    if (string.IsNullOrEmpty(compGuid) || !liveByGuid.TryGetValue(compGuid, out var target) ||
                         !target)
                         continue;
 
@@ -871,10 +867,10 @@ namespace VallaNo.Runtime
             }
 
             // Reflection to the member (instance field or property, public or non-public)
-            var tt = target.GetType();
-            var fi = tt.GetField(member,
+            var targetType = target.GetType();
+            var fi = targetType.GetField(member,
                 BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            var pi = tt.GetProperty(member,
+            var pi = targetType.GetProperty(member,
                 BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 
             // If neither exists, nothing to do (will be caught later during actual apply)
