@@ -49,7 +49,7 @@ namespace VallaNo.Runtime
                 var activeScene = mgr.gameObject.scene.name;
 
                 // ---------------------- RAM READ ----------------------
-                string payloadB64;
+                string payloadJson;
                 bool payloadIsEncrypted;
                 bool keyMPassed;
                 bool keyMVerified = false;
@@ -58,7 +58,7 @@ namespace VallaNo.Runtime
                 // other exception goes to the outer catch.
                 try
                 {
-                    if (!TryLoadProfileFromRamInline(profileName, out payloadB64, out payloadIsEncrypted, out keyMPassed, out keyMVerified, cfg)) 
+                    if (!TryLoadProfileFromRamInline(profileName, out payloadJson, out payloadIsEncrypted, out keyMPassed, out keyMVerified, cfg)) 
                     {   
                         Abort("No RAM snapshot found");
                         return;
@@ -77,7 +77,7 @@ namespace VallaNo.Runtime
                     {
                         RamVault.RecreateJson();
 
-                        if (!TryLoadProfileFromRamInline(profileName, out payloadB64, out payloadIsEncrypted, out keyMPassed, out keyMVerified, cfg)) 
+                        if (!TryLoadProfileFromRamInline(profileName, out payloadJson, out payloadIsEncrypted, out keyMPassed, out keyMVerified, cfg)) 
                         {
                             Abort("No RAM snapshot found after vault recreate");
                             return;
@@ -101,7 +101,7 @@ namespace VallaNo.Runtime
 
                 // ---------------------- PARSE & APPLY ----------------------
                 ProfileSave container;
-                try { container = JsonUtility.FromJson<ProfileSave>(payloadB64); }
+                try { container = JsonUtility.FromJson<ProfileSave>(payloadJson); }
                 catch (Exception ex)
                 {
                     ASLog.Warn($"[RAM Load] Malformed ProfileSave JSON in RAM for '{profileName}': {ex.Message}");
@@ -350,7 +350,7 @@ namespace VallaNo.Runtime
 
             try
             {
-                string payloadB64 = null;
+                string payloadJson = null;
                 bool hasPayload = false;
 
                 // Primary (per-profile): ProfilePayload / ProfileKeyM  
@@ -358,11 +358,11 @@ namespace VallaNo.Runtime
                 {
                     // Decryption happens before KeyM verification because KeyM checks the plain
                     // JSON text.
-                    payloadB64 = TryCallDecryptUtility(jsonB64, cfg);
+                    payloadJson = TryCallDecryptUtility(jsonB64, cfg);
 
                     // A missing KeyM blob leaves keyMBlob null, and verification then passes.
                     global::RamVault.Json.TryGetJson(RamKey_ProfileKeym(profileName), out var keyMBlob);
-                    if (!VerifyKeyMIfPresent(payloadB64, cfg, keyMBlob))
+                    if (!VerifyKeyMIfPresent(payloadJson, cfg, keyMBlob))
                     {
                         ASLog.Warn($"[RAM->Disk] Flush blocked for profile '{profileName}' due to KeyM failure.");
                         return false;
@@ -376,7 +376,7 @@ namespace VallaNo.Runtime
                     {
                         // Legacy payloads are stored as plain ProfileSave JSON, so they skip both
                         // decryption and KeyM.
-                        payloadB64 = legacyJson; // direct ProfileSave JSON
+                        payloadJson = legacyJson; // direct ProfileSave JSON
                         hasPayload = true;
                     }
                 }
@@ -388,7 +388,7 @@ namespace VallaNo.Runtime
                 }
 
                 ProfileSave container;
-                try { container = JsonUtility.FromJson<ProfileSave>(payloadB64); }
+                try { container = JsonUtility.FromJson<ProfileSave>(payloadJson); }
                 catch (Exception ex) { ASLog.Warn($"[RAM->Disk] Failed to parse ProfileSave for '{profileName}': {ex.Message}"); return false; }
 
                 if (container == null)
