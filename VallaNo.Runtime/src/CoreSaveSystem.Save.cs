@@ -420,8 +420,8 @@ namespace VallaNo.Runtime
                         }
 
                         // materialize deduped entries for this component
-                        foreach (var kvp in index.Values)
-                            merged.entries.Add(kvp);
+                        foreach (var entry in index.Values)
+                            merged.entries.Add(entry);
 
                         cs.reflectionData = merged;
 
