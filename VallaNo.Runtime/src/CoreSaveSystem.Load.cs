@@ -248,17 +248,17 @@ namespace VallaNo.Runtime
                         // The "<profile>.json.keym" file takes precedence over the SavePath
                         // ".keym" file when both exist.
                         string altPath      = Path.Combine(Path.GetDirectoryName(saveKeyMPath) ?? string.Empty, profileName + ".json.keym");
-                        string keyText      = File.Exists(altPath) ? altPath : (File.Exists(saveKeyMPath) ? saveKeyMPath : null);
+                        string keyMPath     = File.Exists(altPath) ? altPath : (File.Exists(saveKeyMPath) ? saveKeyMPath : null);
 
                         // Where the settings sign every save, a missing sidecar cannot show the
                         // file authentic: the check below runs without one and fails.
-                        if (keyText == null && !cfg.keyMWriteOnSave)
+                        if (keyMPath == null && !cfg.keyMWriteOnSave)
                         {
                             ASLog.Log($"KeyM file not found for profile '{profileName}' (verification skipped).");
                         }
                         else
                         {
-                            string kmText = keyText != null ? File.ReadAllText(keyText) : null;
+                            string kmText = keyMPath != null ? File.ReadAllText(keyMPath) : null;
 
                             // A null AAD is passed when the source is BuildGUID and no build GUID
                             // is available, or when the source is neither option. Custom turns a
@@ -453,37 +453,37 @@ namespace VallaNo.Runtime
                 var b = mgr.batch;
                 // The runner receives a copy, so the mutations made above to targetManager are not
                 // shared with the runner.
-                var runner2 = AsyncApplyRunner.StartFor(
+                var runner = AsyncApplyRunner.StartFor(
                     mgr, safeCopy,
                     b.fixedBatchSize, b.msPerFrame, b.logTimings);
 
-                runner2.autoBatch    = b.autoBatch;
-                runner2.targetFrames = b.targetFrames;
-                runner2.minBatch     = b.minBatch;
-                runner2.maxBatch     = b.maxBatch;
-                runner2.fixedBatchSize  = b.fixedBatchSize;
+                runner.autoBatch    = b.autoBatch;
+                runner.targetFrames = b.targetFrames;
+                runner.minBatch     = b.minBatch;
+                runner.maxBatch     = b.maxBatch;
+                runner.fixedBatchSize  = b.fixedBatchSize;
 
                 if (fieldByField)
                 {
                     // Force small fixed batches and a tight frame budget
-                    runner2.autoBatch      = false;
+                    runner.autoBatch      = false;
                     // In field-by-field mode the batch size defaults to 1 and is clamped to the
                     // range 1..1024. The frame budget defaults to 0.75 ms and never goes below
                     // 0.25 ms.
-                    runner2.fixedBatchSize = Mathf.Clamp(fixedBatchOverride ?? 1, 1, 1024);
-                    runner2.msPerFrame     = Mathf.Max(0.25f, msPerFrameOverride ?? 0.75f);
+                    runner.fixedBatchSize = Mathf.Clamp(fixedBatchOverride ?? 1, 1, 1024);
+                    runner.msPerFrame     = Mathf.Max(0.25f, msPerFrameOverride ?? 0.75f);
                 }
                 else
                 {
                     // Otherwise the manager's batch settings apply. Each override replaces only
                     // its own setting, and a fixed batch override turns auto-batching off.
                     if (msPerFrameOverride.HasValue)
-                        runner2.msPerFrame = Mathf.Max(0.25f, msPerFrameOverride.Value);
+                        runner.msPerFrame = Mathf.Max(0.25f, msPerFrameOverride.Value);
 
                     if (fixedBatchOverride.HasValue)
                     {
-                        runner2.autoBatch      = false;
-                        runner2.fixedBatchSize = Mathf.Max(1, fixedBatchOverride.Value);
+                        runner.autoBatch      = false;
+                        runner.fixedBatchSize = Mathf.Max(1, fixedBatchOverride.Value);
                     }
                 }
 
@@ -492,8 +492,8 @@ namespace VallaNo.Runtime
                 // before the first drain) and raised Completed before anyone subscribed.
                 if (onCompleted != null)
                 {
-                    if (runner2.IsDone) onCompleted(mgr);
-                    else runner2.Completed += onCompleted;
+                    if (runner.IsDone) onCompleted(mgr);
+                    else runner.Completed += onCompleted;
                 }
                 return;
             } 
