@@ -94,11 +94,11 @@ namespace VallaNo.Runtime
                     {
                         var path    = SavePath(profileName, ".keym");
                         var keymDir = Path.GetDirectoryName(path) ?? string.Empty;
-                        var keymOut = Path.Combine(keymDir, profileName + ".json.keym");
+                        var jsonKeyMPath = Path.Combine(keymDir, profileName + ".json.keym");
                         // The "<profile>.json.keym" file next to the save takes precedence over
                         // the SavePath ".keym" file. If neither exists, the check fails where the
                         // settings sign every save; otherwise it is skipped and the load continues.
-                        var keymPath = File.Exists(keymOut) ? keymOut : (File.Exists(path) ? path : null);
+                        var keymPath = File.Exists(jsonKeyMPath) ? jsonKeyMPath : (File.Exists(path) ? path : null);
                         keyMFailed = keymPath == null && csCfg.keyMWriteOnSave;
                         if (keymPath != null)
                         {
@@ -124,7 +124,7 @@ namespace VallaNo.Runtime
                         // removal are ignored, and the load always stops here.
                         if (csCfg.keyMFailRemoveProfile)
                         {
-                            try { var dir2 = Path.GetDirectoryName(SavePath(profileName, ".bin")); if (!string.IsNullOrEmpty(dir2) && Directory.Exists(dir2)) Directory.Delete(dir2, true); var legacy2 = Path.Combine(Application.persistentDataPath, profileName + ".bin"); if (File.Exists(legacy2)) File.Delete(legacy2); } catch { }
+                            try { var dir = Path.GetDirectoryName(SavePath(profileName, ".bin")); if (!string.IsNullOrEmpty(dir) && Directory.Exists(dir)) Directory.Delete(dir, true); var legacyBinPath = Path.Combine(Application.persistentDataPath, profileName + ".bin"); if (File.Exists(legacyBinPath)) File.Delete(legacyBinPath); } catch { }
                             return null;
                         }
                         // With both fail options off, a failed check is tolerated and loading
@@ -501,12 +501,12 @@ namespace VallaNo.Runtime
 
             var jobs = new Queue<(Component comp, string path, string aqn, string json, string label)>();
             {
-                var _objs = mgrBlob?.objects;
-                if (_objs != null)
+                var objs = mgrBlob?.objects;
+                if (objs != null)
                 {
-                    for (int oi = 0; oi < _objs.Count; oi++)
+                    for (int oi = 0; oi < objs.Count; oi++)
                     {
-                        var o = _objs[oi];
+                        var o = objs[oi];
                         if (o?.components == null) continue;
 
                         var comps = o.components;
@@ -530,8 +530,8 @@ namespace VallaNo.Runtime
                             // Pre-size indexed collections
                             foreach (var kv in GroupEntriesByRoot(comp, entries))
                             {
-                                var root = kv.Item1;
-                                var group = kv.Item2;
+                                var root = kv.root;
+                                var group = kv.entries;
                                 PreSizeIndexedMember(comp, root, group);
                             }
 
