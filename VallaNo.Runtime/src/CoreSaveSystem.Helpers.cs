@@ -33,15 +33,15 @@ public static partial class CoreSaveSystem
         keymOk = true;
         keymVerified = false;
 
-        string encPlain;
+        string encPayload;
         // The encrypted slot is checked before the raw slot. When both hold data the raw slot is
         // never read, even if the KeyM check fails.
-        if (RamVault.Json.TryGetJson(RamPayloadKey(c.profileName), out encPlain) && !string.IsNullOrEmpty(encPlain))
+        if (RamVault.Json.TryGetJson(RamPayloadKey(c.profileName), out encPayload) && !string.IsNullOrEmpty(encPayload))
         {
             // usedEnc reflects the config's encryption requirement, not whether the stored text
             // was actually ciphertext.
             usedEnc = IsEncryptionEnabled(c.cfg);
-            outPlainJson = DecryptPayloadIfEnabled(encPlain, c.cfg);
+            outPlainJson = DecryptPayloadIfEnabled(encPayload, c.cfg);
 
             // KeyM presence/validity check.
             string keymRaw;
@@ -60,11 +60,11 @@ public static partial class CoreSaveSystem
             return keymOk;
         }
 
-        string rawPlain;
+        string rawJson;
         // An empty raw string counts as absent, the same as a missing key.
-        if (RamVault.Json.TryGetJson(RamJsonKey(c.profileName), out rawPlain) && !string.IsNullOrEmpty(rawPlain))
+        if (RamVault.Json.TryGetJson(RamJsonKey(c.profileName), out rawJson) && !string.IsNullOrEmpty(rawJson))
         {
-            outPlainJson = rawPlain;
+            outPlainJson = rawJson;
             return true;
         }
 
@@ -304,11 +304,10 @@ public static partial class CoreSaveSystem
                 catch (Exception ex) { ASLog.Warn($"LoadContainer overwrite failed for '{profile}': {ex.Message}"); return null; }
             }
 
-            ProfileSave x = container;
             // The scenes list is guaranteed to be non-null for every cached container, including
             // ones built from an empty read.
-            if (x.scenes == null)
-                x.scenes = new List<SceneSave>();
+            if (container.scenes == null)
+                container.scenes = new List<SceneSave>();
 
             _cache[profile] = container;
             return container;
@@ -401,14 +400,14 @@ public static partial class CoreSaveSystem
             aes.Padding = PaddingMode.PKCS7;
             aes.Key = _key;
 
-            var iv = new byte[16];
+            var iv = new byte[BinaryEncryptionUtility.AesBlockSizeBytes];
             // The input must be at least 16 bytes, or the IV copy throws. Tampered or wrongly
             // keyed data usually fails during PKCS7 unpadding.
-            Buffer.BlockCopy(protectedData, 0, iv, 0, 16);
+            Buffer.BlockCopy(protectedData, 0, iv, 0, BinaryEncryptionUtility.AesBlockSizeBytes);
             aes.IV = iv;
 
-            var cipher = new byte[protectedData.Length - 16];
-            Buffer.BlockCopy(protectedData, 16, cipher, 0, cipher.Length);
+            var cipher = new byte[protectedData.Length - BinaryEncryptionUtility.AesBlockSizeBytes];
+            Buffer.BlockCopy(protectedData, BinaryEncryptionUtility.AesBlockSizeBytes, cipher, 0, cipher.Length);
 
             using var dec = aes.CreateDecryptor();
             return dec.TransformFinalBlock(cipher, 0, cipher.Length);
