@@ -60,7 +60,7 @@ namespace VallaNo.Runtime
 
                 foreach (var o in m.objects)
                 {
-                    var found = o.components.FirstOrDefault(c0 => c0.compKey == compKeyWanted);
+                    var found = o.components.FirstOrDefault(cs => cs.compKey == compKeyWanted);
                     if (found == null) continue;
 
                     // Entries survive only if their path equals a saved root, or starts with a
@@ -361,10 +361,10 @@ namespace VallaNo.Runtime
             // can be searched.
             FlattenScenesIntoManagers(c);
 
-            var arr = c.managers;
-            if (arr == null) return false;
+            var managers = c.managers;
+            if (managers == null) return false;
 
-            mgr = arr.FirstOrDefault(m => m != null && m.managerGuid == managerGuid);
+            mgr = managers.FirstOrDefault(m => m != null && m.managerGuid == managerGuid);
             return mgr != null;
         }
         
@@ -490,20 +490,20 @@ namespace VallaNo.Runtime
 				// The single-argument ConfigureProtector overload is preferred. Otherwise an
 				// overload taking (encrypt, decrypt) delegates is bound to the protector's
 				// methods.
-				var m2 = km.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)
+				var configure = km.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)
 					.FirstOrDefault(x => x.Name == "ConfigureProtector" && x.GetParameters().Length == 1);
-				if (m2 != null) { m2.Invoke(null, new object[] { prot }); return; }
+				if (configure != null) { configure.Invoke(null, new object[] { prot }); return; }
 
-				m2 = km.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)
+				configure = km.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)
 					.FirstOrDefault(x =>
 						x.Name == "ConfigureProtector" && x.GetParameters().Length == 2 &&
 						x.GetParameters()[0].ParameterType == typeof(Func<byte[], byte[]>) &&
 						x.GetParameters()[1].ParameterType == typeof(Func<byte[], byte[]>));
-				if (m2 != null)
+				if (configure != null)
 				{
 					Func<byte[], byte[]> enc = prot.Protect;
 					Func<byte[], byte[]> dec = prot.Unprotect;
-					m2.Invoke(null, new object[] { enc, dec });
+					configure.Invoke(null, new object[] { enc, dec });
 					return;
 				}
 
