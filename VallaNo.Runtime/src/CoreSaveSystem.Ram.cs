@@ -76,8 +76,8 @@ namespace VallaNo.Runtime
                 if (!string.IsNullOrEmpty(json))
                 {
                     global::RamVault.Json.SetJson(RamPayloadKey(name), json);
-                    var keym = SavePath(name, ".keym");
-                    if (File.Exists(keym)) global::RamVault.Json.SetJson(RamKeyMKey(name), File.ReadAllText(keym));
+                    var keymPath = SavePath(name, ".keym");
+                    if (File.Exists(keymPath)) global::RamVault.Json.SetJson(RamKeyMKey(name), File.ReadAllText(keymPath));
                 }
             }
             RamSession.ActiveProfileKey = name;
