@@ -234,11 +234,10 @@ namespace VallaNo.Runtime
                     catch (Exception ex) { ASLog.Warn($"[SteamCloud] Dynamic pre-check exception: {ex.Message}"); }
 
                     // Probe write: write a single byte to a temporary name to detect immediate partial failure patterns.
-                    bool probeSucceeded = false;
                     // The probe goes to a fixed throwaway name, so a probe that succeeds while the
                     // real write fails still leaves that file in cloud storage.
                     byte[] probePayload = new byte[] { 0x42 }; // simple 1-byte marker
-                    probeSucceeded = SafeBoolCall(() => DynamicSteamRemoteStorage.FileWrite(_probeTestFile, probePayload, probePayload.Length));
+                    bool probeSucceeded = SafeBoolCall(() => DynamicSteamRemoteStorage.FileWrite(_probeTestFile, probePayload, probePayload.Length));
                     ASLog.Log($"[SteamCloud] Dynamic probe write '{_probeTestFile}' => {probeSucceeded}");
 
                     // If probe fails, don't attempt big write via dynamic wrapper (we'll try reflection/local fallback later).
@@ -343,7 +342,7 @@ namespace VallaNo.Runtime
                                     // The length is passed as int, so an IntPtr overload that
                                     // takes uint makes Invoke throw and that overload is skipped
                                     // in the catch.
-                                    var probeRes = m.Invoke(null, new object[] { _probeTestFile, probePtr, (int)1 });
+                                    var probeRes = m.Invoke(null, new object[] { _probeTestFile, probePtr, 1 });
                                     bool probeOk = (probeRes is bool pb && pb) || (probeRes is int pi && pi > 0) || (m.ReturnType == typeof(void));
                                     if (probeOk) triedSomething = true;
                                 }
@@ -379,7 +378,7 @@ namespace VallaNo.Runtime
                                         // when Invoke throws.
                                         unmanaged = Marshal.AllocHGlobal(data.Length);
                                         Marshal.Copy(data, 0, unmanaged, data.Length);
-                                        var outArgs = new object[] { filename, unmanaged, (int)data.Length };
+                                        var outArgs = new object[] { filename, unmanaged, data.Length };
                                         var outRes = m.Invoke(null, outArgs);
                                         ASLog.Log($"[SteamCloud] Reflection FileWrite(IntPtr) returned raw={outRes ?? "<null>"}");
                                         s_fileWriteMethod = m;
@@ -450,10 +449,10 @@ namespace VallaNo.Runtime
                 int count = 0;
                 // Only public members are considered here, unlike the NonPublic lookups in the
                 // fallback.
-                var gcMethod = storageType.GetMethod("GetFileCount", BindingFlags.Static | BindingFlags.Public);
-                if (gcMethod != null && gcMethod.ReturnType == typeof(int))
+                var getFileCountMethod = storageType.GetMethod("GetFileCount", BindingFlags.Static | BindingFlags.Public);
+                if (getFileCountMethod != null && getFileCountMethod.ReturnType == typeof(int))
                 {
-                    count = (int)gcMethod.Invoke(null, null);
+                    count = (int)getFileCountMethod.Invoke(null, null);
                 }
                 else
                 {
