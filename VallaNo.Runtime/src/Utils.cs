@@ -237,7 +237,7 @@ namespace VallaNo.Runtime
                 {
                     var root = roots[i];
 
-                    // 关键修改：使用 FixedString 原生拼接，消除所有 GC
+                    // 使用 FixedString 原生拼接，消除所有 GC
                     var rootWithBracket = root;
                     rootWithBracket.Append('[');
 
@@ -281,7 +281,7 @@ namespace VallaNo.Runtime
                     // children of the root.
                     if (p.Length > root.Length)
                     {
-                        // 关键性能修改：使用 Ordinal 比较规则，绕过文化环境，稳定且非常快
+                        // 使用 Ordinal 比较规则，绕过文化环境，稳定且非常快
                         if (p.StartsWith(root + "[", StringComparison.Ordinal) ||
                             p.StartsWith(root + ".", StringComparison.Ordinal))
                         {
@@ -307,7 +307,7 @@ namespace VallaNo.Runtime
             // Burst 分支：把输入转成 NativeArray<FixedString512Bytes>
             const Allocator alloc = Allocator.TempJob;
 
-            // ✅ 保持 512 容量
+            // 保持 512 容量
             var nPaths = new NativeArray<FixedString512Bytes>(allPaths.Length, alloc);
             for (int i = 0; i < allPaths.Length; i++)
             {
