@@ -493,8 +493,8 @@ namespace VallaNo.Runtime
 
             // Only ProfilePayload and ProfileJson count; KeyM entries alone do not mark a profile as
             // having a backup.
-            if (RamVault.Json.TryGetSizeBytes(RamKey_FinalCurrent(profile), out var a) && a > 0) return true;
-            if (RamVault.Json.TryGetSizeBytes(RamKey_FinalPrev(profile), out var b) && b > 0) return true;
+            if (RamVault.Json.TryGetSizeBytes(RamKey_FinalCurrent(profile), out var payloadBytes) && payloadBytes > 0) return true;
+            if (RamVault.Json.TryGetSizeBytes(RamKey_FinalPrev(profile), out var jsonBytes) && jsonBytes > 0) return true;
 
             return false;
         }
