@@ -294,7 +294,7 @@ namespace VallaNo.Runtime
                 byte[] aesKey = null;
                 byte[] macKey = null;
                 byte[] macInput = null;
-                byte[] fileKey = null;
+                byte[] encDek = null;
 
                 try
                 {
@@ -308,8 +308,8 @@ namespace VallaNo.Runtime
                             return false; // Can't decrypt without protector → keep existing data
                         }
 
-                        fileKey = Convert.FromBase64String(encDekB64);
-                        dek = _protector.Unprotect(fileKey);
+                        encDek = Convert.FromBase64String(encDekB64);
+                        dek = _protector.Unprotect(encDek);
                         if (dek == null || dek.Length == 0)
                         {
                             return false; // Can't decrypt without key → keep existing data
@@ -328,7 +328,7 @@ namespace VallaNo.Runtime
                     byte sep = 0;
                     // This must rebuild exactly the byte layout EncryptToJsonBlob authenticates;
                     // when encDek is absent, the separator is followed directly by the IV.
-                    macInput = new byte[aadB.Length + 1 + (fileKey != null ? fileKey.Length : 0) + iv.Length + cipher.Length];
+                    macInput = new byte[aadB.Length + 1 + (encDek != null ? encDek.Length : 0) + iv.Length + cipher.Length];
                     int q = 0;
                     if (aadB.Length > 0)
                     {
@@ -338,10 +338,10 @@ namespace VallaNo.Runtime
                     // The zero separator is written even when the AAD is empty, so the MAC input
                     // always has at least one byte before encDek.
                     macInput[q++] = sep;
-                    if (fileKey != null)
+                    if (encDek != null)
                     {
-                        Buffer.BlockCopy(fileKey, 0, macInput, q, fileKey.Length);
-                        q += fileKey.Length;
+                        Buffer.BlockCopy(encDek, 0, macInput, q, encDek.Length);
+                        q += encDek.Length;
                     }
                     Buffer.BlockCopy(iv, 0, macInput, q, iv.Length);
                     q += iv.Length;
@@ -372,7 +372,7 @@ namespace VallaNo.Runtime
                     if (aesKey != null) CryptographicOperations.ZeroMemory(aesKey);
                     if (macKey != null) CryptographicOperations.ZeroMemory(macKey);
                     if (macInput != null) CryptographicOperations.ZeroMemory(macInput);
-                    if (fileKey != null) CryptographicOperations.ZeroMemory(fileKey);
+                    if (encDek != null) CryptographicOperations.ZeroMemory(encDek);
                 }
             }
             catch
@@ -492,12 +492,12 @@ namespace VallaNo.Runtime
 
             // Step 2: Expand: T(i) = HMAC-Hash(PRK, T(i-1) || info || i)
             int hashLen = 32; // SHA-256
-            int number = 0;
+            int written = 0;
             byte i = 1;
             byte[] t = Array.Empty<byte>();
             // With 64 output bytes and 32-byte blocks this runs twice, with i = 1 then 2; the
             // counter is a byte, so output above 255 × 32 bytes would wrap it.
-            while (number < okm.Length)
+            while (written < okm.Length)
             {
                 var input = new byte[t.Length + info.Length + 1];
                 if (t.Length > 0) Buffer.BlockCopy(t, 0, input, 0, t.Length);
@@ -509,9 +509,9 @@ namespace VallaNo.Runtime
                 {
                     next = h.ComputeHash(input);
                 }
-                int copy = Math.Min(hashLen, okm.Length - number);
-                Buffer.BlockCopy(next, 0, okm, number, copy);
-                number += copy;
+                int copy = Math.Min(hashLen, okm.Length - written);
+                Buffer.BlockCopy(next, 0, okm, written, copy);
+                written += copy;
                 i++;
                 t = next;
             }
