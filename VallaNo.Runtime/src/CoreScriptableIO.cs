@@ -164,7 +164,7 @@ namespace VallaNo.Runtime
             if (GlobalReferenceLibrary.TryGetGuid(so, out var g) && !string.IsNullOrEmpty(g))
                 assetGuid = g;
 
-            var block = new ScriptableSave
+            return new ScriptableSave
             {
                 guid = ResolveSoGuid(so),
                 typeAqn = so.GetType().AssemblyQualifiedName,
@@ -172,8 +172,6 @@ namespace VallaNo.Runtime
                 assetGuid = assetGuid,          // extra metadata (safe if null)
                 reflectionData = data
             };
-
-            return block;
         }
 
         private static SceneSave GetActiveSceneBlock(ProfileSave container)
@@ -223,7 +221,7 @@ namespace VallaNo.Runtime
             var sceneBlock = GetActiveSceneBlock(container);
 
             // Map existing for this-scene saves into a dictionary by our resolved guid
-            var dict = new Dictionary<string, ScriptableSave>(StringComparer.Ordinal);
+            var byGuid = new Dictionary<string, ScriptableSave>(StringComparer.Ordinal);
             if (sceneBlock.scriptables != null)
             {
                 for (int i = 0; i < sceneBlock.scriptables.Count; i++)
@@ -232,7 +230,7 @@ namespace VallaNo.Runtime
                     // If existing entries share a guid, the last one wins in the index. Only that
                     // entry is updated, and earlier duplicates stay untouched.
                     if (!string.IsNullOrEmpty(s?.guid))
-                        dict[s.guid] = s;
+                        byGuid[s.guid] = s;
                 }
             }
 
@@ -246,7 +244,7 @@ namespace VallaNo.Runtime
 
                 // If the same asset appears twice in one call, the second pass updates the entry
                 // the first pass appended, so no duplicate entry is created.
-                if (dict.TryGetValue(newSave.guid, out var existing))
+                if (byGuid.TryGetValue(newSave.guid, out var existing))
                 {
                     // Update in-place
                     existing.typeAqn = newSave.typeAqn;
@@ -260,7 +258,7 @@ namespace VallaNo.Runtime
                     sceneBlock.scriptables.Add(newSave);
                     // Indexes the new entry so that a later item in this same batch with the same
                     // key updates it rather than appending again.
-                    dict[newSave.guid] = newSave;
+                    byGuid[newSave.guid] = newSave;
                 }
             }
 
