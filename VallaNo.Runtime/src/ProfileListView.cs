@@ -229,17 +229,17 @@ namespace VallaNo.Runtime
                 string[] all = RamVault.Json.GetKeysSnapshot();
                 if (all == null || all.Length == 0) return found;
 
-                const string P = "HSE/Profile/";
+                const string ProfilePrefix = "HSE/Profile/";
                 var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
                 for (int i = 0; i < all.Length; i++)
                 {
                     var k = all[i];
                     if (string.IsNullOrEmpty(k)) continue;
-                    if (!k.StartsWith(P, StringComparison.OrdinalIgnoreCase)) continue;
+                    if (!k.StartsWith(ProfilePrefix, StringComparison.OrdinalIgnoreCase)) continue;
 
                     // "HSE/Profile/Hero/meta" gives rest "Hero/meta", and the key is "Hero".
-                    var rest = k.Substring(P.Length); // "<Key>/meta"
+                    var rest = k.Substring(ProfilePrefix.Length); // "<Key>/meta"
                     int slash = rest.IndexOf('/');
                     // Skips keys with nothing after the prefix or with no further segment, for
                     // example "HSE/Profile/Hero" or "HSE/Profile//meta".
@@ -294,12 +294,8 @@ namespace VallaNo.Runtime
             // is hidden, one "Default" button is still shown.
             if (spawned == 0)
             {
-                var singleKey = "Default";
-                if (!string.IsNullOrWhiteSpace(singleKey))
-                {
-                    var slot = Instantiate(slotPrefab, contentRoot);
-                    slot.Setup(singleKey);
-                }
+                var slot = Instantiate(slotPrefab, contentRoot);
+                slot.Setup("Default");
             }
         }
 
@@ -341,8 +337,7 @@ namespace VallaNo.Runtime
             // Never returns an empty list; "Default" stands in when all three sources are empty.
             if (set.Count == 0)
             {
-                var key = "Default";
-                if (!string.IsNullOrWhiteSpace(key)) set.Add(key);
+                set.Add("Default");
             }
 
             // Sorted without case, so the button order stays stable however the three sources
