@@ -35,30 +35,30 @@ namespace VallaNo.Runtime
             if (items == null)
                 return;
 
-            // The bool cast uses Unity's object-alive check, so destroyed assets are filtered as
-            // well as nulls.
-            SaveCore(items.Where(x => (bool)x), profile);
+            // The bool conversion uses Unity's object-alive check, so destroyed assets are filtered
+            // as well as nulls.
+            SaveCore(items.Where(x => x), profile);
         }
         public static void Save(IReadOnlyList<ScriptableObject> items, string profile)
         {
             if (items == null)
                 return;
 
-            SaveCore(items.Where(x => (bool)x), profile);
+            SaveCore(items.Where(x => x), profile);
         }
         public static void Save(IEnumerable<ScriptableObject> items, string profile)
         {
             if (items == null)
                 return;
 
-            SaveCore(items.Where(x => (bool)x), profile);
+            SaveCore(items.Where(x => x), profile);
         }
         public static void Save<T>(IEnumerable<T> items, string profile) where T : ScriptableObject
         {
             if (items == null)
                 return;
 
-            SaveCore(items.Where(x => (bool)x).Cast<ScriptableObject>(), profile);
+            SaveCore(items.Where(x => x).Cast<ScriptableObject>(), profile);
         }
 
         public static void Load(ScriptableObject item, string profile)
@@ -73,28 +73,28 @@ namespace VallaNo.Runtime
             if (items == null)
                 return;
 
-            LoadCore(items.Where(x => (bool)x), profile);
+            LoadCore(items.Where(x => x), profile);
         }
         public static void Load(IReadOnlyList<ScriptableObject> items, string profile)
         {
             if (items == null)
                 return;
 
-            LoadCore(items.Where(x => (bool)x), profile);
+            LoadCore(items.Where(x => x), profile);
         }
         public static void Load(IEnumerable<ScriptableObject> items, string profile)
         {
             if (items == null)
                 return;
 
-            LoadCore(items.Where(x => (bool)x), profile);
+            LoadCore(items.Where(x => x), profile);
         }
         public static void Load<T>(IEnumerable<T> items, string profile) where T : ScriptableObject
         {
             if (items == null)
                 return;
 
-            LoadCore(items.Where(x => (bool)x).Cast<ScriptableObject>(), profile);
+            LoadCore(items.Where(x => x).Cast<ScriptableObject>(), profile);
         }
 
         private static AutoSaveConfig Cfg => AutoSaveConfig.Instance;
