@@ -173,12 +173,12 @@ namespace VallaNo.Runtime
                         // Avoid double adding root
                         for (int c = 0; c < children.Length; c++)
                         {
-                            var cc = children[c];
-                            if (!cc) continue;
+                            var child = children[c];
+                            if (!child) continue;
                             // GetComponentsInChildren also returns components on the root itself,
                             // so a children-only rule drops them here.
-                            if (!rule.applyToSelf && cc.gameObject == root) continue; // if children-only, avoid root duplicates
-                            targets.Add(cc);
+                            if (!rule.applyToSelf && child.gameObject == root) continue; // if children-only, avoid root duplicates
+                            targets.Add(child);
                         }
                     }
                 }
