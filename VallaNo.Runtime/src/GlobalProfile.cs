@@ -98,7 +98,7 @@ namespace VallaNo.Runtime
             [Tooltip("Screenshot file path (PNG) written to persistentDataPath, used when ImageMode=Screenshot.")]
             public string screenshotPath;
 
-            // ---------------- NEW: Playtime ----------------
+            // ---------------- Playtime ----------------
             [Tooltip("Accumulated playtime in seconds for this profile.")]
             public double playSeconds = 0;
 

@@ -41,7 +41,6 @@ namespace VallaNo.Runtime
     /// - Never schedules timed attempts
     /// - Persists the cloud queue before scene load
     ///
-    /// NEW:
     /// - If profileNameInput is assigned, uses its text automatically on button click.
     /// - If no usable name is given, falls back to the name "Profile".
     /// - Subscribes to NewGameEvents so other tools (e.g., singleton scripts) can trigger NewGame()
