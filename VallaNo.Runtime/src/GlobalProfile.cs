@@ -148,8 +148,8 @@ namespace VallaNo.Runtime
                 profiles[i]?.SyncFromTicks();
 
             // 2) Sanitize/dedup/prune placeholders & invalid keys
-            var seen = new List<ProfileEntry>(profiles.Count);
-            var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var kept = new List<ProfileEntry>(profiles.Count);
+            var seenKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             for (int i = 0; i < profiles.Count; i++)
             {
                 var p = profiles[i];
@@ -159,14 +159,14 @@ namespace VallaNo.Runtime
                 // written forms of one key collapse into one.
                 p.key = ProfilePaths.SanitizeKey(p.key);
                 if (ProfileTombstoneStore.IsDead(p.key)) continue;
-                if (!set.Add(p.key)) continue;
+                if (!seenKeys.Add(p.key)) continue;
 
                 if (string.IsNullOrWhiteSpace(p.displayName))
                     p.displayName = p.key;
 
-                seen.Add(p);
+                kept.Add(p);
             }
-            profiles = seen;
+            profiles = kept;
 
             // 3) Always have a Default entry
             if (Find("Default") == null)
