@@ -188,7 +188,7 @@ namespace VallaNo.Runtime
         }
 
         // -------- Internals --------
-        private static void EnsureUniqueId(GameObject go, bool fixDuplicateOrEmptyOnly)
+        private static void EnsureUniqueId(GameObject go, bool replaceDuplicate)
         {
             // An empty id is always replaced, whatever the flag says. The flag only controls
             // replacement of an id held by another object.
@@ -205,7 +205,7 @@ namespace VallaNo.Runtime
             }
 
             // If requested, replace the ID when another object already uses it.
-            if (fixDuplicateOrEmptyOnly)
+            if (replaceDuplicate)
             {
                 // If TryFind resolves to this same GameObject, it is not a collision. Replacing
                 // the id there would give a stable object a new id on every registration.
