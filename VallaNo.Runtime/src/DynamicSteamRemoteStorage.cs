@@ -155,8 +155,8 @@ namespace VallaNo.Runtime
 
                     // A bool is used as-is and a nonzero int counts as success; any other type is
                     // taken as success.
-                    if (raw is bool bb) return bb;
-                    if (raw is int ii) return ii != 0;
+                    if (raw is bool ok) return ok;
+                    if (raw is int code) return code != 0;
 
                     // Unexpected return type: assume success
                     return true;
@@ -224,8 +224,8 @@ namespace VallaNo.Runtime
                                     return false;
                                 }
 
-                                if (raw is bool bb2) return bb2;
-                                if (raw is int ii2) return ii2 != 0;
+                                if (raw is bool ok) return ok;
+                                if (raw is int code) return code != 0;
 
                                 return true;
                             }
@@ -269,8 +269,8 @@ namespace VallaNo.Runtime
                                 return false;
                             }
 
-                            if (raw is bool bb3) return bb3;
-                            if (raw is int ii3) return ii3 != 0;
+                            if (raw is bool ok) return ok;
+                            if (raw is int code) return code != 0;
 
                             return true;
                         }
