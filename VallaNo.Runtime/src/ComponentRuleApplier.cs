@@ -67,8 +67,8 @@ namespace VallaNo.Runtime
             {
                 try
                 {
-                    var x = asms[i].GetType(name, throwOnError: false);
-                    if (x != null) { Cache[aqnOrFullName] = x; return x; }
+                    var found = asms[i].GetType(name, throwOnError: false);
+                    if (found != null) { Cache[aqnOrFullName] = found; return found; }
                 }
                 catch { /* ignore dynamic/disposed */ }
             }
