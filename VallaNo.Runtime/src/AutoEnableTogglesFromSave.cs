@@ -13,7 +13,7 @@ namespace VallaNo.Runtime
     /// </summary>
     internal static class AutoEnableTogglesFromSave
     {
-        private const BindingFlags F = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+        private const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
         // ---------- tiny utilities ----------
 
@@ -60,26 +60,26 @@ namespace VallaNo.Runtime
 
             // Ensure lists exist without knowing their element type
             // (We still *touch* the same fields; we just don't construct typed items.)
-            var fldList = typeof(ComponentProfile).GetField("fields", BindingFlags.Instance | BindingFlags.Public);
-            if (fldList == null) { /* no fields field? skip */ }
+            var fieldsInfo = typeof(ComponentProfile).GetField("fields", BindingFlags.Instance | BindingFlags.Public);
+            if (fieldsInfo == null) { /* no fields field? skip */ }
             else
             {
-                var cur = typeof(ComponentProfile).GetField("fields", F)!.GetValue(p);
-                if (cur == null) typeof(ComponentProfile).GetField("fields", F)!.SetValue(p,
+                var cur = typeof(ComponentProfile).GetField("fields", Flags)!.GetValue(p);
+                if (cur == null) typeof(ComponentProfile).GetField("fields", Flags)!.SetValue(p,
                     Activator.CreateInstance(typeof(List<>).MakeGenericType(typeof(ComponentProfile).Assembly.GetType("VallaNo.Runtime.ComponentProfile+FieldEntry") ?? typeof(ComponentProfile)))
                     );
-                else typeof(ComponentProfile).GetField("fields", F)!.SetValue(p, cur);
+                else typeof(ComponentProfile).GetField("fields", Flags)!.SetValue(p, cur);
             }
 
-            var propList = typeof(ComponentProfile).GetField("properties", BindingFlags.Instance | BindingFlags.Public);
-            if (propList == null) { /* no properties field? skip */ }
+            var propertiesInfo = typeof(ComponentProfile).GetField("properties", BindingFlags.Instance | BindingFlags.Public);
+            if (propertiesInfo == null) { /* no properties field? skip */ }
             else
             {
-                var cur = typeof(ComponentProfile).GetField("properties", F)!.GetValue(p);
-                if (cur == null) typeof(ComponentProfile).GetField("properties", F)!.SetValue(p,
+                var cur = typeof(ComponentProfile).GetField("properties", Flags)!.GetValue(p);
+                if (cur == null) typeof(ComponentProfile).GetField("properties", Flags)!.SetValue(p,
                     Activator.CreateInstance(typeof(List<>).MakeGenericType(typeof(ComponentProfile).Assembly.GetType("VallaNo.Runtime.ComponentProfile+PropertyEntry") ?? typeof(ComponentProfile)))
                     );
-                else typeof(ComponentProfile).GetField("properties", F)!.SetValue(p, cur);
+                else typeof(ComponentProfile).GetField("properties", Flags)!.SetValue(p, cur);
             }
 
             return p;
@@ -88,62 +88,62 @@ namespace VallaNo.Runtime
         // Add/at-least-enable a PropertyEntry by mutating any element that has propertyName == name
         private static void EnsurePropertySaved(ComponentProfile p, string name)
         {
-            var propsObj = typeof(ComponentProfile).GetField("properties", F)!.GetValue(p);
+            var propsObj = typeof(ComponentProfile).GetField("properties", Flags)!.GetValue(p);
             IList list = (IList)propsObj;
             Type elemT = list.GetType().GetGenericArguments()[0];
 
             for (int i = 0; i < list.Count; i++)
             {
                 var item = list[i];
-                var nameField = elemT.GetField("propertyName", F);
-                var on = nameField?.GetValue(item) ?? elemT.GetProperty("propertyName", F)?.GetValue(item, null);
-                if (string.Equals((string)on, name, StringComparison.Ordinal))
+                var nameField = elemT.GetField("propertyName", Flags);
+                var itemName = nameField?.GetValue(item) ?? elemT.GetProperty("propertyName", Flags)?.GetValue(item, null);
+                if (string.Equals((string)itemName, name, StringComparison.Ordinal))
                 {
-                    var itemSavedField = elemT.GetField("isSaved", F);
+                    var itemSavedField = elemT.GetField("isSaved", Flags);
                     if (itemSavedField != null) itemSavedField.SetValue(item, true);
-                    else elemT.GetProperty("isSaved", F)?.SetValue(item, true, null);
+                    else elemT.GetProperty("isSaved", Flags)?.SetValue(item, true, null);
                     return;
                 }
             }
 
-            var obj = Activator.CreateInstance(elemT);
-            elemT.GetField("propertyName", F)?.SetValue(obj, name);
-            elemT.GetProperty("propertyName", F)?.SetValue(obj, name, null);
-            var isSavedField = elemT.GetField("isSaved", F);
+            var entry = Activator.CreateInstance(elemT);
+            elemT.GetField("propertyName", Flags)?.SetValue(entry, name);
+            elemT.GetProperty("propertyName", Flags)?.SetValue(entry, name, null);
+            var isSavedField = elemT.GetField("isSaved", Flags);
             (isSavedField != null ? (Action<object, bool>)((o, v) => isSavedField.SetValue(o, v))
-                                  : (o, v) => elemT.GetProperty("isSaved", F)?.SetValue(o, v, null))(obj, true);
+                                  : (o, v) => elemT.GetProperty("isSaved", Flags)?.SetValue(o, v, null))(entry, true);
 
-            list.Add(obj);
+            list.Add(entry);
         }
 
         private static void EnsureFieldSaved(ComponentProfile p, string rawFieldName)
         {
-            var fieldsObj = typeof(ComponentProfile).GetField("fields", F)!.GetValue(p);
+            var fieldsObj = typeof(ComponentProfile).GetField("fields", Flags)!.GetValue(p);
             IList list = (IList)fieldsObj;
             Type elemT = list.GetType().GetGenericArguments()[0];
 
             for (int i = 0; i < list.Count; i++)
             {
                 var item = list[i];
-                var nameField = elemT.GetField("fieldName", F);
-                var on = nameField?.GetValue(item) ?? elemT.GetProperty("fieldName", F)?.GetValue(item, null);
-                if (string.Equals((string)on, rawFieldName, StringComparison.Ordinal))
+                var nameField = elemT.GetField("fieldName", Flags);
+                var itemName = nameField?.GetValue(item) ?? elemT.GetProperty("fieldName", Flags)?.GetValue(item, null);
+                if (string.Equals((string)itemName, rawFieldName, StringComparison.Ordinal))
                 {
-                    var itemSavedField = elemT.GetField("isSaved", F);
+                    var itemSavedField = elemT.GetField("isSaved", Flags);
                     if (itemSavedField != null) itemSavedField.SetValue(item, true);
-                    else elemT.GetProperty("isSaved", F)?.SetValue(item, true, null);
+                    else elemT.GetProperty("isSaved", Flags)?.SetValue(item, true, null);
                     return;
                 }
             }
 
-            var obj = Activator.CreateInstance(elemT);
-            elemT.GetField("fieldName", F)?.SetValue(obj, rawFieldName);
-            elemT.GetProperty("fieldName", F)?.SetValue(obj, rawFieldName, null);
-            var isSavedField = elemT.GetField("isSaved", F);
+            var entry = Activator.CreateInstance(elemT);
+            elemT.GetField("fieldName", Flags)?.SetValue(entry, rawFieldName);
+            elemT.GetProperty("fieldName", Flags)?.SetValue(entry, rawFieldName, null);
+            var isSavedField = elemT.GetField("isSaved", Flags);
             (isSavedField != null ? (Action<object, bool>)((o, v) => isSavedField.SetValue(o, v))
-                                  : (o, v) => elemT.GetProperty("isSaved", F)?.SetValue(o, v, null))(obj, true);
+                                  : (o, v) => elemT.GetProperty("isSaved", Flags)?.SetValue(o, v, null))(entry, true);
 
-            list.Add(obj);
+            list.Add(entry);
         }
 
         /// <summary>
@@ -156,11 +156,11 @@ namespace VallaNo.Runtime
             if (string.IsNullOrEmpty(root) || root.StartsWith("__")) return;
 
             // Prefer property if it exists on type
-            var pi = compType?.GetProperty(root, F);
+            var pi = compType?.GetProperty(root, Flags);
             if (pi != null) { EnsurePropertySaved(p, pi.Name); return; }
 
             // Otherwise try a field by exact or mangled name
-            var fi = compType?.GetFields(F).FirstOrDefault(f => !f.IsStatic &&
+            var fi = compType?.GetFields(Flags).FirstOrDefault(f => !f.IsStatic &&
                      (string.Equals(f.Name.StartsWith("m_", StringComparison.Ordinal)
                          ? ReflectionPathUtility.ConvertInternalNameToPropertyName(f.Name)
                          : f.Name, root, StringComparison.Ordinal)));
@@ -188,12 +188,12 @@ namespace VallaNo.Runtime
                     if (c?.reflectionData?.entries == null) continue;
 
                     // compKey format from your save writer
-                    var sep = c.compKey?.Split('|');
+                    var parts = c.compKey?.Split('|');
                     // The key is expected as "guid|type"; keys without a '|' are skipped.
-                    if (sep == null || sep.Length < 2) continue;
+                    if (parts == null || parts.Length < 2) continue;
 
-                    string compGuid = sep[0];
-                    string aqn = sep[1];
+                    string compGuid = parts[0];
+                    string aqn = parts[1];
                     // The type may be null; MarkRoot then falls back to recording every root as a
                     // property.
                     Type compType = ResolveType(aqn);
