@@ -82,18 +82,18 @@ namespace VallaNo.Runtime
                 if (protectedData == null) throw new ArgumentNullException(nameof(protectedData));
                 // Anything shorter than an IV is rejected. A wrong key or corrupt data instead
                 // throws from the padding check during decryption.
-                if (protectedData.Length < 16) throw new CryptographicException("Invalid protected blob");
+                if (protectedData.Length < BinaryEncryptionUtility.AesBlockSizeBytes) throw new CryptographicException("Invalid protected blob");
                 using var aes = Aes.Create();
                 aes.Key = _key;
                 aes.Mode = CipherMode.CBC;
                 aes.Padding = PaddingMode.PKCS7;
 
-                var iv = new byte[16];
-                Buffer.BlockCopy(protectedData, 0, iv, 0, 16);
+                var iv = new byte[BinaryEncryptionUtility.AesBlockSizeBytes];
+                Buffer.BlockCopy(protectedData, 0, iv, 0, BinaryEncryptionUtility.AesBlockSizeBytes);
                 aes.IV = iv;
 
-                var cipher = new byte[protectedData.Length - 16];
-                Buffer.BlockCopy(protectedData, 16, cipher, 0, cipher.Length);
+                var cipher = new byte[protectedData.Length - BinaryEncryptionUtility.AesBlockSizeBytes];
+                Buffer.BlockCopy(protectedData, BinaryEncryptionUtility.AesBlockSizeBytes, cipher, 0, cipher.Length);
 
                 using var dec = aes.CreateDecryptor();
                 return dec.TransformFinalBlock(cipher, 0, cipher.Length);
