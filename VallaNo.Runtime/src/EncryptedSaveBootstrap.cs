@@ -32,9 +32,9 @@ namespace VallaNo.Runtime
                     ? new WindowsDpapiProtector() : (IKeyProtector)new DevAesProtector(DeriveDevKey()));
                 ConsoleBridge.Push("EncryptedSave protector configured.", LogType.Log);
             }
-            catch (Exception proErr)
+            catch (Exception ex)
             {
-                ASLog.Warn("Failed to configure EncryptedSave protector: " + proErr.Message);
+                ASLog.Warn("Failed to configure EncryptedSave protector: " + ex.Message);
             }
         }
 
