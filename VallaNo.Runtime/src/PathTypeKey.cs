@@ -8,10 +8,10 @@ namespace VallaNo.Runtime
 
         public readonly string type;
 
-        public PathTypeKey(string p, string t)
+        public PathTypeKey(string path, string type)
         {
-            this.path = p;
-            this.type = t;
+            this.path = path;
+            this.type = type;
         }
 
         public bool Equals(PathTypeKey other)
@@ -23,8 +23,7 @@ namespace VallaNo.Runtime
 
         public override bool Equals(object obj)
         {
-            bool flag = obj is PathTypeKey;
-            return flag && this.Equals((PathTypeKey)obj);
+            return obj is PathTypeKey other && this.Equals(other);
         }
 
         public override int GetHashCode()
