@@ -77,8 +77,8 @@ namespace VallaNo.Runtime
             // trusted.
             if (_built && _guid2Obj != null && _obj2Guid != null) return;
 
-            var syn = Inst;
-            if (!syn)
+            var library = Inst;
+            if (!library)
             {
                 if (!_missingLogged)
                 {
@@ -97,7 +97,7 @@ namespace VallaNo.Runtime
             _guid2Obj = new(StringComparer.Ordinal);
             _obj2Guid = new();
 
-            foreach (var e in syn.entries)
+            foreach (var e in library.entries)
             {
                 if (!e.asset || string.IsNullOrEmpty(e.guid)) continue;
                 // The first entry wins: a repeated guid or a repeated asset is skipped, so each
@@ -158,9 +158,9 @@ namespace VallaNo.Runtime
             if (string.IsNullOrEmpty(label)) return null;
             // This reads the entries list directly instead of the cache, so duplicates skipped by
             // the cache can still match here; the first matching entry wins.
-            var syn = Inst; if (!syn || syn.entries == null) return null;
+            var library = Inst; if (!library || library.entries == null) return null;
             var cmp = StringComparison.OrdinalIgnoreCase;
-            foreach (var e in syn.entries)
+            foreach (var e in library.entries)
                 if (e.asset && (string.Equals(e.label, label, cmp) || string.Equals(e.asset.name, label, cmp)))
                     return e.asset;
             return null;
