@@ -13,8 +13,8 @@ namespace VallaNo.Runtime
 
             foreach (var path in paths)
             {
-                var val = ReflectionPathUtility.GetValueByPath(target, path);
-                dict[path] = val;
+                var value = ReflectionPathUtility.GetValueByPath(target, path);
+                dict[path] = value;
             }
 
             return dict;
