@@ -114,14 +114,14 @@ namespace VallaNo.Runtime
                 return true;
             }
 
-            foreach (var all in FindAll())
+            foreach (var candidate in FindAll())
             {
-                if (!all || string.IsNullOrEmpty(all._id)) continue;
+                if (!candidate || string.IsNullOrEmpty(candidate._id)) continue;
                 // The scan also refreshes the map for every object it sees, not just the match.
-                s_ById[all._id] = all;
-                if (all._id == id)
+                s_ById[candidate._id] = candidate;
+                if (candidate._id == id)
                 {
-                    go = all.gameObject;
+                    go = candidate.gameObject;
                     return true;
                 }
             }
