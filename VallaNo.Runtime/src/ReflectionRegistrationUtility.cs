@@ -9,7 +9,7 @@ namespace VallaNo.Runtime
         /// <summary>
         /// Registers a reflection path (e.g. Rigidbody.velocity or spriteRenderer.color)
         /// into the appropriate ComponentProfile for serialization or ignore.
-        /// Now also stores typeAqn + hierarchyPath as backups for remapping/searching on ID change.
+        /// Also stores typeAqn + hierarchyPath as backups for remapping/searching on ID change.
         /// </summary>
         public static void RegisterPath(Component comp, string path, bool isProperty, bool isSaved, bool log = false)
         {
