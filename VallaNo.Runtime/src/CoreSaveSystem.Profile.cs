@@ -37,8 +37,8 @@ namespace VallaNo.Runtime
             if (m == null) return;
 
             // Both stale-component passes match on the text before the first '|' of compKey, which
-            // is the component guid. The object sweep at 44 must run after this pass so objects
-            // emptied here are dropped too.
+            // is the component guid. The object sweep just below must run after this pass so
+            // objects emptied here are dropped too.
             var removed = new HashSet<string>(m.removedComponentGuids);
             foreach (var o in m.objects)
                 o.components.RemoveAll(cs => removed.Contains(cs.compKey.Split('|')[0]));
@@ -74,8 +74,8 @@ namespace VallaNo.Runtime
                         !roots.Any(r => e.path == r || e.path.StartsWith(r + ".") || e.path.StartsWith(r + "["))
                     );
                     
-                    // A component left with no entries is removed. Line 74 then removes any object
-                    // that this emptied, before the container is written.
+                    // A component left with no entries is removed. The sweep after the loop then
+                    // removes any object that this emptied, before the container is written.
                     if (found.reflectionData.entries.Count == 0)
                         o.components.Remove(found);
                 }
@@ -243,7 +243,7 @@ namespace VallaNo.Runtime
 			if (container == null) return;
 
 			// When the active scene is ignored, the previous lastSceneName is kept. The second
-			// check at 224 only applies when nothing was stored yet, and it uses the same ignore
+			// check below only applies when nothing was stored yet, and it uses the same ignore
 			// test.
 			if (!IsIgnoredLastScene(activeSceneName, cfg))
 				container.lastSceneName = activeSceneName;
