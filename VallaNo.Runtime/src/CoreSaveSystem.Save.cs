@@ -81,9 +81,9 @@ namespace VallaNo.Runtime
                 var key = FindTransformComponentKey(obj);
                 // When no key is known, the Transform GUID is derived from the object GUID, so
                 // repeated tombstoning of the same object always hits the same entry.
-                var tfGuid = key?.Item1
+                var tfGuid = key?.compGuid
                           ?? FieldGuidUtility.StableGuidFromString("tf:" + obj.objectGuid);
-                var tfAqn = key?.Item2
+                var tfAqn = key?.aqn
                           ?? typeof(UnityEngine.Transform).AssemblyQualifiedName;
 
                 ComponentSave tfSave = null;
