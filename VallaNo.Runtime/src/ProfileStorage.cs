@@ -289,9 +289,9 @@ namespace VallaNo.Runtime
 
         // The slots CoreSaveSystem's RAM session writes and reads: the payload, the legacy plain JSON
         // and the KeyM blob.
-        private static string RamKey_FinalCurrent(string profile) => $"{RamPrefix}/{profile}/ProfilePayload";
-        private static string RamKey_FinalPrev(string profile)    => $"{RamPrefix}/{profile}/ProfileJson";
-        private static string RamKey_KeyMCurrent(string profile)  => $"{RamPrefix}/{profile}/ProfileKeyM";
+        private static string RamKey_Payload(string profile)     => $"{RamPrefix}/{profile}/ProfilePayload";
+        private static string RamKey_Json(string profile)        => $"{RamPrefix}/{profile}/ProfileJson";
+        private static string RamKey_KeyM(string profile)        => $"{RamPrefix}/{profile}/ProfileKeyM";
         private static string RamKey_KeyMPrev(string profile)     => $"{RamPrefix}/{profile}/KeyMPrev";
         private static string RamKey_ProfileStamp(string profile) => RamKey_ProfileStampPrefix + profile;
 
@@ -493,8 +493,8 @@ namespace VallaNo.Runtime
 
             // Only ProfilePayload and ProfileJson count; KeyM entries alone do not mark a profile as
             // having a backup.
-            if (RamVault.Json.TryGetSizeBytes(RamKey_FinalCurrent(profile), out var payloadBytes) && payloadBytes > 0) return true;
-            if (RamVault.Json.TryGetSizeBytes(RamKey_FinalPrev(profile), out var jsonBytes) && jsonBytes > 0) return true;
+            if (RamVault.Json.TryGetSizeBytes(RamKey_Payload(profile), out var payloadBytes) && payloadBytes > 0) return true;
+            if (RamVault.Json.TryGetSizeBytes(RamKey_Json(profile), out var jsonBytes) && jsonBytes > 0) return true;
 
             return false;
         }
@@ -510,9 +510,9 @@ namespace VallaNo.Runtime
             if (string.Equals(srcProfile, dstProfile, StringComparison.OrdinalIgnoreCase)) return;
 
             // copiar solo claves existentes
-            CopyKeyOrRemove(RamKey_FinalCurrent(srcProfile), RamKey_FinalCurrent(dstProfile));
-            CopyKeyOrRemove(RamKey_FinalPrev(srcProfile), RamKey_FinalPrev(dstProfile));
-            CopyKeyOrRemove(RamKey_KeyMCurrent(srcProfile), RamKey_KeyMCurrent(dstProfile));
+            CopyKeyOrRemove(RamKey_Payload(srcProfile), RamKey_Payload(dstProfile));
+            CopyKeyOrRemove(RamKey_Json(srcProfile), RamKey_Json(dstProfile));
+            CopyKeyOrRemove(RamKey_KeyM(srcProfile), RamKey_KeyM(dstProfile));
             CopyKeyOrRemove(RamKey_KeyMPrev(srcProfile), RamKey_KeyMPrev(dstProfile));
 
             // stamp para que el sistema lo considere "el mas reciente" en RAM
