@@ -29,7 +29,7 @@ namespace VallaNo.Builtins
 
     public sealed class TypeHook_Color : Runtime.IAutoSaveTypeHook
     {
-        public bool CanHandle(Type tt) => tt == typeof(UnityEngine.Color);
+        public bool CanHandle(Type type) => type == typeof(UnityEngine.Color);
 
         public string Serialize(object value)
         {
@@ -37,9 +37,9 @@ namespace VallaNo.Builtins
             return value == null ? "{}" : UnityEngine.JsonUtility.ToJson(value);
         }
 
-        public object Deserialize(string json, Type tt)
+        public object Deserialize(string json, Type type)
         {
-            return string.IsNullOrEmpty(json) ? null : UnityEngine.JsonUtility.FromJson(json, tt);
+            return string.IsNullOrEmpty(json) ? null : UnityEngine.JsonUtility.FromJson(json, type);
         }
 
         public IEnumerable<string> ExtraUsings => Array.Empty<string>();
@@ -56,7 +56,7 @@ namespace VallaNo.Builtins
 
     public sealed class TypeHook_Int32 : Runtime.IAutoSaveTypeHook
     {
-        public bool CanHandle(Type tt) => tt == typeof(System.Int32);
+        public bool CanHandle(Type type) => type == typeof(System.Int32);
 
         public string Serialize(object value)
         {
@@ -64,11 +64,11 @@ namespace VallaNo.Builtins
             return value == null ? "{}" : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
         }
 
-        public object Deserialize(string json, Type tt)
+        public object Deserialize(string json, Type type)
         {
             // Empty or null JSON gives null rather than a default value; the "{}" of a null value
             // still goes to JsonUtility.
-            return string.IsNullOrEmpty(json) ? null : int.TryParse(json, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int i) ? i : UnityEngine.JsonUtility.FromJson(json, tt);
+            return string.IsNullOrEmpty(json) ? null : int.TryParse(json, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int i) ? i : UnityEngine.JsonUtility.FromJson(json, type);
         }
 
         public IEnumerable<string> ExtraUsings => Array.Empty<string>();
