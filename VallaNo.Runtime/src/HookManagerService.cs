@@ -68,7 +68,7 @@ namespace VallaNo.Runtime
 
             if (hookDataMap.Count == 0) return;
 
-            // 2. Find all live hook instances in the scene and apply their data.
+            // Find all live hook instances in the scene and apply their data.
             ASLog.Log("Actively searching for live MonoBehaviour hooks to apply data...");
             int appliedCount = 0;
             foreach (var mono in Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))

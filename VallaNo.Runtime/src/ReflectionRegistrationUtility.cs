@@ -59,7 +59,7 @@ namespace VallaNo.Runtime
             }
             else
             {
-                // Update backups if they were missing (now compatible with old profiles)
+                // Update backups if they were missing
                 if (string.IsNullOrEmpty(profile.typeAqn))
                     profile.typeAqn = comp.GetType().AssemblyQualifiedName;
                 // Existing backups are never overwritten, so a component moved in the hierarchy

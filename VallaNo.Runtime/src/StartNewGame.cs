@@ -103,7 +103,7 @@ namespace VallaNo.Runtime
         }
 
         /// <summary>
-        /// Main runtime entrypoint (new flow).
+        /// Main runtime entrypoint.
         /// If desiredProfileName is null/empty/whitespace => "Profile" is used as the name.
         /// </summary>
         public void NewGame(string desiredProfileName, string sceneOverride = null)
