@@ -19,7 +19,8 @@ public static partial class CoreSaveSystem
 {
     #region Vault-Only Raw Payload Read
     /// <summary>
-    /// Returns the RAW JSON string for a profile, or null if not in RAM.
+    /// Gives the RAW JSON string for a profile in outPlainJson; false when it is not in RAM or its
+    /// KeyM check fails.
     /// </summary>
     private static bool TryGetPayloadRaw(
         out string outPlainJson, out bool usedEnc,
