@@ -94,7 +94,7 @@ namespace VallaNo.Runtime
             // Profiles are removed here but only tombstoned elsewhere, so this must run only once
             // tombstones are no longer needed.
             int removed = profiles.RemoveAll(p => p == null || p.isRemoved);
-            var removedLive = liveComponents.RemoveAll(c => !c);
+            var removedDestroyed = liveComponents.RemoveAll(c => !c);
 
             int deleted = 0;
             var probe = UnityEngine.Object.FindObjectsByType<GameObject>(FindObjectsSortMode.None);
